@@ -1,0 +1,3 @@
+namespace HamlogEx.App.ViewModels;
+
+public enum PrintDragMode { Move, ResizeEnd, LineStart }

@@ -1,0 +1,3 @@
+namespace HamlogEx.App.ViewModels;
+
+public enum ReplaceScope { All, Filtered, Selected }

@@ -1,0 +1,68 @@
+namespace HamlogEx.Core.Station;
+
+/// <summary>
+/// Grayline hesaplamaları: Güneş'in subsolar noktası ve bir noktanın Güneş
+/// yüksekliği. Güneş konumu NOAA basitleştirilmiş formülüyle (±0,1° doğruluk —
+/// grayline görseli için yüksek hassasiyet gereksiz).
+/// </summary>
+public static class Grayline
+{
+    private const double Deg = Math.PI / 180;
+
+    /// <summary>Subsolar nokta (enlem, boylam) — Güneş'in tam üzerinde olduğu coğrafi nokta.</summary>
+    public static (double Lat, double Lon) SubsolarPoint(DateTime utc)
+    {
+        var t = utc.ToUniversalTime();
+        int doy = t.DayOfYear;
+        double ut = t.Hour + t.Minute / 60.0 + t.Second / 3600.0;
+        // Basitleştirilmiş Güneş pozisyonu (NOAA): yıl kesri açısı, deklinasyon,
+        // denklem-of-time — ±0,1° (grayline görseli için yeterli).
+        double g = 2 * Math.PI / (DateTime.IsLeapYear(t.Year) ? 366 : 365) * (doy - 1 + (ut - 12) / 24);
+        double eqTime = 229.18 * (0.000075 + 0.001868 * Math.Cos(g) - 0.032077 * Math.Sin(g)
+            - 0.014615 * Math.Cos(2 * g) - 0.040849 * Math.Sin(2 * g));
+        double decl = 0.006918 - 0.399912 * Math.Cos(g) + 0.070257 * Math.Sin(g)
+            - 0.006758 * Math.Cos(2 * g) + 0.000907 * Math.Sin(2 * g)
+            - 0.002697 * Math.Cos(3 * g) + 0.00148 * Math.Sin(3 * g);
+        double tst = ut * 60 + eqTime;
+        double lon = -(tst - 720) / 4;
+        lon = ((lon + 540) % 360) - 180;
+        return (decl / Deg, lon);
+    }
+
+    /// <summary>
+    /// Bir noktanın Güneş yüksekliği (derece) — verilen (lat,lon) noktası ile
+    /// subsolar nokta arasındaki açıdan. &gt;0: Güneş ufkun üzerinde; ~0: grayline (alacakaranlık
+    /// çizgisi); &lt;0: gece.
+    /// </summary>
+    public static double SunElevation(double lat, double lon, (double Lat, double Lon) subsolar)
+    {
+        var (sl, sn) = subsolar;
+        double cosAngular = Math.Sin(lat * Deg) * Math.Sin(sl * Deg)
+                          + Math.Cos(lat * Deg) * Math.Cos(sl * Deg) * Math.Cos((lon - sn) * Deg);
+        return Math.Asin(Math.Clamp(cosAngular, -1, 1)) / Deg;
+    }
+
+    /// <summary>Büyük daire üzerinde steps+1 noktalı örneklem.</summary>
+    public static List<(double Lat, double Lon)> GreatCircle(double lat1, double lon1, double lat2, double lon2, int steps = 64)
+    {
+        // Birim vektörler + aradaki açı — iki uç arasında eşit aralıklı küresel interpolasyon.
+        var (x1, y1, z1) = ToVector(lat1, lon1);
+        var (x2, y2, z2) = ToVector(lat2, lon2);
+        double dot = Math.Clamp(x1 * x2 + y1 * y2 + z1 * z2, -1, 1);
+        double omega = Math.Acos(dot);
+        var points = new List<(double, double)>();
+        for (int i = 0; i <= steps; i++)
+        {
+            double f = (double)i / steps;
+            double a, b;
+            if (omega < 1e-9) { a = 1 - f; b = f; }
+            else { a = Math.Sin((1 - f) * omega) / Math.Sin(omega); b = Math.Sin(f * omega) / Math.Sin(omega); }
+            double x = a * x1 + b * x2, y = a * y1 + b * y2, z = a * z1 + b * z2;
+            points.Add((Math.Atan2(z, Math.Sqrt(x * x + y * y)) / Deg, Math.Atan2(y, x) / Deg));
+        }
+        return points;
+    }
+
+    private static (double X, double Y, double Z) ToVector(double lat, double lon) =>
+        (Math.Cos(lat * Deg) * Math.Cos(lon * Deg), Math.Cos(lat * Deg) * Math.Sin(lon * Deg), Math.Sin(lat * Deg));
+}
