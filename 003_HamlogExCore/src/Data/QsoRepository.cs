@@ -266,7 +266,7 @@ public sealed class QsoRepository
         {
             OnlineService.Eqsl => received ? "eqsl_rcvd" : "eqsl_sent",
             OnlineService.Lotw => received ? "lotw_rcvd" : "lotw_sent",
-            OnlineService.ClubLog when !received => "clublog_sent", // ClubLog has no confirmation column
+            OnlineService.Clublog when !received => "clublog_sent", // ClubLog has no confirmation column
             OnlineService.Qrz when !received => "qrz_sent", // QRZ has no confirmation column
             _ => throw new ArgumentOutOfRangeException(nameof(service)),
         };
@@ -659,7 +659,7 @@ public sealed class QsoRepository
         {
             OnlineService.Eqsl => "eqsl_sent",
             OnlineService.Lotw => "lotw_sent",
-            OnlineService.ClubLog => "clublog_sent",
+            OnlineService.Clublog => "clublog_sent",
             OnlineService.Qrz => "qrz_sent",
             _ => throw new ArgumentOutOfRangeException(nameof(service))
         };

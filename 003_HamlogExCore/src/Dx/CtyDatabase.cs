@@ -66,7 +66,7 @@ public sealed class CtyDatabase
             var entity = new DxEntity(
                 Name: f[0].Trim(), PrimaryPrefix: primary, Dxcc: 0,
                 Continent: f[3].Trim(), CqZone: ParseInt(f[1]), ItuZone: ParseInt(f[2]),
-                Latitude: ParseDouble(f[4]), Longitude: -ParseDouble(f[5]), Timezone: -ParseDouble(f[6]),
+                Latitude: ParseDouble(f[4]), Longitude: -ParseDouble(f[5]), UtcOffset: -ParseDouble(f[6]),
                 IsWaeOnly: exactPrimary);
             db.AddEntity(entity, f[8].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
         }
@@ -88,7 +88,7 @@ public sealed class CtyDatabase
             var entity = new DxEntity(
                 Name: f[1].Trim(), PrimaryPrefix: primary, Dxcc: ParseInt(f[2]),
                 Continent: f[3].Trim(), CqZone: ParseInt(f[4]), ItuZone: ParseInt(f[5]),
-                Latitude: ParseDouble(f[6]), Longitude: -ParseDouble(f[7]), Timezone: -ParseDouble(f[8]),
+                Latitude: ParseDouble(f[6]), Longitude: -ParseDouble(f[7]), UtcOffset: -ParseDouble(f[8]),
                 IsWaeOnly: exactPrimary);
             db.AddEntity(entity, f[9].Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
         }

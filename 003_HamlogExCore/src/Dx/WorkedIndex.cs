@@ -70,12 +70,12 @@ public sealed class WorkedIndex
     private string EntityKey(Qso q)
     {
         if (!string.IsNullOrEmpty(q.DxccPrefix)) return q.DxccPrefix!;
-        return Cty?.Lookup(q.Callsign, accurate: false)?.Entity.PrimaryPrefix ?? string.Empty;
+        return Cty?.Lookup(q.Callsign, includeWae: false)?.Entity.PrimaryPrefix ?? string.Empty;
     }
 
     public DxEvaluation Evaluate(string callsign, string band, string mode)
     {
-        var info = Cty?.Lookup(callsign, accurate: false);
+        var info = Cty?.Lookup(callsign, includeWae: false);
         var ent = info?.Entity.PrimaryPrefix ?? string.Empty;
         var cs = CallsignHelper.GetBaseCallsign(callsign);
         var cat = ModeCategory.Of(mode);

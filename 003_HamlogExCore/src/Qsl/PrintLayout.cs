@@ -256,7 +256,7 @@ public static class PrintLayout
                 GridLocator = "PM95UQ",
                 Remarks1 = "Thanks for the nice QSO!",
                 Country = "Japan",
-                Qsl = new HamlogEx.Core.Models.QslInfo('J')
+                Qsl = new HamlogEx.Core.Models.QslInfo('J', false, false)
             });
         }
         return list;

@@ -48,6 +48,6 @@ namespace HamlogEx.Core.Qsl
         /// <summary>Display even when the Condition is false (preview placeholder).</summary>
         public bool ShowPlaceholders { get; init; }
         public bool IsVisible(PrintElement element, QslItem item)
-            => ShowPlaceholders || QslCondition.Check(element.Condition, item.First, this, defaultValue: true);
+            => ShowPlaceholders || QslCondition.Check(element.Condition, item.First, this, whenInvalid: true);
     }
 }

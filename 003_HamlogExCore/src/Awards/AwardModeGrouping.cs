@@ -1,0 +1,8 @@
+namespace HamlogEx.Core.Awards;
+
+/// <summary>How award columns group modes: by category (CW/PHONE/DATA) or by the raw mode.</summary>
+public enum AwardModeGrouping
+{
+    Category,
+    Mode
+}
