@@ -26,7 +26,8 @@ public static class WsjtxLogMapper
             TxPower = m.TxPower,
             Name = m.Name,
             Remarks1 = m.Comments,
-            Remarks2 = JoinExchange(m.ExchangeSent, m.ExchangeReceived),
+            ExchangeSent = m.ExchangeSent,
+            ExchangeReceived = m.ExchangeReceived,
             Source = m.Id.Contains("JTDX", StringComparison.OrdinalIgnoreCase) ? "JTDX" : SourceName,
         };
         if (m.TxFrequencyHz != 0)
