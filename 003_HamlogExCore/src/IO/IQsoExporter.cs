@@ -19,4 +19,9 @@ public sealed class ExportOptions
     public Encoding? Encoding { get; set; }
     public string ProgramName { get; set; } = "HamlogEx";
     public string ProgramVersion { get; set; } = string.Empty;
+    /// <summary>日時を書く時刻帯。ADIF は規格どおり常に UTC で書く。</summary>
+    public TimeZoneMode TimeZone { get; set; } = TimeZoneMode.Utc;
 }
+
+/// <summary>書き出し・読み込みで日時を表す時刻帯。</summary>
+public enum TimeZoneMode { Utc, Jst, Local }

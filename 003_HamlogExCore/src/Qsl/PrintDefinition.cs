@@ -9,7 +9,8 @@ namespace HamlogEx.Core.Qsl
     /// </summary>
     public sealed class PrintDefinition
     {
-        private static readonly JsonSerializerOptions JsonOptions = new()
+        /// <summary>印刷定義とログリスト定義 (*.hxlist.json) の JSON の書式。</summary>
+        internal static readonly JsonSerializerOptions JsonOptions = new()
         {
             WriteIndented = true,
             PropertyNameCaseInsensitive = true,
@@ -71,14 +72,17 @@ namespace HamlogEx.Core.Qsl
             return def;
         }
 
-        public void Save(string path)
+        public void Save(string path) => FilePath = WriteJson(path, ToJson());
+
+        /// <summary>JSON を一時ファイル経由で書き、書いたファイルの完全パスを返す。</summary>
+        internal static string WriteJson(string path, string json)
         {
             var full = Path.GetFullPath(path);
             Directory.CreateDirectory(Path.GetDirectoryName(full)!);
             var tmp = full + ".tmp";
-            File.WriteAllText(tmp, ToJson(), new System.Text.UTF8Encoding(false));
+            File.WriteAllText(tmp, json, new System.Text.UTF8Encoding(false));
             File.Move(tmp, full, overwrite: true);
-            FilePath = full;
+            return full;
         }
 
         public string ToJson() => JsonSerializer.Serialize(this, JsonOptions);
