@@ -132,17 +132,17 @@ public static partial class ContestHelper
         foreach (var q in qsos.OrderBy(q => q.StartUtc))
         {
             var op = string.IsNullOrWhiteSpace(q.StationCallsign) ? mine : q.StationCallsign;
-            var (sentEx, sentRst) = JarlElog.SplitExchange(q.ExchangeSent, q.RstSent, q.SerialSent, q.Mode);
-            var (rcvEx, rcvRst) = JarlElog.SplitExchange(q.ExchangeReceived, q.RstReceived, q.SerialReceived, q.Mode);
+            var (sentRst, sentEx) = JarlElog.SplitExchange(q.ExchangeSent, q.RstSent, q.SerialSent, q.Mode);
+            var (rcvRst, rcvEx) = JarlElog.SplitExchange(q.ExchangeReceived, q.RstReceived, q.SerialReceived, q.Mode);
 
             var line = new System.Text.StringBuilder("QSO: ");
             line.Append(CabrilloFrequency(q).PadLeft(5)).Append(' ');         // frecuencia en kHz (o valor de banda VHF)
             line.Append(CabrilloMode(q.Mode)).Append(' ');                    // modo (2)
             line.Append(q.StartUtc.ToString("yyyy-MM-dd HHmm", CultureInfo.InvariantCulture)).Append(' '); // fecha + hora
             line.Append(op.PadRight(13)).Append(' ');                         // indicativo transmisor (13)
-            line.Append(sentEx.PadRight(3)).Append(' ').Append(Field(sentRst).PadRight(6)).Append(' ');   // intercambio transmitido (3+6)
+            line.Append(sentRst.PadRight(3)).Append(' ').Append(Field(sentEx).PadRight(6)).Append(' ');   // intercambio transmitido (3+6)
             line.Append(q.Callsign.PadRight(13)).Append(' ');                 // indicativo receptor (13)
-            line.Append(rcvEx.PadRight(3)).Append(' ').Append(Field(rcvRst)); // intercambio recibido
+            line.Append(rcvRst.PadRight(3)).Append(' ').Append(Field(rcvEx)); // intercambio recibido
             w.Write(line.ToString().TrimEnd() + "\r\n");
         }
         w.Write("END-OF-LOG:\r\n");

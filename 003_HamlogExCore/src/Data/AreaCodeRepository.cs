@@ -140,9 +140,16 @@ public sealed class AreaCodeRepository
         File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
     }
 
-    /// <summary>アセンブリに埋め込んだ内蔵の CQ ゾーン / ITU ゾーンを登録する。</summary>
-    public int ImportBundled(AreaCodeMergeMode mode = AreaCodeMergeMode.AddMissing) =>
-        Upsert(BundledAreaCodes.Load(), addOnly: mode == AreaCodeMergeMode.AddMissing);
+    /// <summary>アセンブリに埋め込んだ内蔵の市区町村コード表（JCC/JCG）を登録する。
+    /// <see cref="AreaCodeMergeMode.Replace"/> は座標も含めて上書きする（表に無いコードは残す）。</summary>
+    public int ImportBundled(AreaCodeMergeMode mode = AreaCodeMergeMode.AddMissing)
+    {
+        IReadOnlyList<AreaCode> bundled = BundledAreaCodes.Load();
+        if (mode != AreaCodeMergeMode.Replace)
+            return Upsert(bundled, addOnly: mode == AreaCodeMergeMode.AddMissing);
+        SaveChanges(bundled, []);
+        return bundled.Count;
+    }
 
     private static AreaCode ReadCode(System.Data.Common.DbDataReader r) => new(
         r.GetString(0), r.GetString(1), r.GetStringOrEmpty(2),

@@ -60,6 +60,8 @@ public static class QsoReplacer
                 ReplaceMatchMode.Regex => RegexReplace(regex!, before, o.Replacement),
                 ReplaceMatchMode.Empty => before.Trim().Length == 0 ? o.Replacement : before,
                 ReplaceMatchMode.SetAll => o.Replacement,
+                ReplaceMatchMode.Append => before + o.Replacement,
+                ReplaceMatchMode.Prepend => o.Replacement + before,
                 _ => before,
             };
 

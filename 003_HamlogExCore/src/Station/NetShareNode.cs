@@ -56,8 +56,8 @@ public sealed class NetShareNode : IAsyncDisposable
         _isHost = isHost;
         _host = host;
         _port = port;
-        var stationName = NetShareProtocol.Limit(station, MaxPeers);
-        _station = stationName.Length == 0 ? NetShareProtocol.Limit(Environment.MachineName, MaxPeers) : stationName;
+        var stationName = NetShareProtocol.Limit(station, NetShareProtocol.MaxNameLength);
+        _station = stationName.Length == 0 ? NetShareProtocol.Limit(Environment.MachineName, NetShareProtocol.MaxNameLength) : stationName;
         _key = NetShareProtocol.KeyOf(passphrase);
     }
 
@@ -135,7 +135,7 @@ public sealed class NetShareNode : IAsyncDisposable
     public Task SendChatAsync(string text) => BroadcastAsync(
         new NetShareMessage { Type = "chat", From = _station, Text = NetShareProtocol.LimitText(text, 500) }, null);
 
-    private string OperatorLimited => NetShareProtocol.Limit(Operator, MaxPeers);
+    private string OperatorLimited => NetShareProtocol.Limit(Operator, NetShareProtocol.MaxNameLength);
 
     private async Task BroadcastAsync(NetShareMessage m, Peer? except)
     {
@@ -252,9 +252,9 @@ public sealed class NetShareNode : IAsyncDisposable
                 await SendToAsync(peer, new NetShareMessage { Type = "error", Text = "passphrase" }).ConfigureAwait(false);
                 return false;
             }
-            var station = NetShareProtocol.Limit(m.From, MaxPeers);
+            var station = NetShareProtocol.Limit(m.From, NetShareProtocol.MaxNameLength);
             peer.Station = station.Length == 0 ? "?" : station;
-            peer.Operator = NetShareProtocol.Limit(m.Operator, MaxPeers);
+            peer.Operator = NetShareProtocol.Limit(m.Operator, NetShareProtocol.MaxNameLength);
             peer.ClientNonce = clientNonce;
             peer.Reader?.SetMaxLineBytes(1048576);
             await SendToAsync(peer, new NetShareMessage { Type = "welcome", From = _station, Proof = NetShareProtocol.ProofOf(_key, "s", peer.ServerNonce, clientNonce) }).ConfigureAwait(false);
@@ -307,7 +307,7 @@ public sealed class NetShareNode : IAsyncDisposable
             }
         }
 
-        var from = NetShareProtocol.Limit(m.From, MaxPeers);
+        var from = NetShareProtocol.Limit(m.From, NetShareProtocol.MaxNameLength);
         if (from.Length == 0) from = "?";
         switch (m.Type)
         {
@@ -330,7 +330,7 @@ public sealed class NetShareNode : IAsyncDisposable
                 await StopCoreAsync(m.Text is "passphrase" or "version" ? m.Text! : NetShareProtocol.Limit(m.Text, 100)).ConfigureAwait(false);
                 return false;
             case "hello" when _isHost:
-                peer.Operator = NetShareProtocol.Limit(m.Operator, MaxPeers);
+                peer.Operator = NetShareProtocol.Limit(m.Operator, NetShareProtocol.MaxNameLength);
                 UpdatePeers();
                 break;
         }
