@@ -4,7 +4,7 @@ using HamlogEx.Core.IO;
 
 namespace HamlogEx.Core.Data;
 
-/// <summary>CQ ゾーン / ITU ゾーンの表 (code, name, kind, lat, lon, deleted)。</summary>
+/// <summary>市区町村コード（JCC/JCG）の表 (code, name, kind, lat, lon, deleted)。</summary>
 public sealed class AreaCodeRepository
 {
     private const string Columns = "code, name, kind, lat, lon, deleted";
@@ -87,7 +87,7 @@ public sealed class AreaCodeRepository
                             lat, lon, deleted);
     }
 
-    /// <summary>CQ ゾーン / ITU ゾーンの CSV を 1 ファイル読み込んで登録する。</summary>
+    /// <summary>市区町村コード（JCC/JCG）の CSV を 1 ファイル読み込んで登録する。</summary>
     public int ImportCsv(string path)
     {
         Encoding enc = TextEncodingDetector.Detect(path, honorBom: true);
@@ -101,7 +101,7 @@ public sealed class AreaCodeRepository
         return Upsert(ParseCsv(all), addOnly: false, keepMissingDetails: !six);
     }
 
-    /// <summary>CQ ゾーン / ITU ゾーンの CSV 行を読む。#始まり・空行・欠損は無視する。
+    /// <summary>市区町村コード（JCC/JCG）の CSV 行を読む。#始まり・空行・欠損は無視する。
     /// 5 列（旧形式: code,name,kind,lat,lon）と 6 列の両方を読み、lat/lon は範囲外を空扱いとする。</summary>
     public static List<AreaCode> ParseCsv(IEnumerable<string> lines)
     {
@@ -128,7 +128,7 @@ public sealed class AreaCodeRepository
         c.Deleted ?? string.Empty,
     ], false);
 
-    /// <summary>CQ ゾーン / ITU ゾーンの CSV へ書き出す。UTF-8（BOM 付き）で書く
+    /// <summary>市区町村コード（JCC/JCG）の CSV へ書き出す。UTF-8（BOM 付き）で書く
     /// （行の並びは <paramref name="codes"/> のままにする。渡さなければコード順の全件）。6 列
     /// （code,name,kind,lat,lon,deleted）で書く。</summary>
     public void ExportCsv(string path, IEnumerable<AreaCode>? codes = null)

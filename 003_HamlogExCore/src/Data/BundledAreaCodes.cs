@@ -4,7 +4,7 @@ using HamlogEx.Core.IO;
 
 namespace HamlogEx.Core.Data;
 
-/// <summary>アセンブリに埋め込んだ CQ ゾーン / ITU ゾーンの表（code,name,kind,lat,lon / UTF-8）。</summary>
+/// <summary>アセンブリに埋め込んだ市区町村コード（JCC/JCG）の表（code,name,kind,lat,lon / UTF-8）。</summary>
 public static class BundledAreaCodes
 {
     public const string ResourceName = "HamlogEx.Core.Data.AreaCodes.csv";
