@@ -56,7 +56,7 @@ public sealed class HamlibRigctldRadio : RadioBase, IRadioTransmit
             await WriteAsciiAsync("F " + frequencyHz.ToString(
                 CultureInfo.InvariantCulture) + '\n', ct).ConfigureAwait(false);
             ThrowIfError(await ReadAsciiAsync(Lf, ct).ConfigureAwait(false));
-        }, cancellationToken, optimistic: true);
+        }, cancellationToken);
     }
 
     public override Task SetModeAsync(RadioMode mode, CancellationToken cancellationToken = default)
@@ -69,7 +69,7 @@ public sealed class HamlibRigctldRadio : RadioBase, IRadioTransmit
             Transport.DiscardInput();
             await WriteAsciiAsync("M " + hamlibMode + " 0\n", ct).ConfigureAwait(false);
             ThrowIfError(await ReadAsciiAsync(Lf, ct).ConfigureAwait(false));
-        }, cancellationToken, optimistic: true);
+        }, cancellationToken);
     }
 
     public bool CanSendCw => true;
@@ -81,19 +81,19 @@ public sealed class HamlibRigctldRadio : RadioBase, IRadioTransmit
     {
         var cw = CwText.Normalize(text);
         var timeout = ResponseTimeout + TimeSpan.FromMilliseconds(150 * cw.Length + 2_000);
-        return CommandAsync("b " + cw, timeout, cancellationToken);
+        return CommandAsync("b " + cw, timeout, cancellationToken, retry: false);
     }
 
     public Task StopCwAsync(CancellationToken cancellationToken = default)
         => CommandAsync("\\stop_morse", ResponseTimeout, cancellationToken);
 
-    private Task CommandAsync(string command, TimeSpan timeout, CancellationToken cancellationToken)
+    private Task CommandAsync(string command, TimeSpan timeout, CancellationToken cancellationToken, bool retry = true)
         => ExclusiveAsync(async ct =>
         {
             Transport.DiscardInput();
             await WriteAsciiAsync(command + '\n', ct).ConfigureAwait(false);
             ThrowIfError(await ReadAsciiAsync(Lf, ct, timeout).ConfigureAwait(false));
-        }, cancellationToken);
+        }, cancellationToken, retry);
 
     private static void ThrowIfError(string reply)
     {

@@ -65,7 +65,7 @@ public sealed class IcomCivRadio : RadioBase, IRadioTransmit
             EncodeFrequency(frequencyHz, payload.AsSpan(1, bytes));
             var reply = await TransactAsync(payload, Ok, ct).ConfigureAwait(false);
             EnsureOk(reply);
-        }, cancellationToken, optimistic: true);
+        }, cancellationToken);
     }
 
     public override Task SetModeAsync(RadioMode mode, CancellationToken cancellationToken = default)
@@ -76,7 +76,7 @@ public sealed class IcomCivRadio : RadioBase, IRadioTransmit
             if (code is null) return;
             var reply = await TransactAsync([CmdSetMode, code.Value], Ok, ct).ConfigureAwait(false);
             EnsureOk(reply);
-        }, cancellationToken, optimistic: true);
+        }, cancellationToken);
     }
 
     public bool CanSendCw => true;

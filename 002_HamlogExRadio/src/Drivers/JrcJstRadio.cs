@@ -27,10 +27,10 @@ public sealed class JrcJstRadio : RadioBase
         await WriteAsciiAsync("H1\r", c).ConfigureAwait(false);   // enter remote-control mode
         await Task.Delay(100, c).ConfigureAwait(false);
         Transport.DiscardInput();
-    }, ct, serial: true);
+    }, ct);
 
     protected override Task OnDisconnectingAsync(CancellationToken ct) =>
-        ExclusiveAsync(c => WriteAsciiAsync("H0\r", c), ct, serial: true);
+        ExclusiveAsync(c => WriteAsciiAsync("H0\r", c), ct);
 
     public override Task<RadioState> ReadStateAsync(CancellationToken cancellationToken = default) =>
         ExclusiveAsync(async ct =>
@@ -61,7 +61,7 @@ public sealed class JrcJstRadio : RadioBase
 
     public override Task SetFrequencyAsync(long frequencyHz, CancellationToken cancellationToken = default) =>
         ExclusiveAsync(ct => WriteAsciiAsync($"F{frequencyHz.ToString("00000000", CultureInfo.InvariantCulture)}A\r", ct),
-            cancellationToken, serial: true);
+            cancellationToken);
 
     public override Task SetModeAsync(RadioMode mode, CancellationToken cancellationToken = default) =>
         ExclusiveAsync(async ct =>
@@ -70,7 +70,7 @@ public sealed class JrcJstRadio : RadioBase
             if (code is null)
                 return;
             await WriteAsciiAsync($"D{code.Value}\r", ct).ConfigureAwait(false);
-        }, cancellationToken, serial: true);
+        }, cancellationToken);
 
     /// <summary>JRC mode code → <see cref="RadioMode"/> (1=CW, 2=USB, 3=LSB, 4=AM, 5=FM).</summary>
     internal static RadioMode DecodeMode(char c) => c switch

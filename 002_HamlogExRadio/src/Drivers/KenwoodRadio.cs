@@ -30,7 +30,7 @@ public class KenwoodRadio : RadioBase, IRadioTransmit
         await WriteAsciiAsync("AI0;", c).ConfigureAwait(false);   // no unsolicited replies
         await Task.Delay(50, c).ConfigureAwait(false);
         Transport.DiscardInput();
-    }, ct, serial: true);
+    }, ct);
 
     public override Task<RadioState> ReadStateAsync(CancellationToken cancellationToken = default) =>
         ExclusiveAsync(async ct =>
@@ -44,7 +44,7 @@ public class KenwoodRadio : RadioBase, IRadioTransmit
     public override Task SetFrequencyAsync(long frequencyHz, CancellationToken cancellationToken = default) =>
         ExclusiveAsync(ct => WriteAsciiAsync(
             $"FA{frequencyHz.ToString(new string('0', FrequencyDigits), CultureInfo.InvariantCulture)};", ct),
-            cancellationToken, serial: true);
+            cancellationToken);
 
     public override Task SetModeAsync(RadioMode mode, CancellationToken cancellationToken = default) =>
         ExclusiveAsync(async ct =>
@@ -59,7 +59,7 @@ public class KenwoodRadio : RadioBase, IRadioTransmit
                 var data = mode is RadioMode.DataFM or RadioMode.DataLSB or RadioMode.DataUSB;
                 await WriteAsciiAsync($"{dataCommand}{(data ? '1' : '0')};", ct).ConfigureAwait(false);
             }
-        }, cancellationToken, serial: true);
+        }, cancellationToken);
 
     public virtual bool CanSendCw => true;
 

@@ -34,7 +34,7 @@ public sealed class YaesuLegacyCatRadio : RadioBase, IRadioTransmit
             EncodeFrequency(frequencyHz, cmd.AsSpan(0, 4));
             cmd[4] = OpSetFrequency;
             return Transport.WriteAsync(cmd, ct);
-        }, cancellationToken, serial: true);
+        }, cancellationToken);
 
     public override Task SetModeAsync(RadioMode mode, CancellationToken cancellationToken = default) =>
         ExclusiveAsync(async ct =>
@@ -44,7 +44,7 @@ public sealed class YaesuLegacyCatRadio : RadioBase, IRadioTransmit
                 return;
             await Transport.WriteAsync(new[] { code.Value, (byte)0, (byte)0, (byte)0, OpSetMode }, ct)
                 .ConfigureAwait(false);
-        }, cancellationToken, serial: true);
+        }, cancellationToken);
 
     public bool CanSendCw => false;
 

@@ -20,7 +20,7 @@ public interface ICatTransport : IDisposable
 
     /// <summary>
     /// Reads bytes until <paramref name="findFrameEnd"/> returns the exact number of bytes that
-    /// make up one complete response frame (which is returned, without the terminator).
+    /// make up one complete response frame (which is returned with its terminator).
     /// This lets drivers deal with both Kenwood-style (<c>;</c> terminated) and Yaesu
     /// fixed-length responses using the same method.
     /// </summary>
