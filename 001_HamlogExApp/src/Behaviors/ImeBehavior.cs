@@ -48,7 +48,7 @@ public static class ImeBehavior
             "Qth" => ime.Qth,
             "Remarks1" => ime.Remarks1,
             "Remarks2" => ime.Remarks2,
-            _ => ImeFieldMode.Off
+            _ => ImeFieldMode.Keep
         };
         return mode switch
         {

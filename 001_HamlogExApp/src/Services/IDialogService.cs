@@ -9,10 +9,10 @@ namespace HamlogEx.App.Services;
 /// <summary>ダイアログと各画面の表示を担います。</summary>
 public interface IDialogService
 {
-    string OpenFile(string title, string filter, bool mustExist = true);
-    string AskText(string title, string prompt, string defaultText);
-    string SaveFile(string title, string filter, string defaultFileName);
-    string SelectFolder(string title, string initialFolder);
+    string? OpenFile(string title, string filter, bool mustExist = true);
+    string? AskText(string title, string prompt, string defaultText = "");
+    string? SaveFile(string title, string filter, string defaultFileName);
+    string? SelectFolder(string title, string initialFolder);
     void ShowReport(string title, string summary, IReadOnlyList<string> lines);
     bool ShowRestore(RestoreViewModel viewModel);
     bool ShowDataCheck(DataCheckViewModel viewModel);

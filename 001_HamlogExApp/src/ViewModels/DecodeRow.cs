@@ -37,8 +37,8 @@ public sealed class DecodeRow
     public string StatusText => Status is { } s ? HamlogEx.App.Localization.LocalizationManager.Instance["DxStatus_" + s] : string.Empty;
 
     /// <summary>新規と判定された呼び出しかどうか（ハイライト対象）。</summary>
-    public bool IsNew => Status is DxStatus.NewCountry or DxStatus.NewDxcc
-        or DxStatus.NewZone or DxStatus.NewGrid or DxStatus.NewGrid4;
+    public bool IsNew => Status is DxStatus.NewBand or DxStatus.RisingBand or DxStatus.RisingMode
+        or DxStatus.NewEntity or DxStatus.NewGrid;
 
     /// <summary>ハイライト色の判定キー。</summary>
     public string Highlight => Status?.ToString() ?? string.Empty;

@@ -265,7 +265,7 @@ public sealed class DigitalViewModel : ObservableObject, IAsyncDisposable
         DxStatus.NewBand => (220, 38, 38),
         DxStatus.RisingBand => (234, 88, 12),
         DxStatus.RisingMode => (161, 98, 7),
-        DxStatus.NewCountry => (101, 163, 13),
+        DxStatus.NewEntity => (101, 163, 13),
         DxStatus.NewGrid => (37, 99, 235),
         _ => null
     };
@@ -367,24 +367,4 @@ public sealed class DigitalViewModel : ObservableObject, IAsyncDisposable
     }
 
     public async ValueTask DisposeAsync() => await StopAsync();
-}
-
-/// <summary>デコード表示の 1 行。</summary>
-public sealed class DecodeRow
-{
-    public required WsjtxDecode Source { get; init; }
-    public required string Call { get; init; }
-    public string Grid { get; init; } = string.Empty;
-    public bool IsCq { get; init; }
-    public string Country { get; init; } = string.Empty;
-    public string Band { get; init; } = string.Empty;
-    public string Mode { get; init; } = string.Empty;
-    public DxStatus? Status { get; init; }
-
-    /// <summary>表示用のデコード文。</summary>
-    public string Display => Source.Parsed.ToDisplayString(Band);
-    /// <summary>一覧の色付け用タグ — 状態の列挙名そのもの。</summary>
-    public string Highlight => Status?.ToString() ?? string.Empty;
-    public bool IsNew => Status is DxStatus.NewBand or DxStatus.RisingBand or DxStatus.RisingMode
-        or DxStatus.NewCountry or DxStatus.NewGrid;
 }

@@ -103,7 +103,7 @@ public sealed class DxInfoViewModel : ObservableObject
         var callsignLike = false;
         if (entity is null)
         {
-            lookup = cty.Lookup(q, exact: false);
+            lookup = cty.Lookup(q, includeWae: false);
             entity = lookup?.Entity;
             callsignLike = lookup is not null && CallsignHelper.IsValid(q);
         }

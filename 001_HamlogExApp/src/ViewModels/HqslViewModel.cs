@@ -175,7 +175,7 @@ public sealed class HqslViewModel : ObservableObject
         CommandManagerHub.Invalidate();
     }
 
-    private PrintDefinition? Definition => _services.LoadPrintDefinitionForUse(PrintKind.Hqsl);
+    private PrintDefinition? Definition => _services.LoadPrintDefinitionForUse(PrintKind.EmailImage);
 
     private void Preview()
     {

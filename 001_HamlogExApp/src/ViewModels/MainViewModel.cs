@@ -225,9 +225,9 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             _services.Dialogs.EditPrintDefinition(p switch
             {
                 "Label" => PrintKind.Label,
-                "Email" => PrintKind.Email,
-                _ => PrintKind.QslCard,
-            }, db: null));
+                "Email" => PrintKind.EmailImage,
+                _ => PrintKind.Card,
+            }, path: null));
         DigitalCommand = new RelayCommand(() => _services.Dialogs.ShowDigital(Digital));
         DxInfoCommand = new RelayCommand(() =>
             // 編集欄にコールが入っていればそちらを優先する。
@@ -1226,7 +1226,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         {
             return;
         }
-        var definition = _services.LoadPrintDefinitionForUse(PrintKind.QslCard);
+        var definition = _services.LoadPrintDefinitionForUse(PrintKind.Card);
         if (definition is null)
         {
             return;
@@ -1680,7 +1680,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             // 選択していない側を操作した（前回の値がない初回を除く）ときは、
             // 自動切替の設定ならそちらへ切り替える（設計書 §8.2.3.2, §8.2.3.3）。
             if (changed && previous is not null
-                && _services.Settings.RigSelect == RigSelectMode.Auto && rig.IsEnabled)
+                && _services.Settings.RigSelect == RigSelectMode.LastChanged && rig.IsEnabled)
             {
                 SelectRig(rig.Number);
             }
@@ -1909,7 +1909,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             {
                 return;
             }
-            var added = db.AreaCodes.ImportBundled(AreaCodeMergeMode.AddNewKeepExisting);
+            var added = db.AreaCodes.ImportBundled(AreaCodeMergeMode.AddMissing);
             _openNotice = L.Format("Msg_BundledAreaCodesLoaded", added);
         }
         catch (Exception ex) when (ex is DbException or InvalidOperationException or IOException)

@@ -226,7 +226,7 @@ public sealed partial class QsoEntryViewModel : ObservableObject
 
     /// <summary>QSL 発送方法の初期値: 設定により前回ログした値、なければ既定値。</summary>
     private string InitialQslVia()
-        => (_settings.QslViaDefault == QslViaDefaultMode.LastLogged
+        => (_settings.QslViaDefault == QslViaDefaultMode.LastEntered
             ? _settings.LastQslVia is { } v and not (' ' or '\0') ? v : _settings.DefaultQslVia
             : _settings.DefaultQslVia).ToString();
 
@@ -327,6 +327,12 @@ public sealed partial class QsoEntryViewModel : ObservableObject
     }
 
     public double BearingDegrees => _vector?.BearingDeg ?? 0;
+
+    /// <summary>相手の方位が分かっているか (ローテーターの「相手方向」)。</summary>
+    public bool HasBearing => _vector is not null;
+
+    /// <summary>QSL 発送方法の初期値 (LastEntered) のため、最後に登録した値を覚えておく。</summary>
+    private void RememberQslVia(char via) => _settings.LastQslVia = via;
 
     public string LocationText
         => _vector is { } v
@@ -547,7 +553,7 @@ public sealed partial class QsoEntryViewModel : ObservableObject
         var index = _services?.WorkedIndex;
         if (Callsign.Length < 3) { Dx = null; return; }
         Dx = index?.Evaluate(Callsign, BandText, Mode)
-             ?? new DxEvaluation(HamlogEx.Core.Dx.DxStatus.Unknown, _services?.Cty?.Lookup(Callsign), WpxPrefix.Get(Callsign), false, false, false);
+             ?? new DxEvaluation(HamlogEx.Core.Dx.DxStatus.Unknown, _services?.Cty?.Lookup(Callsign), WpxPrefix.Get(Callsign), false, false, false, 0);
     }
 
     /// <summary>QSL 発送方法。J=Bureau / D=Direct / E=eQSL / L=LoTW / M・N=その他。先頭 1 文字だけを保持する。</summary>
@@ -884,12 +890,12 @@ public sealed partial class QsoEntryViewModel : ObservableObject
         var mode = state.Mode.ToLogMode();
         // デジタルモード運用中にリグが USB/LSB を返しても SSB へ戻さない。
         if (mode == "SSB" && ModeCategory.IsDigital(Mode)
-            && state.Mode is RadioMode.Usb or RadioMode.Lsb)
+            && state.Mode is RadioMode.USB or RadioMode.LSB)
         {
             return;
         }
         if (mode is not null) Mode = mode;
-        else if (state.Mode.IsData() && RadioModeExtensions.FromLogMode(Mode, state.FrequencyHz) != RadioMode.Data)
+        else if (state.Mode.IsData() && !RadioModeExtensions.FromLogMode(Mode, state.FrequencyHz).IsData())
         {
             Mode = "FT8";
         }
@@ -1029,7 +1035,7 @@ public sealed partial class QsoEntryViewModel : ObservableObject
         CheckDuplicate();
         LookupLicense();
         LookupCallbook();
-        var useLastViaDefault = _settings.QslViaDefault == QslViaDefaultMode.PreviousQso;
+        var useLastViaDefault = _settings.QslViaDefault == QslViaDefaultMode.SameStation;
         if (IsEditMode || (!_settings.AutoFillFromHistory && !useLastViaDefault)) return;
         var db = _database();
         if (db is null) return;

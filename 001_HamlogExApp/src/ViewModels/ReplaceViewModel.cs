@@ -98,7 +98,7 @@ public sealed class ReplaceViewModel : ObservableObject
     private ReplaceOptions BuildOptions() => new()
     {
         Field = Field?.Value ?? QsoTextField.Callsign, Find = Find, Replacement = Replacement,
-        Match = Match?.Value ?? ReplaceMatchMode.PlainText, CaseSensitive = CaseSensitive, Condition = Condition
+        Match = Match?.Value ?? ReplaceMatchMode.Contains, CaseSensitive = CaseSensitive, Condition = Condition
     };
 
     public string? ValidationError => QsoReplacer.Validate(BuildOptions()) switch

@@ -72,7 +72,7 @@ public sealed class RigViewModel : ObservableObject, IAsyncDisposable
     public string FrequencyText =>
         _state is { FrequencyHz: > 0 } state ? state.FormatFrequency() : "---.---.---";
 
-    public string ModeText => _state is { Mode: not RadioMode.None } state ? state.Mode.ToString() : "---";
+    public string ModeText => _state is { Mode: not RadioMode.Unknown } state ? state.Mode.ToString() : "---";
 
     public string StatusText
     {

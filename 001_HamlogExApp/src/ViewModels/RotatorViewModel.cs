@@ -157,7 +157,7 @@ public sealed class RotatorViewModel : ObservableObject, IAsyncDisposable
             await stale.DisposeAsync();
         }
 
-        IRotator rotatorClient = rotator.Type == RotatorType.Tcp
+        IRotator rotatorClient = rotator.Type == RotatorType.Rotctld
             ? new RotctldRotator(rotator.Host, rotator.TcpPort)
             : new Gs232Rotator(rotator.Port, rotator.BaudRate);
 
@@ -261,7 +261,7 @@ public sealed class RotatorViewModel : ObservableObject, IAsyncDisposable
     }
 
     /// <summary>エントリーの方位（相手局）へ回す。</summary>
-    public Task TurnToStationAsync(bool longPath)
+    public Task TurnToStationAsync(bool longPath = false)
     {
         QsoEntryViewModel entry = _entry();
         return entry.HasBearing

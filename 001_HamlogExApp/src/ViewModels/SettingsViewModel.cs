@@ -94,8 +94,8 @@ public sealed class SettingsViewModel : ObservableObject
         var assigned = s.KeyAssignments.GroupBy(a => a.Command, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.Last().Gesture, StringComparer.OrdinalIgnoreCase);
         KeyRows = new ObservableCollection<KeyAssignmentRow>(
-            CommandCatalog.All.Select(c => new KeyAssignmentRow(this, c.Id, c.Label, c.DefaultGesture,
-                assigned.TryGetValue(c.Id, out var g) ? g : c.DefaultGesture)));
+            CommandCatalog.All.Select(c => new KeyAssignmentRow(this, c.Key, CommandCatalog.CleanLabel(LocalizationManager.Instance[c.LabelResource]), c.Shortcut,
+                assigned.TryGetValue(c.Key, out var g) ? g : c.Shortcut)));
 
         ExternalApps = new ObservableCollection<ExternalAppRow>(s.ExternalApps.Take(20).Select((a, i) => new ExternalAppRow(this, a,
             assigned.TryGetValue(CommandCatalog.AppId(i + 1), out var g) ? g : string.Empty)));
@@ -662,7 +662,7 @@ public sealed class SettingsViewModel : ObservableObject
         {
             "Card" => (HamlogEx.Core.Qsl.PrintKind.Card, CardDefinitionFile),
             "Label" => (HamlogEx.Core.Qsl.PrintKind.Label, LabelDefinitionFile),
-            _ => (HamlogEx.Core.Qsl.PrintKind.Email, EmailDefinitionFile)
+            _ => (HamlogEx.Core.Qsl.PrintKind.EmailImage, EmailDefinitionFile)
         };
         var edited = _services.Dialogs.EditPrintDefinition(kind, string.IsNullOrWhiteSpace(current) ? null : current);
         if (edited is null)

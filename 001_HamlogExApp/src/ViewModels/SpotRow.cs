@@ -24,12 +24,12 @@ public sealed class SpotRow
 
     /// <summary>新規 (要対応) を示す状態文言。</summary>
     public string StatusText => Status is DxStatus.NewBand or DxStatus.RisingBand or DxStatus.RisingMode
-        or DxStatus.NewCountry or DxStatus.NewGrid
+        or DxStatus.NewEntity or DxStatus.NewGrid
         ? LocalizationManager.Instance["DxStatus_" + Status!.Value.ToString()]
         : string.Empty;
 
     /// <summary>新規スポットか。</summary>
-    public bool IsNew => Status is DxStatus.NewBand or DxStatus.RisingBand or DxStatus.RisingMode or DxStatus.NewCountry;
+    public bool IsNew => Status is DxStatus.NewBand or DxStatus.RisingBand or DxStatus.RisingMode or DxStatus.NewEntity;
 
     /// <summary>一覧の色付け用タグ — 新規ステータスの列挙名そのもの。</summary>
     public string Highlight => Status?.ToString() ?? string.Empty;

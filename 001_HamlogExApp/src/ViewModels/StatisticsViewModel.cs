@@ -39,11 +39,11 @@ public sealed class StatisticsViewModel : ObservableObject
             .Select(c => new CodeSummaryRow(
                 c.Code,
                 database.AreaCodes.Find(c.Code)?.Name ?? string.Empty,
-                c.Worked,
-                c.Confirmed))
+                c.Total,
+                c.Received))
             .ToList();
         CodesWorked = codes.Count;
-        CodesConfirmed = codes.Count(c => c.Confirmed > 0);
+        CodesConfirmed = codes.Count(c => c.Received > 0);
 
         ComputeAreas();
         ChartKinds = [.. Enum.GetValues<ChartKind>().Select(k => new LocalizedOption<ChartKind>(k, "Chart_" + k))];
@@ -166,7 +166,7 @@ public sealed class StatisticsViewModel : ObservableObject
         var rows = AreaRows
             .Select(r => (IReadOnlyList<string>)[r.Area, r.Qsos.ToString("N0"), r.Stations.ToString("N0")])
             .ToList();
-        _services.Printer.PrintTable(AreaTitle, AreaSubtitle, headers, rows, landscape: true);
+        _services.Printer.PrintTable(AreaTitle, AreaSubtitle, headers, rows, preview: true);
     }
 
     private void ExportExcel()
@@ -207,7 +207,7 @@ public sealed class StatisticsViewModel : ObservableObject
             loc["Stats_Worked"], loc["Stats_Confirmed"]);
         foreach (var c in CodeRows)
         {
-            codes.AddRow(c.Code, c.Name, c.Worked, c.Confirmed);
+            codes.AddRow(c.Code, c.Name, c.Total, c.Received);
         }
         codes.SetColumnWidth(0, 12).SetColumnWidth(1, 30);
 

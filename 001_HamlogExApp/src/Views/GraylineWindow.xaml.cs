@@ -43,7 +43,7 @@ public partial class GraylineWindow : Window
         Map.Utc = utc;
         var my = _services.MyPosition;
         Map.MyPosition = my is null ? null
-            : new System.Windows.Point(my.Value.Longitude, my.Value.Latitude);
+            : new System.Windows.Point(my.Value.Lon, my.Value.Lat);
         var vector = _entry.Vector;
         Map.DxPosition = vector is null ? null
             : new System.Windows.Point(vector.Value.Target.Longitude, vector.Value.Target.Latitude);
@@ -52,12 +52,12 @@ public partial class GraylineWindow : Window
         var sun = Grayline.SubsolarPoint(utc);
         string info = loc.Format("Grayline_Info",
             utc.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture),
-            sun.Latitude.ToString("0.0", CultureInfo.InvariantCulture),
-            sun.Longitude.ToString("0.0", CultureInfo.InvariantCulture));
+            sun.Lat.ToString("0.0", CultureInfo.InvariantCulture),
+            sun.Lon.ToString("0.0", CultureInfo.InvariantCulture));
         if (my is not null)
         {
             info += "   " + loc.Format("Grayline_MySun",
-                Grayline.SunElevation(my.Value.Latitude, my.Value.Longitude, sun)
+                Grayline.SunElevation(my.Value.Lat, my.Value.Lon, sun)
                     .ToString("0", CultureInfo.InvariantCulture));
         }
         if (vector is not null)
