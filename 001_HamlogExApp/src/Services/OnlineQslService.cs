@@ -19,15 +19,18 @@ namespace HamlogEx.App.Services;
 public sealed class OnlineQslService
 {
     private readonly AppSettings _settings;
+    private readonly HttpClient? _http;
 
     // Download progress marks live in the Meta table of the log database.
     // Legacy values from OnlineSettings are migrated the first time a key is missing.
     private const string EqslMarkKey = "eqsl_last_download_utc";
     private const string LotwMarkKey = "lotw_last_qsl";
 
-    public OnlineQslService(AppSettings settings)
+    /// <param name="http">各サービスとの通信に使う HttpClient（既定は各クライアントの共有のもの）。</param>
+    public OnlineQslService(AppSettings settings, HttpClient? http = null)
     {
         _settings = settings;
+        _http = http;
     }
 
     private OnlineSettings O => _settings.Online;
@@ -98,7 +101,7 @@ public sealed class OnlineQslService
         if (service == OnlineService.Eqsl)
         {
             // Duplicates and rejections come back per record instead of as an HTTP error.
-            var client = new EqslClient();
+            var client = new EqslClient(_http);
             var user = _settings.Online.EqslUser;
             var password = Secrets.Unprotect(_settings.Online.EqslPasswordProtected);
             var summary = await EqslClient.UploadInBatchesAsync(qsos,
@@ -155,7 +158,7 @@ public sealed class OnlineQslService
         if (service == OnlineService.Clublog && O.ClublogBatchUpload)
         {
             // Batch upload, grouped by the callsign each QSO is logged under.
-            var client = new ClubLogClient();
+            var client = new ClubLogClient(_http);
             int sent = 0;
             foreach (var group in qsos.GroupBy(ClublogCallsignOf, System.StringComparer.OrdinalIgnoreCase))
             foreach (var chunk in group.Chunk(2000))
@@ -222,13 +225,13 @@ public sealed class OnlineQslService
     {
         return service switch
         {
-            OnlineService.Clublog => new ClubLogClient().UploadAsync(
+            OnlineService.Clublog => new ClubLogClient(_http).UploadAsync(
                 O.ClublogEmail,
                 Secrets.Unprotect(O.ClublogPasswordProtected),
                 ClublogCallsignOf(q),
                 Secrets.Unprotect(O.ClublogApiKeyProtected),
                 q, ct),
-            OnlineService.Qrz => new QrzLogbookClient().InsertAsync(
+            OnlineService.Qrz => new QrzLogbookClient(_http).InsertAsync(
                 Secrets.Unprotect(O.QrzLogbookKeyProtected), q, ct),
             _ => throw new System.ArgumentOutOfRangeException(nameof(service)),
         };
@@ -340,7 +343,7 @@ public sealed class OnlineQslService
                 mark, System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var w)
                 ? w : null;
-            var (result, downloaded) = await new EqslClient().DownloadInboxAsync(
+            var (result, downloaded) = await new EqslClient(_http).DownloadInboxAsync(
                 _settings.Online.EqslUser, Secrets.Unprotect(_settings.Online.EqslPasswordProtected),
                 since, _settings.Online.EqslQthNickname, ct);
             if (!result.Success)
@@ -356,7 +359,7 @@ public sealed class OnlineQslService
                 throw new System.InvalidOperationException(L["Online_NoLotwLogin"])
             ;
             var since = GetMark(db, LotwMarkKey, _settings.Online.LotwLastQsl, () => _settings.Online.LotwLastQsl = string.Empty) ?? string.Empty;
-            var (result, downloaded, last) = await new LotwClient().DownloadConfirmationsAsync(
+            var (result, downloaded, last) = await new LotwClient(_http).DownloadConfirmationsAsync(
                 _settings.Online.LotwLogin, Secrets.Unprotect(_settings.Online.LotwPasswordProtected),
                 since, null, ct);
             if (!result.Success)
@@ -395,7 +398,7 @@ public sealed class OnlineQslService
         if (string.IsNullOrWhiteSpace(_settings.Online.LotwLogin))
             throw new System.InvalidOperationException(L["Online_NoLotwLogin"]);
         progress?.Report(L.Format("Online_Downloading", "LoTW"));
-        var (result, downloaded) = await new LotwClient().DownloadQsosAsync(
+        var (result, downloaded) = await new LotwClient(_http).DownloadQsosAsync(
             _settings.Online.LotwLogin, Secrets.Unprotect(_settings.Online.LotwPasswordProtected),
             startDate, string.IsNullOrWhiteSpace(_settings.MyCallsign) ? null : _settings.MyCallsign, ct);
         if (!result.Success)
