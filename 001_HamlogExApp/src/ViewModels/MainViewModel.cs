@@ -2091,7 +2091,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         // 周波数だけが変わって入力が止まることがない（設計書 §21.4.1）。
         Entry.Clear();
         Entry.Callsign = spot.DxCall;
-        var mode = spot.Comment;
+        var mode = SpotRow.ModeOf(spot);
         var rig = ActiveRig;
         if (rig.IsConnected)
         {

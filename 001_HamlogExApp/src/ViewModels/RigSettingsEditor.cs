@@ -103,7 +103,7 @@ public sealed class RigSettingsEditor : ObservableObject
         get
         {
             var value = RigModel?.GetParameter("civAddress");
-            return value is null ? string.Empty : $"(default {value}h)";
+            return value is null ? string.Empty : $"(default {value})";
         }
     }
 

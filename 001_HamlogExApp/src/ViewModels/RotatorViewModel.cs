@@ -170,7 +170,7 @@ public sealed class RotatorViewModel : ObservableObject, IAsyncDisposable
             _poll = new Timer(_ => _ui.Post(async _ => await PollAsync(), null), null, TimeSpan.Zero, TimeSpan.FromSeconds(2));
         }
         catch (Exception ex) when (ex is IOException or OperationCanceledException or UnauthorizedAccessException
-                                      or System.Net.Sockets.SocketException
+                                      or System.Net.Sockets.SocketException or TimeoutException
                                       or ArgumentException or InvalidOperationException)
         {
             await rotatorClient.DisposeAsync();

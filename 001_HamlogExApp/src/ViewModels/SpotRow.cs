@@ -4,6 +4,7 @@ using HamlogEx.App.Mvvm;
 using HamlogEx.App.Services;
 using HamlogEx.Core.Dx;
 using HamlogEx.Core.Online;
+using HamlogEx.Radio;
 
 namespace HamlogEx.App.ViewModels;
 
@@ -34,5 +35,17 @@ public sealed class SpotRow
     /// <summary>一覧の色付け用タグ — 新規ステータスの列挙名そのもの。</summary>
     public string Highlight => Status?.ToString() ?? string.Empty;
     public string Mode { get; init; } = string.Empty;
+
+    /// <summary>スポットのモード。コメント中のモード名（FT8、CW、USB など）から決め、無ければ空。</summary>
+    public static string ModeOf(DxSpot spot)
+    {
+        long hz = (long)(spot.FrequencyKHz * 1000);
+        foreach (var word in spot.Comment.Split([' ', ',', '/', ':', ';', '(', ')'], StringSplitOptions.RemoveEmptyEntries))
+        {
+            var mode = RadioModeExtensions.FromLogMode(word, hz);
+            if (mode != RadioMode.Unknown) return mode.ToLogMode() ?? word.ToUpperInvariant();
+        }
+        return string.Empty;
+    }
     public string Country { get; init; } = string.Empty;
 }
