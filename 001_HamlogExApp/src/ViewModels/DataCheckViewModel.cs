@@ -6,6 +6,7 @@ using HamlogEx.App.Localization;
 using HamlogEx.App.Mvvm;
 using HamlogEx.App.Services;
 using HamlogEx.Core.Data;
+using HamlogEx.Core.IO;
 using HamlogEx.Core.Maintenance;
 using HamlogEx.Core.Models;
 

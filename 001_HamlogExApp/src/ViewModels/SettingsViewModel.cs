@@ -658,7 +658,7 @@ public sealed class SettingsViewModel : ObservableObject
     public RelayCommand EditDefinitionCommand { get; }
     private void EditDefinition(object? kindParameter)
     {
-        var (kind, current) = kindParameter as string switch
+        var (kind, current) = (kindParameter as string) switch
         {
             "Card" => (HamlogEx.Core.Qsl.PrintKind.Card, CardDefinitionFile),
             "Label" => (HamlogEx.Core.Qsl.PrintKind.Label, LabelDefinitionFile),

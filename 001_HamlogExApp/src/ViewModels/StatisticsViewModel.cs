@@ -207,7 +207,7 @@ public sealed class StatisticsViewModel : ObservableObject
             loc["Stats_Worked"], loc["Stats_Confirmed"]);
         foreach (var c in CodeRows)
         {
-            codes.AddRow(c.Code, c.Name, c.Total, c.Received);
+            codes.AddRow(c.Code, c.Name, c.Worked, c.Confirmed);
         }
         codes.SetColumnWidth(0, 12).SetColumnWidth(1, 30);
 
