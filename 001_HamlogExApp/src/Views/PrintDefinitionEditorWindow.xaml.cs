@@ -8,6 +8,7 @@ using HamlogEx.App.Mvvm;
 using HamlogEx.App.Services;
 using HamlogEx.App.ViewModels;
 using HamlogEx.Core.Qsl;
+using Path = System.Windows.Shapes.Path;
 
 namespace HamlogEx.App.Views;
 
