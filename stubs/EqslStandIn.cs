@@ -46,8 +46,9 @@ public sealed class EqslStandIn : HttpMessageHandler
     private static HttpResponseMessage Html(string body) =>
         new(HttpStatusCode.OK) { Content = new StringContent($"<HTML><BODY>\r\n{body}</BODY></HTML>", Encoding.UTF8, "text/html") };
 
+    // ADIF は空の値を書かないので、無いフィールドは空のパスワードと同じ。
     private bool Authorised(string? user, string? password) =>
-        user is not null && _accounts.TryGetValue(user, out var p) && p == password;
+        user is not null && _accounts.TryGetValue(user, out var p) && p == (password ?? string.Empty);
 
     private string Import(byte[] adif)
     {

@@ -32,13 +32,14 @@ public sealed class AppServices : IDisposable
     private ICallbookClient? _callbook;
     private (CallbookProvider, string, string) _callbookKey;
 
-    public AppServices(AppSettings settings, IDialogService dialogs, IPrintService printer)
+    /// <param name="http">オンライン QSL の通信に使う HttpClient（既定は各クライアントの共有のもの）。</param>
+    public AppServices(AppSettings settings, IDialogService dialogs, IPrintService printer, HttpClient? http = null)
     {
         Settings = settings;
         Dialogs = dialogs;
         Printer = printer;
         _savedPolicy = settings.Dx.Confirmation;
-        OnlineQsl = new OnlineQslService(settings);
+        OnlineQsl = new OnlineQslService(settings, http);
         if (settings.LoadWarning is { } warning) _startupWarnings.Add(warning);
 
         // プラグインは機種カタログより先に読む (カタログは作成時にドライバの機種を写す)。
