@@ -234,7 +234,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             // 選択行だけを見ると、入力中のコールを調べられない。
             _services.Dialogs.ShowDxInfo(
                 _database!,
-                Entry.Callsign is { Length: > 0 } ? Entry.Callsign : SelectedQso?.Callsign,
+                Entry.Callsign is { Length: > 0 } ? Entry.Callsign : SelectedQso?.Callsign ?? string.Empty,
                 Entry), () => HasDatabase && !IsBusy);
         RecalculateDxCommand = new AsyncRelayCommand(RecalculateDxAsync, () => HasDatabase && !IsBusy);
         UpdateCtyCommand = new AsyncRelayCommand(UpdateCtyAsync, () => !IsBusy);
@@ -1542,7 +1542,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
 
         // 自局にかかわる既定値は、入力欄が古い値のまま残らないよう揃える
         // （AppServices は UI を知らないため、差し替え後の配り直しはここで行う）。
-        NetShare.UpdateOperatorAsync();
+        _ = NetShare.UpdateOperatorAsync();
         CustomizationsChanged?.Invoke(this, EventArgs.Empty);
         if (_services.UserLists.Errors.Count > 0)
         {
