@@ -260,7 +260,7 @@ public sealed class MainJobsTests : IAsyncLifetime
     {
         var script = PathOf("app.sh");
         File.WriteAllText(script, $"#!/bin/sh\necho \"$1 $2\" > '{PathOf("args.txt")}'\n");
-        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var main = Start(s => s.ExternalApps = [new ExternalApp { Name = "-" }, new ExternalApp { Name = "Echo", Path = script, Arguments = "{Call} {MyCall}" }]);
         main.Entry.Callsign = "JA1ABC";
 
