@@ -63,7 +63,7 @@ public sealed class AppServices : IDisposable
     }
 
     /// <summary>起動時に作られた唯一のインスタンス。</summary>
-    public static AppServices? Current { get; private set; }
+    public static AppServices Current { get; private set; } = null!;
 
     /// <summary>起動ファイルも最終使用ファイルも無いときに開く標準ログ。</summary>
     public static string DefaultLogPath => Path.Combine(CreatedFolder(AppPaths.DocumentsDirectory), "MyLog.hxlog");

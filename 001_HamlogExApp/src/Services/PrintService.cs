@@ -37,7 +37,7 @@ public sealed class PrintService : IPrintService
 
     public void PrintLog(IReadOnlyList<Qso> qsos, string title, bool preview)
     {
-        var app = AppServices.Current!;
+        var app = AppServices.Current;
         try
         {
             PrintLog(qsos, app.LoadLogListDefinition(true), app.CreateRenderContext(false), preview, title);
