@@ -208,7 +208,6 @@ public sealed class DxClusterViewModel : ObservableObject, IAsyncDisposable
         int max = Math.Clamp(_services.Settings.Cluster.MaxSpots, 50, 5000);
         if (_all.Count > max) _all.RemoveRange(max, _all.Count - max);
         Refilter();
-        BandMapChanged?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>交信済みの索引で DX 状態と国名を付けた行。</summary>
@@ -224,15 +223,14 @@ public sealed class DxClusterViewModel : ObservableObject, IAsyncDisposable
     {
         for (int i = 0; i < _all.Count; i++) _all[i] = Evaluate(_all[i].Spot);
         Refilter();
-        BandMapChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    /// <summary>古いスポットを捨ててバンドマップを描き直させる。</summary>
+    /// <summary>古いスポットを捨てて一覧とバンドマップを作り直す。</summary>
     public void RefreshBandMap()
     {
         var limit = DateTime.UtcNow - SpotLifetime;
-        if (_all.RemoveAll(r => r.Spot.TimeUtc < limit) > 0) Refilter();
-        BandMapChanged?.Invoke(this, EventArgs.Empty);
+        _all.RemoveAll(r => r.Spot.TimeUtc < limit);
+        Refilter();
     }
 
     /// <summary>スポットを使う（入力欄へ入れて無線機を合わせる）。</summary>
@@ -245,6 +243,7 @@ public sealed class DxClusterViewModel : ObservableObject, IAsyncDisposable
         foreach (var r in _all.Where(r => (BandFilter.Length == 0 || r.Band == BandFilter) && (!NewOnly || r.IsNew)))
             Spots.Add(r);
         SelectedSpot = Spots.FirstOrDefault(r => r.Spot == selected);
+        BandMapChanged?.Invoke(this, EventArgs.Empty);
     }
 
     private void RaiseConnection()
