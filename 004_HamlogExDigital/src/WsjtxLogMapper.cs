@@ -38,12 +38,6 @@ public static class WsjtxLogMapper
         }
         return qso;
     }
-
-    private static string JoinExchange(string sent, string rcvd)
-    {
-        if (string.IsNullOrWhiteSpace(sent) && string.IsNullOrWhiteSpace(rcvd)) return string.Empty;
-        return $"Exch S:{sent} R:{rcvd}".Trim();
-    }
 }
 
 /// <summary>
