@@ -79,7 +79,7 @@ public abstract class XmlCallbookClient : ICallbookClient
 
     /// <summary>Text of the first child named <paramref name="name"/> (any namespace), or empty.</summary>
     protected static string Child(XElement? parent, string name)
-        => parent?.Elements().FirstOrDefault(e => e.Name.LocalName == name)?.Value.Trim() ?? string.Empty;
+        => Element(parent, name)?.Value.Trim() ?? string.Empty;
 
     /// <summary>The first child element named <paramref name="name"/> (any namespace).</summary>
     protected static XElement? Element(XElement? parent, string name)
