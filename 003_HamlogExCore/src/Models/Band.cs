@@ -13,6 +13,4 @@ public sealed class Band(string name, decimal lowerMHz, decimal upperMHz, string
     public decimal NominalMHz { get; } = nominalMHz;
 
     public bool Contains(decimal mhz) => LowerMHz <= mhz && mhz <= UpperMHz;
-
-    public override string ToString() => Name;
 }
