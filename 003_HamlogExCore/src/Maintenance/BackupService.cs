@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using HamlogEx.Core.Qsl;
+using HamlogEx.Core.Settings;
 
 namespace HamlogEx.Core.Maintenance;
 
@@ -15,10 +16,9 @@ namespace HamlogEx.Core.Maintenance;
 public static partial class BackupService
 {
     internal const string LogFolder = "log/";
-    internal const string SettingsEntry = "appdata/settings.json";
+    internal const string SettingsEntry = AppDataFolder + SettingsStore.FileName;
     private const string AppDataFolder = "appdata/";
     private const string ManifestEntry = "manifest.json";
-    private const string SettingsFileName = "settings.json";
     private const string RotatingPrefix = "HamlogEx-Auto_";
 
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
@@ -61,7 +61,7 @@ public static partial class BackupService
                     manifest.QsoCount = db.Qsos.Count();
                 }
                 var appData = Path.GetFullPath(source.AppDataDirectory);
-                var settings = Path.Combine(appData, SettingsFileName);
+                var settings = Path.Combine(appData, SettingsStore.FileName);
                 if (File.Exists(settings)) Add(zip, manifest, settings, SettingsEntry, settings);
 
                 var folders = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -172,7 +172,7 @@ public static partial class BackupService
 
         if (options.RestoreSettings && manifest.HasSettings)
         {
-            var target = Path.Combine(appData, SettingsFileName);
+            var target = Path.Combine(appData, SettingsStore.FileName);
             var json = ReadText(zip, SettingsEntry);
             if (!options.RestoreRiskySettings)
                 json = KeepCurrentRiskySettings(json, File.Exists(target) ? File.ReadAllText(target, Encoding.UTF8) : null);
