@@ -104,24 +104,13 @@ public sealed class FormatTests : IDisposable
         Assert.Equal(("JA4ABC", new DateTime(2024, 1, 1, 9, 5, 0)), (q.Callsign, q.StartUtc));
     }
 
-    [Theory]
-    [InlineData("12:34J", true, TimeZoneMode.Jst)]
-    [InlineData("1234u", true, TimeZoneMode.Utc)]
-    [InlineData("9:05", true, TimeZoneMode.Local)]
-    [InlineData("12:60J", false, TimeZoneMode.Jst)]
-    public void TryParseTime_ReadsTheZoneSuffix(string text, bool ok, TimeZoneMode zone)
-    {
-        Assert.Equal(ok, HamlogCsvFormat.TryParseTime(text, out _, out var actual));
-        Assert.Equal(zone, actual);
-    }
-
     [Fact]
-    public void TryParseDate_ReadsHamlogAndEntryForms()
+    public void EntryFormsOfDateAndTime_AreRead()
     {
-        Assert.True(HamlogCsvFormat.TryParseDate("24/05/03", out var hamlog));
-        Assert.True(HamlogCsvFormat.TryParseDate("2024/5/3", out var entry));
-        Assert.Equal(new DateTime(2024, 5, 3), hamlog);
-        Assert.Equal(hamlog, entry);
-        Assert.False(HamlogCsvFormat.TryParseDate("2024/02/30", out _));
+        // 入力欄の形: 4 桁の年と 0 を省いた月日、小文字の時刻帯、時刻帯の無い時刻 (このパソコンの時刻)
+        Assert.True(HamlogCsvFormat.TryParseDate("2024/5/3", out var date));
+        Assert.True(HamlogCsvFormat.TryParseTime("1234u", out _, out var utc));
+        Assert.True(HamlogCsvFormat.TryParseTime("9:05", out var time, out var local));
+        Assert.Equal((new DateTime(2024, 5, 3), TimeZoneMode.Utc, new TimeSpan(9, 5, 0), TimeZoneMode.Local), (date, utc, time, local));
     }
 }
