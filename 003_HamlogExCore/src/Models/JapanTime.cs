@@ -1,15 +1,15 @@
 namespace HamlogEx.Core.Models;
 
-/// <summary>日本標準時 (JST = UTC+9、夏時間なし) と UTC の換算。</summary>
+/// <summary>Conversion between UTC and Japan Standard Time (JST = UTC+9, no daylight saving).</summary>
 public static class JapanTime
 {
     private static readonly TimeSpan Offset = TimeSpan.FromHours(9);
 
-    /// <summary>UTC を JST の壁時計の時刻にする（Kind は Unspecified）。</summary>
+    /// <summary>UTC to the JST wall-clock time (Kind Unspecified).</summary>
     public static DateTime FromUtc(DateTime utc)
         => DateTime.SpecifyKind(utc + Offset, DateTimeKind.Unspecified);
 
-    /// <summary>JST の壁時計の時刻を UTC にする。</summary>
+    /// <summary>A JST wall-clock time to UTC.</summary>
     public static DateTime ToUtc(DateTime jst)
         => DateTime.SpecifyKind(jst - Offset, DateTimeKind.Utc);
 }
