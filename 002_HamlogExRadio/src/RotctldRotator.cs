@@ -18,18 +18,7 @@ public sealed class RotctldRotator(string host, int port) : IRotator
 
     public bool IsConnected => _transport.IsOpen;
 
-    /// <summary>接続する。接続のタイムアウトは <see cref="IOException"/> として返す。</summary>
-    public async Task ConnectAsync(CancellationToken ct = default)
-    {
-        try
-        {
-            await Task.Run(_transport.Open, ct).ConfigureAwait(false);
-        }
-        catch (TimeoutException ex)
-        {
-            throw new IOException(ex.Message, ex);
-        }
-    }
+    public Task ConnectAsync(CancellationToken ct = default) => Task.Run(_transport.Open, ct);
 
     public Task SetAzimuthAsync(double azimuth, CancellationToken ct = default)
         => ExchangeAsync(string.Create(CultureInfo.InvariantCulture, $"P {azimuth:0.0} {_elevation:0.0}"), 1, ct);
