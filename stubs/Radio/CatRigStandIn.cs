@@ -10,16 +10,17 @@ namespace HamlogEx.Stubs.Radio;
 /// </summary>
 public sealed class CatRigStandIn : DeviceStandIn
 {
+    /// <summary>CI-V アドレス（IC-7300 の既定値）。</summary>
+    private const byte Civ = 0x94;
+
     private readonly string _protocol;
-    private readonly byte _civ;
     private readonly List<byte[]> _transceive = [];
 
-    public CatRigStandIn(string protocol, long frequencyHz, string mode, byte civAddress = 0x94)
+    public CatRigStandIn(string protocol, long frequencyHz, string mode)
     {
         _protocol = protocol;
         FrequencyHz = frequencyHz;
         Mode = mode;
-        _civ = civAddress;
         Listen();
     }
 
@@ -43,20 +44,14 @@ public sealed class CatRigStandIn : DeviceStandIn
     /// 操作者がダイヤルやモードキーを回す。Icom は CI-V トランシーブでその変化を（宛先 00 で）
     /// 次の返事の前に知らせる。
     /// </summary>
-    public void Turn(long? frequencyHz = null, string? mode = null)
+    public void Turn(long frequencyHz, string mode)
     {
         lock (Gate)
         {
-            if (frequencyHz is { } hz)
-            {
-                FrequencyHz = hz;
-                _transceive.Add([0xFE, 0xFE, 0x00, _civ, 0x00, .. Bcd(hz, 5).Reverse(), 0xFD]);
-            }
-            if (mode is not null)
-            {
-                Mode = mode;
-                _transceive.Add([0xFE, 0xFE, 0x00, _civ, 0x01, Convert.ToByte(mode, 16), 0x01, 0xFD]);
-            }
+            FrequencyHz = frequencyHz;
+            Mode = mode;
+            _transceive.Add([0xFE, 0xFE, 0x00, Civ, 0x00, .. Bcd(frequencyHz, 5).Reverse(), 0xFD]);
+            _transceive.Add([0xFE, 0xFE, 0x00, Civ, 0x01, Convert.ToByte(mode, 16), 0x01, 0xFD]);
         }
     }
 
@@ -151,7 +146,7 @@ public sealed class CatRigStandIn : DeviceStandIn
         if (end == 0) return 0;
         var f = input.GetRange(0, end).ToArray();
         Log(Convert.ToHexString(f));
-        if (f.Length < 6 || f[2] != _civ) return end;
+        if (f.Length < 6 || f[2] != Civ) return end;
         byte[] ok = [0xFB];
         byte[] data = f[4] switch
         {
@@ -167,7 +162,7 @@ public sealed class CatRigStandIn : DeviceStandIn
         if (Silent) return end;
         foreach (var frame in _transceive) Send(link, frame);
         _transceive.Clear();
-        Send(link, Garble() ? [0xFC, 0xFC, 0xFC, 0xFD] : [0xFE, 0xFE, f[3], _civ, .. data, 0xFD]);
+        Send(link, Garble() ? [0xFC, 0xFC, 0xFC, 0xFD] : [0xFE, 0xFE, f[3], Civ, .. data, 0xFD]);
         return end;
 
         byte[] Do(Action action)

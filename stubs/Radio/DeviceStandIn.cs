@@ -1,4 +1,4 @@
-// Shared plumbing of the device stand-ins below (CAT rig, rotator, WinKeyer): serves a byte protocol on a loopback TCP port or on one end of a pseudo-terminal.
+// Shared plumbing of the device stand-ins beside it (CAT rig, rotator): serves a byte protocol on a loopback TCP port or on one end of a pseudo-terminal.
 using System.Net;
 using System.Net.Sockets;
 

@@ -10,7 +10,7 @@ namespace HamlogEx.Stubs.Radio;
 /// </summary>
 public sealed class RotatorStandIn(string protocol) : DeviceStandIn
 {
-    public const double DegreesPerSecond = 90;
+    private const double DegreesPerSecond = 90;
 
     private double _from;
     private double _target;
