@@ -19,7 +19,7 @@ public sealed class ClubLogStub(string email, string password, string apiKey, pa
         var call = form.GetValueOrDefault("CALLSIGN", string.Empty);
         if (!callsigns.Contains(call, StringComparer.OrdinalIgnoreCase))
             return StubHttp.Text(HttpStatusCode.Forbidden, $"Callsign {call} is not in this account");
-        var records = StubHttp.ParseAdif(form.GetValueOrDefault(path.EndsWith("/realtime.php") ? "ADIF" : "FILE", string.Empty));
+        var records = StubHttp.ParseAdif(form.GetValueOrDefault(path.EndsWith("/realtime.php") ? "ADIF" : "FILE", string.Empty)).Records;
         if (records.Count == 0)
             return StubHttp.Text(HttpStatusCode.BadRequest, "No QSO found in the upload");
         lock (Logs)

@@ -2,7 +2,6 @@
 using System.Globalization;
 using System.Net;
 using System.Text;
-using System.Web;
 
 namespace HamlogEx.Stubs;
 
@@ -32,9 +31,9 @@ public sealed class EqslStandIn : HttpMessageHandler
     {
         var path = request.RequestUri!.AbsolutePath;
         if (request.Method == HttpMethod.Post && path.EndsWith("/ImportADIF.cfm", StringComparison.OrdinalIgnoreCase))
-            return Html(Import(await ReadFilePartAsync(request.Content!, ct)));
+            return Html(Import((await StubHttp.FormAsync(request)).GetValueOrDefault("FILENAME", string.Empty)));
         if (request.Method == HttpMethod.Get && path.EndsWith("/DownloadInBox.cfm", StringComparison.OrdinalIgnoreCase))
-            return Html(BuildInbox(HttpUtility.ParseQueryString(request.RequestUri.Query)));
+            return Html(BuildInbox(StubHttp.Query(request.RequestUri)));
         lock (_gate)
         {
             if (request.Method == HttpMethod.Get && _files.TryGetValue(path, out var bytes))
@@ -44,15 +43,15 @@ public sealed class EqslStandIn : HttpMessageHandler
     }
 
     private static HttpResponseMessage Html(string body) =>
-        new(HttpStatusCode.OK) { Content = new StringContent($"<HTML><BODY>\r\n{body}</BODY></HTML>", Encoding.UTF8, "text/html") };
+        StubHttp.Text(HttpStatusCode.OK, $"<HTML><BODY>\r\n{body}</BODY></HTML>", "text/html");
 
     // ADIF は空の値を書かないので、無いフィールドは空のパスワードと同じ。
     private bool Authorised(string? user, string? password) =>
         user is not null && _accounts.TryGetValue(user, out var p) && p == (password ?? string.Empty);
 
-    private string Import(byte[] adif)
+    private string Import(string adif)
     {
-        var (header, records) = ParseAdif(adif);
+        var (header, records) = StubHttp.ParseAdif(adif);
         var user = header.GetValueOrDefault("EQSL_USER");
         var sb = new StringBuilder();
         lock (_gate)
@@ -84,14 +83,14 @@ public sealed class EqslStandIn : HttpMessageHandler
             ? a[f].PadRight(4)[..4] == b[f].PadRight(4)[..4]
             : a[f].Equals(b[f], StringComparison.OrdinalIgnoreCase));
 
-    private string BuildInbox(System.Collections.Specialized.NameValueCollection query)
+    private string BuildInbox(Dictionary<string, string> query)
     {
-        var user = query["UserName"];
-        var since = DateTime.TryParseExact(query["RcvdSince"], "yyyyMMddHHmm", CultureInfo.InvariantCulture,
+        var user = query.GetValueOrDefault("USERNAME");
+        var since = DateTime.TryParseExact(query.GetValueOrDefault("RCVDSINCE"), "yyyyMMddHHmm", CultureInfo.InvariantCulture,
             DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var s) ? s : DateTime.MinValue;
         lock (_gate)
         {
-            if (!Authorised(user, query["Password"]))
+            if (!Authorised(user, query.GetValueOrDefault("PASSWORD")))
                 return "Error: No such Username/Password found<BR>\r\n";
             var sb = new StringBuilder("eQSL inbox\r\n<EOH>\r\n");
             var inbox = _cards.Where(c => c.Fields["CALL"].Equals(user, StringComparison.OrdinalIgnoreCase)
@@ -114,47 +113,4 @@ public sealed class EqslStandIn : HttpMessageHandler
 
     private static void Field(StringBuilder sb, string name, string value) =>
         sb.Append($"<{name}:{Encoding.UTF8.GetByteCount(value)}>{value}");
-
-    /// <summary>multipart/form-data から "Filename" 部の中身を取り出す。</summary>
-    private static async Task<byte[]> ReadFilePartAsync(HttpContent content, CancellationToken ct)
-    {
-        var boundary = content.Headers.ContentType?.Parameters
-            .FirstOrDefault(p => p.Name.Equals("boundary", StringComparison.OrdinalIgnoreCase))?.Value?.Trim('"') ?? "";
-        // Latin-1 は 1 バイト 1 文字なので、位置を保ったままバイトへ戻せる。
-        var body = Encoding.Latin1.GetString(await content.ReadAsByteArrayAsync(ct));
-        foreach (var part in body.Split("--" + boundary))
-        {
-            int end = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-            if (end < 0) continue;
-            var headers = part[..end];
-            if (!headers.Contains("name=Filename", StringComparison.OrdinalIgnoreCase)
-                && !headers.Contains("name=\"Filename\"", StringComparison.OrdinalIgnoreCase)) continue;
-            var data = part[(end + 4)..];
-            return Encoding.Latin1.GetBytes(data.EndsWith("\r\n", StringComparison.Ordinal) ? data[..^2] : data);
-        }
-        return [];
-    }
-
-    /// <summary>ADIF（長さはバイト数）をヘッダーとレコードに分ける。フィールド名は大文字。</summary>
-    private static (Dictionary<string, string> Header, List<Dictionary<string, string>> Records) ParseAdif(byte[] data)
-    {
-        var header = new Dictionary<string, string>();
-        var records = new List<Dictionary<string, string>>();
-        var current = new Dictionary<string, string>();
-        bool inHeader = Array.IndexOf(data, (byte)'<') != 0;
-        for (int i = Array.IndexOf(data, (byte)'<'); i >= 0 && i < data.Length; i = Array.IndexOf(data, (byte)'<', i))
-        {
-            int close = Array.IndexOf(data, (byte)'>', i);
-            if (close < 0) break;
-            var tag = Encoding.ASCII.GetString(data, i + 1, close - i - 1).Split(':');
-            var name = tag[0].Trim().ToUpperInvariant();
-            i = close + 1;
-            if (name == "EOH") { header = current; current = []; inHeader = false; continue; }
-            if (name == "EOR") { if (!inHeader) records.Add(current); current = []; continue; }
-            int len = tag.Length > 1 && int.TryParse(tag[1], out var n) ? Math.Min(n, data.Length - i) : 0;
-            current[name] = Encoding.UTF8.GetString(data, i, len);
-            i += len;
-        }
-        return (header, records);
-    }
 }

@@ -1,8 +1,6 @@
 // 総務省 電波利用ポータルの無線局等情報検索 Web-API（https://www.tele.soumu.go.jp/musen/list）の代役。
 using System.Net;
-using System.Text;
 using System.Text.Json;
-using System.Web;
 
 namespace HamlogEx.Stubs;
 
@@ -36,9 +34,9 @@ public sealed class LicenseApiStandIn : HttpMessageHandler
     {
         if (!request.RequestUri!.AbsolutePath.Equals("/musen/list", StringComparison.OrdinalIgnoreCase))
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound));
-        var q = HttpUtility.ParseQueryString(request.RequestUri.Query);
-        var ma = q["MA"] ?? string.Empty;
-        if (q["OF"] != "2")
+        var q = StubHttp.Query(request.RequestUri);
+        var ma = q.GetValueOrDefault("MA", string.Empty);
+        if (q.GetValueOrDefault("OF") != "2")
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.BadRequest));
         List<Station> hits;
         lock (_gate)
@@ -46,7 +44,7 @@ public sealed class LicenseApiStandIn : HttpMessageHandler
             _requests.Add((ma, DateTime.UtcNow));
             hits = _stations.Where(s => ma.Length > 0 && s.Signals.Contains(ma, StringComparison.OrdinalIgnoreCase)).ToList();
         }
-        bool detail = q["DA"] == "1";
+        bool detail = q.GetValueOrDefault("DA") == "1";
         var json = JsonSerializer.Serialize(new
         {
             musenInformation = new { totalCount = hits.Count.ToString(), lastUpdateDate = DateTime.UtcNow.ToString("yyyy-MM-dd") },
@@ -65,9 +63,6 @@ public sealed class LicenseApiStandIn : HttpMessageHandler
                     : new object(),
             }),
         });
-        return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
-        {
-            Content = new StringContent(json, Encoding.UTF8, "application/json"),
-        });
+        return Task.FromResult(StubHttp.Text(HttpStatusCode.OK, json, "application/json"));
     }
 }

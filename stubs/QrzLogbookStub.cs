@@ -19,7 +19,7 @@ public sealed class QrzLogbookStub : HttpMessageHandler
                 return StubHttp.Text(HttpStatusCode.OK, "RESULT=AUTH&REASON=invalid api key");
             if (form.GetValueOrDefault("ACTION") != "INSERT")
                 return StubHttp.Text(HttpStatusCode.OK, "RESULT=FAIL&REASON=invalid action");
-            var record = StubHttp.ParseAdif(form.GetValueOrDefault("ADIF", string.Empty)).FirstOrDefault();
+            var record = StubHttp.ParseAdif(form.GetValueOrDefault("ADIF", string.Empty)).Records.FirstOrDefault();
             if (record is null || !record.ContainsKey("CALL"))
                 return StubHttp.Text(HttpStatusCode.OK, "RESULT=FAIL&REASON=no QSO in ADIF");
             if (book.Any(r => new[] { "CALL", "QSO_DATE", "TIME_ON", "BAND" }.All(f => r.GetValueOrDefault(f) == record.GetValueOrDefault(f))))

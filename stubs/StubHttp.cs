@@ -24,28 +24,29 @@ internal static partial class StubHttp
         return form;
     }
 
-    /// <summary>ADIF records (field lengths are UTF-8 byte counts); the header before &lt;EOH&gt; is skipped.</summary>
-    public static List<Dictionary<string, string>> ParseAdif(string adif)
+    /// <summary>ADIF header fields (before &lt;EOH&gt;) and records; field lengths are UTF-8 byte counts.</summary>
+    public static (Dictionary<string, string> Header, List<Dictionary<string, string>> Records) ParseAdif(string adif)
     {
         var bytes = Encoding.UTF8.GetBytes(adif);
         var ascii = Encoding.Latin1.GetString(bytes);
+        var header = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var records = new List<Dictionary<string, string>>();
         var current = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var header = ascii.Contains("<eoh>", StringComparison.OrdinalIgnoreCase);
+        var inHeader = ascii.Contains("<eoh>", StringComparison.OrdinalIgnoreCase);
         for (var i = ascii.IndexOf('<'); i >= 0 && i < ascii.Length; i = ascii.IndexOf('<', i + 1))
         {
             var end = ascii.IndexOf('>', i);
             if (end < 0) break;
             var tag = ascii[(i + 1)..end].ToUpperInvariant();
-            if (tag is "EOH") { header = false; current.Clear(); continue; }
-            if (tag is "EOR") { if (!header) records.Add(current); current = new(StringComparer.OrdinalIgnoreCase); continue; }
+            if (tag is "EOH") { inHeader = false; header = current; current = new(StringComparer.OrdinalIgnoreCase); continue; }
+            if (tag is "EOR") { if (!inHeader) records.Add(current); current = new(StringComparer.OrdinalIgnoreCase); continue; }
             var m = AdifTag().Match(ascii, i);
             if (!m.Success || m.Index != i) continue;
             var length = int.Parse(m.Groups[2].Value);
             current[m.Groups[1].Value] = Encoding.UTF8.GetString(bytes, end + 1, length);
             i = end + length;
         }
-        return records;
+        return (header, records);
     }
 
     public static HttpResponseMessage Text(HttpStatusCode status, string body, string mediaType = "text/plain")
