@@ -12,7 +12,4 @@ public sealed class LanguageOption
     public string Code { get; }
 
     /// <summary>その言語自身の文字で書いた名前（"日本語", "English"）。</summary>
-    public string DisplayName { get; }
-
-    public override string ToString() => DisplayName;
-}
+    public string DisplayName { get; }}

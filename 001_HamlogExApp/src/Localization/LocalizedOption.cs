@@ -8,10 +8,12 @@ namespace HamlogEx.App.Localization;
 /// </summary>
 public sealed class LocalizedOption<T> : INotifyPropertyChanged
 {
+    private readonly string _key;
+
     public LocalizedOption(T value, string key)
     {
         Value = value;
-        Key = key;
+        _key = key;
         LocalizationManager.SubscribeCultureChangedWeak(OnCultureChanged);
     }
 
@@ -19,14 +21,7 @@ public sealed class LocalizedOption<T> : INotifyPropertyChanged
 
     public T Value { get; }
 
-    /// <summary>表示名の文字列表キー。</summary>
-    public string Key { get; }
-
-    public string Label => LocalizationManager.Instance[Key];
+    public string Label => LocalizationManager.Instance[_key];
 
     private void OnCultureChanged(object? sender, EventArgs e) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Label)));
-
-    /// <summary>DisplayMemberPath のない ComboBox にも表示名を出す。</summary>
-    public override string ToString() => Label;
-}
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Label)));}

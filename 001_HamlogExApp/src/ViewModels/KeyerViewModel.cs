@@ -25,7 +25,6 @@ public sealed class KeyerViewModel : ObservableObject, IAsyncDisposable
     private string _statusText = string.Empty;
     private string _freeText = string.Empty;
     private bool _cqRepeat;
-    private bool _isSending;
 
     public KeyerViewModel(AppServices services, Func<RigViewModel> activeRig, Func<QsoEntryViewModel> entry)
     {
@@ -77,12 +76,6 @@ public sealed class KeyerViewModel : ObservableObject, IAsyncDisposable
         set => SetProperty(ref _cqRepeat, value);
     }
 
-    public bool IsSending
-    {
-        get => _isSending;
-        private set => SetProperty(ref _isSending, value);
-    }
-
     public string StatusText
     {
         get => _statusText;
@@ -131,7 +124,6 @@ public sealed class KeyerViewModel : ObservableObject, IAsyncDisposable
     {
         _sending?.Cancel();
         var cts = _sending = new CancellationTokenSource();
-        IsSending = true;
         try
         {
             await send(cts.Token);
@@ -141,11 +133,7 @@ public sealed class KeyerViewModel : ObservableObject, IAsyncDisposable
         }
         finally
         {
-            if (ReferenceEquals(_sending, cts))
-            {
-                _sending = null;
-                IsSending = false;
-            }
+            if (ReferenceEquals(_sending, cts)) _sending = null;
             cts.Dispose();
         }
     }
@@ -155,7 +143,6 @@ public sealed class KeyerViewModel : ObservableObject, IAsyncDisposable
     {
         _sending?.Cancel();
         if (_keyer is { } keyer) await RunAsync(ct => keyer.StopAsync(ct), CancellationToken.None);
-        IsSending = false;
     }
 
     /// <summary>マクロ {MyCall} {Call} {Rst} {Exch} {Serial} {Name} を入力欄と設定の値で置き換える。</summary>

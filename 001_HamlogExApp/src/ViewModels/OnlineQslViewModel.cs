@@ -134,6 +134,4 @@ public sealed class OnlineQslViewModel : ObservableObject
 public sealed record OnlineServiceOption(OnlineService Value, string Name, bool IsConfigured)
 {
     public string Label => IsConfigured ? Name : Name + "  " + LocalizationManager.Instance["Online_NotConfigured"];
-
-    public override string ToString() => Label;
 }

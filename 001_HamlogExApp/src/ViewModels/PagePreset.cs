@@ -8,8 +8,6 @@ public sealed record PagePreset(string NameKey, double PageWidthMm, double PageH
 {
     public string Label => LocalizationManager.Instance[NameKey];
 
-    public override string ToString() => Label;
-
     public static IReadOnlyList<PagePreset> All { get; } =
     [
         new("PdPreset_Postcard", 100, 148, 1, 1, 0, 0),

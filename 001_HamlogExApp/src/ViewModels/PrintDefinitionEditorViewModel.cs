@@ -96,7 +96,6 @@ public sealed class PrintDefinitionEditorViewModel : ObservableObject
     public static IReadOnlyList<PagePreset> Presets => PagePreset.All;
     public static IReadOnlyList<string> PlaceholderNames => QslPlaceholders.Names;
     public static IReadOnlyList<string> ConditionFields => QslCondition.FieldNames;
-    public static IReadOnlyList<PrintElementType> ElementTypes { get; } = Enum.GetValues<PrintElementType>();
 
     /// <summary>レイアウトの点検結果（はみ出し・不明な置換語など）。</summary>
     public IReadOnlyList<string> Issues => PrintLayout.Validate(Definition)

@@ -12,7 +12,6 @@ public sealed class PrintElementViewModel(PrintElement model, PrintDefinitionEdi
 
     public bool IsLine => Model.Type == PrintElementType.Line;
     public bool IsText => Model.Type == PrintElementType.Text;
-    public bool IsTable => Model.Type == PrintElementType.Table;
 
     /// <summary>一覧での表示（種類と文言）。</summary>
     public string DisplayName => LocalizationManager.Instance["PdElement_" + Model.Type]
