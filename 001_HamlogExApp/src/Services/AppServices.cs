@@ -186,8 +186,7 @@ public sealed class AppServices : IDisposable
     /// <summary>cty.dat を設定フォルダへ取得して読み直す。保存したパスを返す。</summary>
     public async Task<string> DownloadCtyAsync()
     {
-        var path = Path.Combine(CreatedFolder(AppPaths.AppDataDirectory), "cty.dat");
-        await CtyFiles.DownloadAsync(path);
+        var path = await CtyFiles.DownloadAsync(Path.Combine(AppPaths.AppDataDirectory, "cty.dat"));
         ReloadCty();
         return path;
     }
@@ -387,7 +386,6 @@ public sealed class AppServices : IDisposable
     /// <summary>組み込みのカード・ラベル・メール画像の定義を、無ければ印刷定義フォルダへ書く。</summary>
     public static void WriteDefaultPrintDefinitions()
     {
-        var folder = CreatedFolder(PrintDefinitionDirectory);
         foreach (var (name, definition) in new[]
                  {
                      ("Card", PrintDefinition.CreateDefaultCard()),
@@ -395,8 +393,8 @@ public sealed class AppServices : IDisposable
                      ("Email", PrintDefinition.CreateDefaultEmail()),
                  })
         {
-            var path = Path.Combine(folder, name + ".hxprint.json");
-            if (!File.Exists(path)) definition.Save(path);
+            var path = Path.Combine(PrintDefinitionDirectory, name + ".hxprint.json");
+            if (!File.Exists(path)) definition.Save(path); // Save はフォルダも作る
         }
     }
 
