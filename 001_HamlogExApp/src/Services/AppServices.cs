@@ -329,7 +329,7 @@ public sealed class AppServices : IDisposable
         {
             return LogListDefinition.Load(path);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException or NotSupportedException)
         {
             if (strict) throw new FormatException(LocalizationManager.Instance.Format("LogList_Broken", path, ex.Message), ex);
             return CreateDefaultLogList();
@@ -375,7 +375,7 @@ public sealed class AppServices : IDisposable
             definition = PrintDefinition.Load(path);
             return true;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException or NotSupportedException)
         {
             definition = null;
             error = ex.Message;
