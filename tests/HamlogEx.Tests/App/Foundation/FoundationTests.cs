@@ -9,8 +9,6 @@ using HamlogEx.Core.Data;
 using HamlogEx.Core.Dx;
 using HamlogEx.Core.Models;
 using HamlogEx.Core.Settings;
-using HamlogEx.Radio;
-using HamlogEx.Stubs.Radio;
 using HamlogEx.Tests.Settings;
 
 namespace HamlogEx.Tests.App.Foundation;
@@ -97,19 +95,6 @@ public sealed class AppServicesTests : IDisposable
     }
 
     private static AppServices Create(AppSettings settings) => new(settings, new TestDialogs(), new TestDialogs());
-
-    [Fact]
-    public async Task Builds_a_radio_for_a_rig_through_the_model_catalogue()
-    {
-        using var rig = new CatRigStandIn("kenwood", 14_074_000, "2");
-        using var services = Create(new AppSettings());
-        await using var radio = services.CreateRadio(new RigSettings { ModelId = "kenwood-ts-590sg", Transport = "tcp", Host = "127.0.0.1", TcpPort = rig.Port });
-        await radio.ConnectAsync();
-        var state = await radio.ReadStateAsync();
-        Assert.Equal(14_074_000, state.FrequencyHz);
-        Assert.Equal(RadioMode.USB, state.Mode);
-        Assert.Throws<InvalidOperationException>(() => services.CreateRadio(new RigSettings { ModelId = "no-such-rig" }));
-    }
 
     [Fact]
     public void Loads_cty_from_the_configured_path_and_log_lists_strictly_or_leniently()

@@ -84,6 +84,7 @@ public sealed class StationTests : IAsyncLifetime
         using var rig = new CatRigStandIn("kenwood", 7_012_000, "3");
         var main = await StartAsync("rig.hxlog", s => s.Rig = Kenwood(rig));
         await Until(() => main.Entry.FrequencyText == "7.012" && main.Entry.Mode == "CW");
+        Assert.Throws<InvalidOperationException>(() => _open[0].Services.CreateRadio(new RigSettings { ModelId = "no-such-rig" }));
     }
 
     [Fact]
