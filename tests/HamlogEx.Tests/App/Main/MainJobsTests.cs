@@ -1,3 +1,4 @@
+using HamlogEx.App.Localization;
 using HamlogEx.App.Mvvm;
 using HamlogEx.App.Services;
 using HamlogEx.App.ViewModels;
@@ -243,12 +244,19 @@ public sealed class MainJobsTests : IAsyncLifetime
         Assert.Contains(File.ReadLines(PathOf("contest.log")), l => l.StartsWith("QSO:") && l.Contains("JA1ABC"));
         _dialogs.ShowAnswer = o =>
         {
-            if (o is JarlElogViewModel j) (j.Callsign, j.ContestName, j.CategoryCode) = ("JA1ZZZ", "ALL JA", "XMA");
+            if (o is not JarlElogViewModel j) return true;
+            (j.Callsign, j.Name, j.ContestName, j.CategoryCode, j.TotalScore) = ("JA1ZZZ", "TARO", "ALL JA1", "xmah", "1,234");
+            // 画面は Validate が通るまで閉じない
+            Assert.Equal((1, LocalizationManager.Instance["Jarl_NeedAddress"]), (j.QsoCount, j.Validate()));
+            _services.Settings.Contest.Address = "東京都千代田区";
+            Assert.Null(j.Validate());
             return true;
         };
         _dialogs.Files.Enqueue(PathOf("elog.txt"));
         main.ExportJarlElogCommand.Execute(null);
-        Assert.Contains("JA1ABC", File.ReadAllText(PathOf("elog.txt")));
+        var elog = File.ReadAllText(PathOf("elog.txt"));
+        Assert.All(["JA1ABC", "ALL JA1", "1234"], s => Assert.Contains(s, elog));
+        Assert.Equal(("ALL JA1", "XMAH"), (_services.Settings.Contest.JarlContestName, _services.Settings.Contest.JarlCategoryCode));
 
         main.ToggleContestCommand.Execute(null);
         Assert.False(main.IsContestEnabled);

@@ -3,7 +3,6 @@ using HamlogEx.App.Localization;
 using HamlogEx.App.Services;
 using HamlogEx.App.ViewModels;
 using HamlogEx.Core.Awards;
-using HamlogEx.Core.Contest;
 using HamlogEx.Core.Data;
 using HamlogEx.Core.Dx;
 using HamlogEx.Core.Maintenance;
@@ -261,26 +260,5 @@ public sealed class RecordToolsTests : IDisposable
         var stored = _db.Qsos.GetById(qso.Id)!;
         Assert.Equal(("HANS", "57", "20m", 4), (stored.Name, stored.RstReceived, stored.Band, _db.Qsos.Count()));
         Assert.Equal(qso.Id, saved?.Id);
-    }
-
-    [Fact]
-    public void The_jarl_elog_form_is_checked_and_its_values_write_the_file()
-    {
-        var contest = _services.Settings.Contest;
-        var qsos = _db.Qsos.Query(new QsoFilter { Descending = false });
-        var vm = new JarlElogViewModel(_services, qsos) { ContestName = "ALL JA1", CategoryCode = "xmah", TotalScore = "1,234", Name = "TARO" };
-        Assert.Equal(4, vm.QsoCount);
-        Assert.Equal(L["Jarl_NeedAddress"], vm.Validate());
-        contest.Address = "東京都千代田区";
-        Assert.Null(vm.Validate());
-
-        var path = PathOf("elog.log");
-        using (var writer = new StreamWriter(path, false, JarlElog.GetEncoding(contest)))
-            JarlElog.Write(writer, contest, vm.BuildValues(), qsos);
-        var text = File.ReadAllText(path, JarlElog.GetEncoding(contest));
-        Assert.Contains("ALL JA1", text);
-        Assert.Contains("1234", text);
-        Assert.Contains("W1AW", text);
-        Assert.Equal(("ALL JA1", "XMAH"), (contest.JarlContestName, contest.JarlCategoryCode));
     }
 }
