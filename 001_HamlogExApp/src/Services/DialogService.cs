@@ -100,7 +100,7 @@ public sealed class DialogService : IDialogService
         return viewModel.Changed;
     }
 
-    public string? AskText(string title, string prompt, string defaultText = "")
+    public string? AskText(string title, string prompt, string defaultText)
     {
         InputWindow window = new(title, prompt, defaultText) { Owner = Owner };
         return window.ShowDialog() == true ? window.Value : null;
