@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using HamlogEx.App.ViewModels;
@@ -20,7 +19,6 @@ public partial class AreaCodeEditorWindow : Window
         _vm = vm;
         DataContext = vm;
         vm.RowAdded += OnRowAdded;
-        Closed += (_, _) => vm.RowAdded -= OnRowAdded;
         Closing += OnClosing;
     }
 

@@ -22,7 +22,6 @@ public partial class AwardsWindow : Window
         DataContext = vm;
         _fixedColumns = EntityGrid.Columns.Count;
         vm.PropertyChanged += OnViewModelPropertyChanged;
-        Closed += (_, _) => vm.PropertyChanged -= OnViewModelPropertyChanged;
         BuildColumns();
     }
 
