@@ -141,6 +141,15 @@ public sealed class AppServicesTests : IDisposable
 public sealed class CommandTests
 {
     [Fact]
+    public void A_command_whose_CanExecute_is_false_does_not_run()
+    {
+        var ran = 0;
+        var command = new RelayCommand(() => ran++, () => false);
+        command.Execute(null);
+        Assert.Equal(0, ran);
+    }
+
+    [Fact]
     public async Task An_async_command_exception_reaches_UnhandledException()
     {
         var caught = new TaskCompletionSource<Exception>();
