@@ -19,8 +19,18 @@ public sealed class SerialCatTransport(SerialTransportOptions options) : CatTran
 {
     private SerialPort? _port;
 
-    /// <summary>この PC のシリアルポート名。</summary>
-    public static string[] GetPortNames() => SerialPort.GetPortNames();
+    /// <summary>この PC のシリアルポート名。列挙できなければ空 (設定画面を開けなくしない)。</summary>
+    public static string[] GetPortNames()
+    {
+        try
+        {
+            return SerialPort.GetPortNames();
+        }
+        catch (Exception ex) when (ex is PlatformNotSupportedException or IOException or UnauthorizedAccessException)
+        {
+            return [];
+        }
+    }
 
     public override bool IsOpen => _port?.IsOpen ?? false;
 
