@@ -104,7 +104,7 @@ public sealed class StationTests : IAsyncLifetime
             main.Entry.RstSent = "599";
             await main.Keyer.SendByKeyAsync(voice: false, index: 1); // F2 "{Call} {Rst} {Exch}"
         });
-        Assert.Equal("JA1ABC 5NN", rig.CwKeyed.Trim());
+        await Until(() => rig.CwKeyed.Trim() == "JA1ABC 5NN");
     }
 
     [Fact]
