@@ -4,12 +4,14 @@ using System.Text.Json;
 using HamlogEx.App.Localization;
 using HamlogEx.Core.Data;
 using HamlogEx.Core.Dx;
+using HamlogEx.Core.IO;
 using HamlogEx.Core.Lists;
 using HamlogEx.Core.Maintenance;
 using HamlogEx.Core.Models;
 using HamlogEx.Core.Online;
 using HamlogEx.Core.Qsl;
 using HamlogEx.Core.Settings;
+using HamlogEx.Digital;
 using HamlogEx.Hqsl;
 using HamlogEx.Radio;
 
@@ -31,6 +33,9 @@ public sealed class AppServices : IDisposable
     private ConfirmationPolicy _savedPolicy;
     private ICallbookClient? _callbook;
     private (CallbookProvider, string, string) _callbookKey;
+
+    // Core が名指しできない WSJT-X の wsjtx.log を取り込み形式に足す (一度だけ)。
+    static AppServices() => FormatRegistry.Importers = [.. FormatRegistry.Importers, new WsjtxLogCsvImporter()];
 
     /// <param name="http">オンライン QSL の通信に使う HttpClient（既定は各クライアントの共有のもの）。</param>
     public AppServices(AppSettings settings, IDialogService dialogs, IPrintService printer, HttpClient? http = null)

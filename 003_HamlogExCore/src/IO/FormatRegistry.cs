@@ -1,12 +1,12 @@
 namespace HamlogEx.Core.IO;
 
-/// <summary>アプリが使う取り込み・書き出し形式の一覧。先頭 (ADIF) はどれにも当たらないときの既定。</summary>
+/// <summary>アプリが使う取り込み・書き出し形式の一覧。先頭 (ADIF) はどれにも当たらないときの既定。Core の外の形式はアプリが足す。</summary>
 public static class FormatRegistry
 {
     private static readonly AdifImporter Adif = new();
     private static readonly HamlogCsvImporter HamlogCsv = new();
 
-    public static IReadOnlyList<IQsoImporter> Importers { get; } = [Adif, HamlogCsv];
+    public static IReadOnlyList<IQsoImporter> Importers { get; set; } = [Adif, HamlogCsv];
 
     public static IReadOnlyList<IQsoExporter> Exporters { get; } = [new AdifExporter(), new HamlogCsvExporter()];
 

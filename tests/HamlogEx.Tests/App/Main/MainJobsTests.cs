@@ -140,7 +140,7 @@ public sealed class MainJobsTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Exports_adif_and_hamlog_csv_and_imports_both_into_a_new_log()
+    public async Task Exports_adif_and_hamlog_csv_and_imports_both_and_a_wsjtx_log_into_a_new_log()
     {
         var main = Start();
         Enter(main, "JA1ABC", "7.041", "CW");
@@ -163,6 +163,17 @@ public sealed class MainJobsTests : IAsyncLifetime
         Assert.Equal(4, main.TotalCount);
         Assert.Equal(original.SelectMany(q => new[] { q, q }), main.Qsos.Select(q => (q.Callsign, q.StartUtc, q.Band, q.Mode)).Order());
         Assert.All(main.Qsos, q => Assert.Equal("TARO", q.Name));
+
+        // WSJT-X の wsjtx.log は拡張子で選ばれ (UTC の日時、周波数からのバンド)、壊れた行は読み飛ばしとして知らせる
+        File.WriteAllText(PathOf("wsjtx.log"),
+            "2026-01-03,12:30:00,2026-01-03,12:31:00,W1AW,FN31,14.075234,FT8,-10,-12,100,,\n" +
+            "2026-01-03,bad,2026-01-03,12:41:00,K1ABC,FN42,7.074,FT8,-05,-07,100,,\n" +
+            "2026-01-03,12:50:00,2026-01-03,12:51:00,DL1ABC,JO62,7.074,FT4,+02,-01,50,,\n");
+        _dialogs.Files.Enqueue(PathOf("wsjtx.log"));
+        await RunAsync(main.ImportCommand);
+        Assert.Contains(_dialogs.Messages, m => m.StartsWith(LocalizationManager.Instance.Format("Msg_ImportConfirm", 2, "WSJT-X wsjtx.log", 1)));
+        Assert.Equal([("DL1ABC", new DateTime(2026, 1, 3, 12, 50, 0), "40m", "FT4"), ("W1AW", new DateTime(2026, 1, 3, 12, 30, 0), "20m", "FT8")],
+            main.Qsos.Where(q => q.Name != "TARO").Select(q => (q.Callsign, q.StartUtc, q.Band, q.Mode)).Order());
     }
 
     [Fact]
