@@ -62,7 +62,7 @@ public sealed class GraylineMap : FrameworkElement
         return _land = geometry;
     }
 
-    private static IReadOnlyList<(double lon, double lat)[]> WorldMap_Land() => Core.Station.WorldMap.Land;
+    private static IReadOnlyList<(double lat, double lon)[]> WorldMap_Land() => Core.Station.WorldMap.Land;
 
     private WriteableBitmap? _night;
     private DateTime _nightUtc;

@@ -1144,7 +1144,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             return;
         }
 
-        var updated = database.Qsos.FillQthFromAreaCodes(overwriteIfDiffer == false);
+        var updated = database.Qsos.FillQthFromAreaCodes(overwriteIfDiffer == true);
         Reload();
         _services.Dialogs.ShowInfo(L.Format("Msg_FillQthDone", updated));
     }

@@ -106,12 +106,18 @@ public sealed class MainJobsTests : IAsyncLifetime
         _dialogs.ShowAnswer = o =>
         {
             using var db = LogDatabase.Open(main.DatabasePath); // 修正画面は同じログへ書く
-            ((Qso)o).Qth = "TOKYO";
+            (((Qso)o).Qth, ((Qso)o).Code) = ("TOKYO", "100101");
             db.Qsos.Update((Qso)o);
             return true;
         };
         main.EditCommand.Execute(null);
         Assert.Equal("TOKYO", Row("JA1ABC").Qth);
+        _dialogs.ConfirmAnswer = false; // コードから QTH: [いいえ] は空欄だけ、[はい] は異なる QTH も書き換える
+        main.FillQthFromCodesCommand.Execute(null);
+        Assert.Equal("TOKYO", Row("JA1ABC").Qth);
+        _dialogs.ConfirmAnswer = true;
+        main.FillQthFromCodesCommand.Execute(null);
+        Assert.Equal("東京都千代田区", Row("JA1ABC").Qth);
 
         main.SetSelectedItems([Row("JA1ABC")]);
         main.DeleteCommand.Execute(null);

@@ -176,7 +176,7 @@ public sealed class RecordToolsTests : IDisposable
         vm.SaveCommand.Execute(null);
         Assert.Equal("テスト町", _db.AreaCodes.Find("999901")!.Name);
 
-        _dialogs.ConfirmAnswer = false; // いいえ: 足りないコードだけ足す
+        _dialogs.ConfirmAnswer = false; // いいえ: 足りないコードを足し、ほかのコードの名称を更新する
         vm.LoadBundledCommand.Execute(null);
         Assert.Equal("北海道札幌市中央区", _db.AreaCodes.Find("010101")?.Name);
         Assert.Equal("テスト町", _db.AreaCodes.Find("999901")?.Name);
