@@ -25,9 +25,12 @@ public sealed class AsyncRelayCommand : ICommand, IRequeryTarget
     /// <summary>非同期コマンドで起きた例外の最終受け口。null なら再送出する。</summary>
     public static Action<Exception>? UnhandledException { get; set; }
 
+    /// <summary>実行中も次の実行を受け付けるか (キーヤーの送信は送信中のものを止めて新しく送る)。</summary>
+    public bool AllowsConcurrentExecution { get; init; }
+
     public event EventHandler? CanExecuteChanged;
 
-    public bool CanExecute(object? parameter) => !_running && (_canExecute?.Invoke(parameter) ?? true);
+    public bool CanExecute(object? parameter) => (AllowsConcurrentExecution || !_running) && (_canExecute?.Invoke(parameter) ?? true);
 
     public async void Execute(object? parameter)
     {

@@ -31,8 +31,9 @@ public sealed class KeyerViewModel : ObservableObject, IAsyncDisposable
         _services = services;
         _activeRig = activeRig;
         _entry = entry;
-        SendCommand = new AsyncRelayCommand(p => p is KeyerButton b ? SendByKeyAsync(b.IsVoice, b.Index) : Task.CompletedTask);
-        SendTextCommand = new AsyncRelayCommand(SendTextAsync, () => FreeText.Trim().Length > 0);
+        SendCommand = new AsyncRelayCommand(p => p is KeyerButton b ? SendByKeyAsync(b.IsVoice, b.Index) : Task.CompletedTask)
+            { AllowsConcurrentExecution = true };
+        SendTextCommand = new AsyncRelayCommand(SendTextAsync, () => FreeText.Trim().Length > 0) { AllowsConcurrentExecution = true };
         StopCommand = new AsyncRelayCommand(StopAsync);
         RefreshButtons();
     }

@@ -279,7 +279,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         KeyerCommand = new RelayCommand(() => _services.Dialogs.ShowKeyer(Keyer));
         KeyerSendCommand = new AsyncRelayCommand(p => p is int n
             ? Keyer.SendByKeyAsync(n >= 100, n % 100)
-            : Task.CompletedTask);
+            : Task.CompletedTask) { AllowsConcurrentExecution = true };
         KeyerStopCommand = new AsyncRelayCommand(() => Keyer.StopAsync());
         RotatorCommand = new RelayCommand(() => _services.Dialogs.ShowRotator(Rotator));
         RotateToStationCommand = new AsyncRelayCommand(() => Rotator.TurnToStationAsync(),

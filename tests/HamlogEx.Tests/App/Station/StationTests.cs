@@ -133,6 +133,20 @@ public sealed class StationTests : IAsyncLifetime
         await repeating;
         await Task.Delay(700);
         Assert.Equal(4, Cqs());
+
+        // 画面のキー (KeyerSendCommand) でも、CQ 繰り返し中に F2 を押せば繰り返しを止めて F2 を送る
+        _open[^1].Services.Settings.Keyer.CqMaxRepeats = 100;
+        await _ui.Run(() =>
+        {
+            main.Entry.Callsign = "JA1ABC";
+            main.KeyerSendCommand.Execute(0);
+        });
+        await Until(() => Cqs() == 5);
+        await _ui.Run(() => main.KeyerSendCommand.Execute(1));
+        await Until(() => rig.CwKeyed.Contains("JA1ABC"));
+        int cqs = Cqs();
+        await Task.Delay(700);
+        Assert.Equal(cqs, Cqs());
     }
 
     [Fact]
