@@ -99,21 +99,25 @@ public sealed class OnlineServiceTests : IDisposable
         Assert.Contains("duplicate", duplicate.Messages[0]);
     }
 
-    [Theory]
-    [InlineData(9, true)]
-    [InlineData(2, false)]
-    public async Task TqslGetsTheFileAndStationLocationAndItsExitCodeIsMapped(int exitCode, bool success)
+    [Fact]
+    public async Task TqslGetsTheFileAndStationLocationAndItsExitCodeIsMapped()
     {
-        var tqsl = new TqslStub(Path.Combine(_dir.FullName, "tqsl"), exitCode);
+        var tqsl = new TqslStub(Path.Combine(_dir.FullName, "tqsl"), "Home QTH");
         var adi = Path.Combine(_dir.FullName, "upload.adi");
-        File.WriteAllText(adi, OnlineQsl.BuildAdif([NewQso("K1ABC", T0)]));
+        async Task<(int, bool)> Upload(string location, params Qso[] qsos)
+        {
+            File.WriteAllText(adi, OnlineQsl.BuildAdif(qsos));
+            var (code, output) = await TqslUploader.UploadAsync(tqsl.Path, location, adi, "cert-pw", default);
+            Assert.Contains("TQSL stand-in", output);
+            return (code, TqslUploader.IsSuccess(code));
+        }
 
-        var (code, output) = await TqslUploader.UploadAsync(tqsl.Path, "Home QTH", adi, "cert-pw", default);
-
-        Assert.Equal((exitCode, success), (code, TqslUploader.IsSuccess(code)));
-        Assert.Contains("TQSL stand-in", output);
+        Assert.Equal((0, true), await Upload("Home QTH", NewQso("K1ABC", T0)));
+        Assert.Equal((9, true), await Upload("Home QTH", NewQso("K1ABC", T0), NewQso("W2XYZ", T0))); // K1ABC は署名済み
+        Assert.Equal((8, true), await Upload("Home QTH", NewQso("W2XYZ", T0), NewQso("K1ABC", T0)));
+        Assert.Equal((4, false), await Upload("Portable", NewQso("JA1ABC", T0)));
         var args = tqsl.Arguments;
-        Assert.Equal("Home QTH", args[Array.IndexOf(args, "-l") + 1]);
+        Assert.Equal("Portable", args[Array.IndexOf(args, "-l") + 1]);
         Assert.Equal("cert-pw", args[Array.IndexOf(args, "-p") + 1]);
         Assert.Contains("-u", args);
         Assert.Equal(adi, args[^1]);
