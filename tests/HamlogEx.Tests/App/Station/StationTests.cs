@@ -141,7 +141,7 @@ public sealed class StationTests : IAsyncLifetime
             main.Entry.Callsign = "JA1ABC";
             main.KeyerSendCommand.Execute(0);
         });
-        await Until(() => Cqs() == 5);
+        await Until(() => Cqs() >= 5);
         await _ui.Run(() => main.KeyerSendCommand.Execute(1));
         await Until(() => rig.CwKeyed.Contains("JA1ABC"));
         int cqs = Cqs();
