@@ -16,6 +16,10 @@ public sealed class WinKeyer : ICwKeyer, IAsyncDisposable
     /// (XOFF); Send pauses until it clears.</summary>
     private volatile bool _xoff;
 
+    /// <summary>Counts Stop calls; a Send that began before a Stop queues none of its remaining
+    /// characters.</summary>
+    private volatile int _stops;
+
     // Serializes single writes to the port.
     private readonly SemaphoreSlim _lock = new(1, 1);
 
@@ -80,6 +84,7 @@ public sealed class WinKeyer : ICwKeyer, IAsyncDisposable
         var message = CwText.Normalize(text);
         if (message.Length == 0) return;
 
+        var stops = _stops;
         await _sendLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
@@ -102,6 +107,7 @@ public sealed class WinKeyer : ICwKeyer, IAsyncDisposable
                 await _lock.WaitAsync(ct).ConfigureAwait(false);
                 try
                 {
+                    if (_stops != stops) return; // stopped: the chip's buffer was cleared, send no more
                     Write([ch]);
                 }
                 finally
@@ -143,13 +149,14 @@ public sealed class WinKeyer : ICwKeyer, IAsyncDisposable
 
     internal bool IsXoff => _xoff;
 
-    /// <summary>Clear Buffer (0x0A) — drops the chip's queued characters.</summary>
+    /// <summary>Clear Buffer (0x0A) — drops the chip's queued characters and ends a running Send.</summary>
     public async Task StopAsync(CancellationToken ct = default)
     {
         await _lock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             Write(Commands.ClearBuffer);
+            _stops++;
             _xoff = false; // the buffer it reported on is gone — keying can resume
         }
         finally

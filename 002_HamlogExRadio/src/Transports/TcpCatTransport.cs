@@ -28,6 +28,7 @@ public sealed class TcpCatTransport : CatTransportBase
     public override void Open()
     {
         if (IsOpen) return;
+        Close(); // the remote end closed: release the old socket and reader before reconnecting
 
         var client = new TcpClient { NoDelay = true };
         try
