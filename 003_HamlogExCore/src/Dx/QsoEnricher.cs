@@ -21,12 +21,12 @@ public static class QsoEnricher
 
         var hit = cty.Lookup(q.Callsign);
         if (hit is null) return changed;
-        if (overwrite || string.IsNullOrEmpty(q.DxccPrefix)) { q.DxccPrefix = hit.Entity.PrimaryPrefix; changed = true; }
-        if (overwrite || string.IsNullOrEmpty(q.Country)) { q.Country = hit.Entity.Name; changed = true; }
-        if ((overwrite || q.Dxcc == 0) && hit.Entity.Dxcc > 0) { q.Dxcc = hit.Entity.Dxcc; changed = true; }
-        if (overwrite || string.IsNullOrEmpty(q.Continent)) { q.Continent = hit.Continent; changed = true; }
-        if (overwrite || q.CqZone == 0) { q.CqZone = hit.CqZone; changed = true; }
-        if (overwrite || q.ItuZone == 0) { q.ItuZone = hit.ItuZone; changed = true; }
+        if ((overwrite || string.IsNullOrEmpty(q.DxccPrefix)) && q.DxccPrefix != hit.Entity.PrimaryPrefix) { q.DxccPrefix = hit.Entity.PrimaryPrefix; changed = true; }
+        if ((overwrite || string.IsNullOrEmpty(q.Country)) && q.Country != hit.Entity.Name) { q.Country = hit.Entity.Name; changed = true; }
+        if ((overwrite || q.Dxcc == 0) && hit.Entity.Dxcc > 0 && q.Dxcc != hit.Entity.Dxcc) { q.Dxcc = hit.Entity.Dxcc; changed = true; }
+        if ((overwrite || string.IsNullOrEmpty(q.Continent)) && q.Continent != hit.Continent) { q.Continent = hit.Continent; changed = true; }
+        if ((overwrite || q.CqZone == 0) && q.CqZone != hit.CqZone) { q.CqZone = hit.CqZone; changed = true; }
+        if ((overwrite || q.ItuZone == 0) && q.ItuZone != hit.ItuZone) { q.ItuZone = hit.ItuZone; changed = true; }
         return changed;
     }
 }

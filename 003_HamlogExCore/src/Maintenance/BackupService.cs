@@ -191,13 +191,20 @@ public static partial class BackupService
                 string target;
                 if (file.Entry.StartsWith(AppDataFolder, StringComparison.Ordinal))
                     target = Within(appData, file.Entry[AppDataFolder.Length..]);
-                else if (options.AllowOriginalFolders && Path.IsPathFullyQualified(file.OriginalPath))
+                // 元のフォルダーへ戻すのは OriginalFolders が挙げて確かめたもの (files/ の、設定フォルダーの外) だけ
+                else if (options.AllowOriginalFolders && Path.IsPathFullyQualified(file.OriginalPath)
+                         && file.Entry.StartsWith("files/", StringComparison.Ordinal) && !IsInside(file.OriginalPath, appData))
                     target = file.OriginalPath;
                 else
                 {
                     target = Within(Path.Combine(appData, "Restored"), Path.GetFileName(file.OriginalPath));
+                    // 別のフォルダーの同じ名前のファイルは上書きせず、zip の中の名前の下へ置く
+                    if (result.RestoredFiles.Contains(target, StringComparer.OrdinalIgnoreCase))
+                        target = Within(Path.Combine(appData, "Restored"), file.Entry);
                     result.Relocated.Add((file.OriginalPath, target));
                 }
+                // 設定は上で (危険な設定を除いて) 戻したもの。別の綴りの名前で上書きしない
+                if (target.Equals(Path.Combine(appData, SettingsStore.FileName), StringComparison.OrdinalIgnoreCase)) continue;
                 Extract(zip, file.Entry, target);
                 result.RestoredFiles.Add(target);
             }

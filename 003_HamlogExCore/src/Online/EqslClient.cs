@@ -155,6 +155,7 @@ public sealed partial class EqslClient
                     markSent([q]);
                     summary.Sent++;
                     if (one_dup) summary.Duplicates++;
+                    summary.Warnings.AddRange(one.Messages);
                 }
                 else
                 {

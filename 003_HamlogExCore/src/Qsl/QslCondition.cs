@@ -283,8 +283,9 @@ public sealed class QslCondition
 
         private Node ParseTerm()
         {
-            var name = Next().Text;
+            var name = Peek.Text;
             if (!QsoFields.IsKnown(name)) throw Error($"unknown field '{name}'");
+            Next();
             Fields.Add(name);
 
             if (Peek.Kind != Tok.Op) return new TruthyNode(name);

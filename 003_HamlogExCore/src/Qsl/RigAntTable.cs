@@ -130,6 +130,7 @@ public static partial class RigAntTable
                 Remarks = Col(5),
                 Location = Col(6),
                 Etc = Col(7),
+                Modes = Col(8),
             });
         }
         return list;
@@ -139,6 +140,6 @@ public static partial class RigAntTable
     public static string ToCsv(IEnumerable<RigAntEntry> entries)
     {
         return string.Join("\r\n", entries.Select(e =>
-            CsvParser.FormatLine([e.Bands, e.Rig, e.Power, e.Antenna, e.Height, e.Remarks, e.Location, e.Etc], false))) + "\r\n";
+            CsvParser.FormatLine([e.Bands, e.Rig, e.Power, e.Antenna, e.Height, e.Remarks, e.Location, e.Etc, e.Modes], false))) + "\r\n";
     }
 }

@@ -67,6 +67,34 @@ public sealed class BackupTests : IDisposable
     }
 
     [Fact]
+    public void OutsideFiles_GoBackOnlyToTheListedFolders_AndSameNamesAreBothKept()
+    {
+        var source = Source(null);
+        var current = Directory.CreateDirectory(_dir.File("Other/AppData")).FullName;
+        var second = Directory.CreateDirectory(_dir.File("Second")).FullName;
+        File.WriteAllText(Path.Combine(second, "card.hxprint.json"), "second");
+        File.WriteAllText(Path.Combine(current, "notes.txt"), "backed up");
+        var zip = _dir.File("files.zip");
+        var manifest = BackupService.Create(zip, new BackupSource
+        {
+            AppDataDirectory = source.AppDataDirectory,
+            Files = [.. source.Files, Path.Combine(second, "card.hxprint.json"), Path.Combine(current, "notes.txt")],
+        });
+        File.WriteAllText(Path.Combine(current, "notes.txt"), "current");
+
+        // 元のフォルダーへ戻してよいと答えても、確かめたフォルダー (設定フォルダーの外) にだけ書く
+        Assert.Equal([_dir.File("PrintDefinitions"), second], BackupService.OriginalFolders(manifest, current));
+        var result = BackupService.Restore(zip, new RestoreOptions { RestoreFiles = true, AppDataDirectory = current, AllowOriginalFolders = true });
+        Assert.Equal("current", File.ReadAllText(Path.Combine(current, "notes.txt")));
+        Assert.Equal((Path.Combine(current, "notes.txt"), Path.Combine(current, "Restored", "notes.txt")), Assert.Single(result.Relocated));
+
+        // 元のフォルダーへ戻さなければ、同じ名前の 2 つはどちらも Restored に残る
+        var third = _dir.File("Third");
+        result = BackupService.Restore(zip, new RestoreOptions { RestoreFiles = true, AppDataDirectory = third });
+        Assert.Equal(["{}", "second", "backed up"], result.Relocated.Select(r => File.ReadAllText(r.RestoredTo)));
+    }
+
+    [Fact]
     public void RiskySettings_AreListed_AndKeptAtTheCurrentValuesUnlessAccepted()
     {
         var zip = _dir.File("settings.zip");
