@@ -191,14 +191,23 @@ public sealed class KeyerViewModel : ObservableObject, IAsyncDisposable
             StatusText = LocalizationManager.Instance["Keyer_NotConfigured"];
             return null;
         }
-        if (!await RunAsync(async c =>
-            {
-                await keyer.OpenAsync(c);
-                if (keyer.CanSetSpeed) await keyer.SetSpeedAsync(Settings.Wpm, c);
-            }, ct))
+        try
         {
+            if (!await RunAsync(async c =>
+                {
+                    await keyer.OpenAsync(c);
+                    if (keyer.CanSetSpeed) await keyer.SetSpeedAsync(Settings.Wpm, c);
+                }, ct))
+            {
+                await keyer.DisposeAsync();
+                return null;
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // 開いている途中で止められた: 作ったキーヤー（とポート）を閉じてから取消を伝える
             await keyer.DisposeAsync();
-            return null;
+            throw;
         }
         _keyerFor = want;
         return _keyer = keyer;

@@ -199,12 +199,13 @@ public sealed class PrintDefinitionEditorViewModel : ObservableObject
     }
 
     /// <returns>未保存の変更を捨ててよければ true（保存を選んで保存できなければ false）。</returns>
-    public bool ConfirmDiscard()
+    /// <param name="close">保存したら <see cref="CloseRequested"/> で閉じるか（別のファイルを開く前なら false）。</param>
+    public bool ConfirmDiscard(bool close = true)
     {
         if (!IsDirty) return true;
         return _services.Dialogs.AskYesNoCancel(L["Pd_SaveChanges"]) switch
         {
-            true => Save(),
+            true => Save(close),
             false => true,
             _ => false,
         };
@@ -281,7 +282,7 @@ public sealed class PrintDefinitionEditorViewModel : ObservableObject
 
     private void Open()
     {
-        if (!ConfirmDiscard()) return;
+        if (!ConfirmDiscard(close: false)) return;
         string? path = _services.Dialogs.OpenFile(L["Dlg_SelectPrintDefinition"], Filter);
         if (path is null) return;
         try
@@ -299,8 +300,8 @@ public sealed class PrintDefinitionEditorViewModel : ObservableObject
         Reload();
     }
 
-    /// <returns>保存したら true。保存先は定義のファイル、無ければ尋ねる。</returns>
-    private bool Save()
+    /// <returns>保存したら true。保存先は定義のファイル、無ければ尋ねる。<paramref name="close"/> なら保存したパスで閉じる。</returns>
+    private bool Save(bool close = true)
     {
         string? path = Definition.FilePath;
         if (path is null)
@@ -323,7 +324,7 @@ public sealed class PrintDefinitionEditorViewModel : ObservableObject
             return false;
         }
         _savedJson = Definition.ToJson();
-        CloseRequested?.Invoke(this, Definition.FilePath!);
+        if (close) CloseRequested?.Invoke(this, Definition.FilePath!);
         return true;
     }
 }

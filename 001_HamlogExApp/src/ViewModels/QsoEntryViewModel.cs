@@ -840,6 +840,12 @@ public sealed partial class QsoEntryViewModel : ObservableObject
             MyPotaRef = qso.MyPotaRef;
         }
         finally { _suppressLookup = false; }
+        // 編集では照会しない。前に入力したコールの免許・コールブックの情報を残さない
+        _licenseCts?.Cancel();
+        License = null;
+        LicenseText = string.Empty;
+        _callbookCts?.Cancel();
+        CallbookText = string.Empty;
         OnPropertyChanged(nameof(IsEditMode));
         OnPropertyChanged(nameof(TimeZoneLabel));
         CheckDuplicate();
@@ -1064,7 +1070,7 @@ public sealed partial class QsoEntryViewModel : ObservableObject
         EvaluateDx();
         var db = _database();
         if (db is null || IsLogBusy || Callsign.Length < 3 || BandText.Length == 0 || Mode.Length == 0)
-        { IsDuplicate = false; return; }
+        { IsDuplicate = false; IsContestDuplicate = false; return; }
         IsDuplicate = db.Qsos.IsDuplicate(Callsign, BandText, Mode, _editing?.Id ?? 0);
 
         // コンテストモードのときだけ同コンテスト内の重複を判定する。

@@ -28,11 +28,11 @@ public sealed class RigViewModel : ObservableObject, IAsyncDisposable
         // 監視からの通知は生成時のスレッド（UI）へ戻す。
         _ui = SynchronizationContext.Current ?? new SynchronizationContext();
         ToggleConnectionCommand = new AsyncRelayCommand(ToggleAsync);
-        LocalizationManager.Instance.CultureChanged += (_, _) =>
+        LocalizationManager.SubscribeCultureChangedWeak((_, _) =>
         {
             OnPropertyChanged(nameof(StatusText));
             OnPropertyChanged(nameof(Title));
-        };
+        });
     }
 
     /// <summary>この無線機の番号（1: メイン、2: 副）。</summary>

@@ -335,6 +335,8 @@ public sealed class RotatorViewModel : ObservableObject, IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // 進行中の接続試行が終わってから手放す（後から接続とポーリングが残らないように）
+        if (_connectTask is { IsCompleted: false } pending) await pending;
         _poll?.Dispose();
         if (_rotator is not null)
         {

@@ -95,7 +95,8 @@ public sealed class QslToolsTests : IDisposable
         vm.DragUpdate(element, start, 10.3, 5.2, PrintDragMode.Move, snap: true, null);
         vm.EndDrag();
         string? saved = null;
-        vm.CloseRequested += (_, path) => saved = path;
+        int closes = 0;
+        vm.CloseRequested += (_, path) => (saved, closes) = (path, closes + 1);
         _dialogs.Files.Enqueue(Path.Combine(_root, "mine.hxprint.json"));
         vm.SaveCommand.Execute(null);
 
@@ -104,6 +105,11 @@ public sealed class QslToolsTests : IDisposable
         Assert.True(vm.ConfirmDiscard());
         vm.UndoCommand.Execute(null);
         Assert.Equal((x, y), (vm.Selected!.X, vm.Selected.Y));
+
+        // 開く前に「はい」で保存しても、エディターは閉じずに選んだファイルを開く
+        _dialogs.Files.Enqueue(saved);
+        vm.OpenCommand.Execute(null);
+        Assert.Equal((1, x, y), (closes, vm.Definition.Elements[^1].X, vm.Definition.Elements[^1].Y));
     }
 
     [Fact]
