@@ -840,12 +840,9 @@ public sealed partial class QsoEntryViewModel : ObservableObject
             MyPotaRef = qso.MyPotaRef;
         }
         finally { _suppressLookup = false; }
-        // 編集では照会しない。前に入力したコールの免許・コールブックの情報を残さない
-        _licenseCts?.Cancel();
-        License = null;
-        LicenseText = string.Empty;
-        _callbookCts?.Cancel();
-        CallbookText = string.Empty;
+        // 編集モードでは照会せず、前に入力したコールの免許・コールブックの情報を取り消して消すだけ
+        LookupLicense();
+        LookupCallbook();
         OnPropertyChanged(nameof(IsEditMode));
         OnPropertyChanged(nameof(TimeZoneLabel));
         CheckDuplicate();

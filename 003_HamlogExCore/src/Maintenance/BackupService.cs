@@ -185,15 +185,17 @@ public static partial class BackupService
 
         if (options.RestoreFiles)
         {
+            var originalFolders = OriginalFolders(manifest, appData);
+            var settingsFile = Path.Combine(appData, SettingsStore.FileName);
             foreach (var file in manifest.Files.Where(f => !f.Entry.StartsWith(LogFolder, StringComparison.Ordinal)
                                                            && f.Entry != SettingsEntry))
             {
                 string target;
                 if (file.Entry.StartsWith(AppDataFolder, StringComparison.Ordinal))
                     target = Within(appData, file.Entry[AppDataFolder.Length..]);
-                // 元のフォルダーへ戻すのは OriginalFolders が挙げて確かめたもの (files/ の、設定フォルダーの外) だけ
+                // 元のフォルダーへ戻すのは OriginalFolders が挙げて確かめたフォルダーのものだけ
                 else if (options.AllowOriginalFolders && Path.IsPathFullyQualified(file.OriginalPath)
-                         && file.Entry.StartsWith("files/", StringComparison.Ordinal) && !IsInside(file.OriginalPath, appData))
+                         && originalFolders.Contains(Path.GetDirectoryName(file.OriginalPath) ?? string.Empty, StringComparer.OrdinalIgnoreCase))
                     target = file.OriginalPath;
                 else
                 {
@@ -204,7 +206,7 @@ public static partial class BackupService
                     result.Relocated.Add((file.OriginalPath, target));
                 }
                 // 設定は上で (危険な設定を除いて) 戻したもの。別の綴りの名前で上書きしない
-                if (target.Equals(Path.Combine(appData, SettingsStore.FileName), StringComparison.OrdinalIgnoreCase)) continue;
+                if (target.Equals(settingsFile, StringComparison.OrdinalIgnoreCase)) continue;
                 Extract(zip, file.Entry, target);
                 result.RestoredFiles.Add(target);
             }
