@@ -19,7 +19,7 @@ public sealed class LocalizationTests
 
     /// <summary>このテストのソースの場所から、App のソースフォルダを求める。</summary>
     private static string FindRoot([CallerFilePath] string here = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "..", "..", "001_HamlogExApp", "src"));
+        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "..", "..", "HamlogEx.App", "src"));
 
     private static Dictionary<string, string> Table(string lang)
         => JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Root, "Localization", $"Strings.{lang}.json")))!;
