@@ -63,7 +63,7 @@ public sealed class QtDataReader(byte[] data, int offset = 0)
         else if (spec == 3) throw new NotSupportedException("QDateTime with time zone is not supported.");
 
         if (julian < 1721426L || julian > 5373484L || msec >= 86_400_000u) return null;
-        var local = new DateTime(1970, 1, 1).AddDays(julian - 2440588L).AddMilliseconds(msec);
+        var local = DateTime.UnixEpoch.AddDays(julian - 2440588L).AddMilliseconds(msec);
         return DateTime.SpecifyKind(spec switch
         {
             1 => local,                                    // UTC
@@ -113,7 +113,7 @@ public sealed class QtDataWriter
     /// <summary>Qt QDateTime shape (julian day + ms + UTC flag); caller supplies UTC.</summary>
     public QtDataWriter WriteDateTimeUtc(DateTime utc)
     {
-        var julian = (long)(utc.Date - new DateTime(1970, 1, 1)).TotalDays + 2440588L;
+        var julian = (long)(utc.Date - DateTime.UnixEpoch).TotalDays + 2440588L;
         WriteInt64(julian);
         WriteUInt32((uint)utc.TimeOfDay.TotalMilliseconds);
         return WriteByte(1); // UTC time-spec (Qt::UTC = 1)

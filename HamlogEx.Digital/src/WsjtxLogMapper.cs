@@ -87,7 +87,7 @@ public sealed class WsjtxLogCsvImporter : Core.IO.IQsoImporter
                 Remarks1 = Cell(11),
                 Name = Cell(12),
                 StationCallsign = options.StationCallsign ?? string.Empty,
-                Source = "WSJT-X",
+                Source = WsjtxLogMapper.SourceName,
             };
             if (decimal.TryParse(Cell(6), System.Globalization.NumberStyles.Float, inv, out var mhz))
             { qso.Band = Core.Models.BandPlan.GetBand(mhz)?.Name ?? string.Empty; qso.FrequencyMHz = mhz; }
