@@ -27,7 +27,7 @@ public sealed record DecodedText(
 			return new DecodedText(false, string.Empty, null, null, null, null);
 		}
 
-		List<string>? tokens = [.. message.Trim()
+		List<string> tokens = [.. message.Trim()
 			.TrimEnd('?', '*', ' ')
 			.Split(' ', StringSplitOptions.RemoveEmptyEntries)
 			.Select(t => t.Trim('<', '>'))];

@@ -90,7 +90,7 @@ public sealed class WsjtxLogCsvImporter : Core.IO.IQsoImporter
                 Source = WsjtxLogMapper.SourceName,
             };
             if (decimal.TryParse(Cell(6), System.Globalization.NumberStyles.Float, inv, out var mhz))
-            { qso.Band = Core.Models.BandPlan.GetBand(mhz)?.Name ?? string.Empty; qso.FrequencyMHz = mhz; }
+            { qso.Band = BandPlan.GetBand(mhz)?.Name ?? string.Empty; qso.FrequencyMHz = mhz; }
             result.Qsos.Add(qso);
         }
         return result;
@@ -101,7 +101,7 @@ public sealed class WsjtxLogCsvImporter : Core.IO.IQsoImporter
     /// <c>FileShare.ReadWrite</c> so WSJT-X can keep appending while it is read.
     /// Returns null while WSJT-X is yet to create the file or nothing valid is in it.
     /// </summary>
-    public Core.Models.Qso? ReadLatest(string path)
+    public Qso? ReadLatest(string path)
     {
         if (!File.Exists(path)) return null;
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
