@@ -92,7 +92,7 @@ public sealed record DecodedText(
 	/// <summary>Determine whether the string looks like a call sign (="3 or more characters and contains digits and letters").</summary>
 	public static bool LooksLikeCall(string s)
 	{
-		bool hasDigit =
+		bool callShaped =
 			s.Length >= 3 &&
 			s.Any(char.IsDigit) &&
 			s.Any(char.IsLetter) &&
@@ -100,7 +100,7 @@ public sealed record DecodedText(
 			!s.StartsWith('+') && !s.StartsWith('-') &&
 			!s.Contains(';');
 
-		return hasDigit && s is not ("RR73" or "RRR" or "73"); // exclude common respond/QSL keywords
+		return callShaped && s is not ("RR73" or "RRR" or "73"); // exclude common respond/QSL keywords
 	}
 
 	// Matches: /^[A-R]{2}\d{2}$/
