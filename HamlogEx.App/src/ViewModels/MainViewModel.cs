@@ -24,7 +24,7 @@ using HamlogEx.Radio;
 namespace HamlogEx.App.ViewModels;
 
 /// <summary>
-/// メインウィンドウ (ホーム) のビューモデル (FR-1〜FR-10)。
+/// メインウィンドウ (ホーム) のビューモデル。
 /// 入力 / 一覧 / 状態バー / 時計を一本のウィンドウにまとめる。
 /// </summary>
 public sealed class MainViewModel : ObservableObject, IAsyncDisposable
@@ -122,14 +122,14 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         Digital.QsoLogged += (_, qso) => OnDigitalQsoLogged(qso);
         Digital.StatusChanged += (_, st) =>
         {
-            // 未接続でもデジモード側の周波数/モードを入力欄へ反映する (設計書 §3 FR-DGT-08)。
+            // 未接続でもデジモード側の周波数/モードを入力欄へ反映する。
             if (!ActiveRig.IsConnected)
             {
                 Entry.ApplyDigitalStatus(st.DialFrequencyMHz, st.Mode is "" or "~" ? "FT8" : st.Mode);
             }
         };
-        // デコード一覧の選択でコールサイン欄に入力するだけ。周波数には合わせない
-        // （設計書 §3.12.1.2）。新規入力中（⑩）と同じコールなら入力欄は触らない。
+        // デコード一覧の選択でコールサイン欄に入力するだけ。周波数には合わせない。
+        // 新規入力中と同じコールなら入力欄は触らない。
         Digital.CallsignSelected += (_, call) =>
         {
             if (Entry.IsEditMode || Entry.Callsign == call)
@@ -295,7 +295,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         }, () => HasDatabase && !IsBusy);
 
         // 非同期の RelayCommand で起きた例外はすべてここに届く。
-        // 未処理例外でアプリを落とさないための共通の最終防衛線 (設計書 §8.15)。
+        // 未処理例外でアプリを落とさないための共通の最終防衛線。
         AsyncRelayCommand.UnhandledException = ex => _services.Dialogs.ShowError(ex.Message);
 
         _clock = new System.Threading.Timer(_ =>
@@ -340,7 +340,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     /// <summary>どちらか一方でも繋がっているか（メイン画面の停止ボタンの有効条件）。</summary>
     public bool AnyRigActive => Rig.IsActive || Rig2.IsActive;
 
-    /// <summary>デジタルモード (設計書 §3.12)</summary>
+    /// <summary>デジタルモード</summary>
     public DigitalViewModel Digital { get; }
 
     /// <summary>一覧（QSO時刻の降順）</summary>
@@ -377,7 +377,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     /// <summary>該当件数</summary>
     public int TotalCount { get => _totalCount; private set => SetProperty(ref _totalCount, value); }
 
-    /// <summary>状態バー左端（設計書 §3.1.1）</summary>
+    /// <summary>状態バー左端</summary>
     public string StatusText { get => _statusText; private set => SetProperty(ref _statusText, value); }
 
     public bool IsBusy
@@ -386,16 +386,16 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         private set
         {
             if (!SetProperty(ref _isBusy, value)) return;
-            // インポート等の最中は入力欄の記録の操作も止める（設計書 §8.15.2.1）
+            // インポート等の最中は入力欄の記録の操作も止める
             Entry.IsLogBusy = value;
             CommandManagerHub.Invalidate();
         }
     }
 
-    /// <summary>状態バー中央: 世界協定時（設計書 §3.1.1, §3.9）</summary>
+    /// <summary>状態バー中央: 世界協定時</summary>
     public string ClockUtc { get => _clockUtc; private set => SetProperty(ref _clockUtc, value); }
 
-    /// <summary>状態バー右端: 日本標準時（設計書 §3.1.1, §3.9）</summary>
+    /// <summary>状態バー右端: 日本標準時</summary>
     public string ClockLocal { get => _clockLocal; private set => SetProperty(ref _clockLocal, value); }
 
     public IReadOnlyList<string> BandOptions { get; }
@@ -461,19 +461,19 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     public RelayCommand OnlineQslCommand { get; }
     public RelayCommand ToggleContestCommand { get; }
 
-    /// <summary>DXクラスターの ViewModel（随時対応.md §21）。</summary>
+    /// <summary>DXクラスターの ViewModel。</summary>
     public DxClusterViewModel Cluster { get; }
 
-    /// <summary>CWキーヤー制御ViewModel（随時対応.md §20）。</summary>
+    /// <summary>CWキーヤー制御ViewModel。</summary>
     public KeyerViewModel Keyer { get; }
 
-    /// <summary>回転台制御ViewModel（随時対応.md §18）。</summary>
+    /// <summary>回転台制御ViewModel。</summary>
     public RotatorViewModel Rotator { get; }
 
-    /// <summary>NETWORK SHARE クライアント（随時対応.md §24）。</summary>
+    /// <summary>NETWORK SHARE クライアント。</summary>
     public NetShareViewModel NetShare { get; }
 
-    /// <summary>情報欄に出す短い状態（随時対応.md §24.7）。</summary>
+    /// <summary>情報欄に出す短い状態。</summary>
     public string NetShareStatus => NetShare.ShortStatus;
     public RelayCommand ExportJarlElogCommand { get; }
     public RelayCommand KeyerCommand { get; }
@@ -483,7 +483,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     public AsyncRelayCommand RotateToStationCommand { get; }
     public RelayCommand GraylineCommand { get; }
     public RelayCommand NetShareCommand { get; }
-    /// <summary>コンテスト中は各行の背景を帯色（設計書 §16.3.4）。</summary>
+    /// <summary>コンテスト中は各行の背景を帯色。</summary>
     public bool IsContestEnabled => _services.Settings.Contest.Enabled;
 
     /// <summary>一覧を指定のQSOまでスクロールさせる要求（記録番号へ移動したとき）。</summary>
@@ -799,8 +799,8 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
 
     private static LocalizationManager L => LocalizationManager.Instance;
 
-    /// <summary>起動引数のファイル（明示指定・関連付け）は最終使用ファイルより優先する (設計書 §5.1.4)。
-    /// 最終使用ファイルが無い・見つからない場合は標準ログファイルを開く (要求仕様 FR-1.3)。</summary>
+    /// <summary>起動引数のファイル（明示指定・関連付け）は最終使用ファイルより優先する。
+    /// 最終使用ファイルが無い・見つからない場合は標準ログファイルを開く。</summary>
     public void Initialize(string? startupFile)
     {
         RefreshRecentFiles();
@@ -841,7 +841,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     /// <summary>一覧での選択を反映する（サマリー表示・削除・QSL変更の対象）。
-    /// 修正対象は入力欄で選ぶQSOであって行選択ではないので、ここでは変えない（設計書 §8.12.3）。</summary>
+    /// 修正対象は入力欄で選ぶQSOであって行選択ではないので、ここでは変えない。</summary>
     public void SetSelectedItems(IEnumerable<Qso> items)
     {
         _selectedItems = items.ToList();
@@ -883,7 +883,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         }
         if (File.Exists(path))
         {
-            // 無視すると呼び出し側が前のファイルの状態に居続ける（PB-I-03）。
+            // 無視すると呼び出し側が前のファイルの状態に居続ける。
             _services.Dialogs.ShowError(L["Msg_FileExists"]);
             return;
         }
@@ -899,12 +899,12 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         }
     }
 
-    /// <summary>ファイルを開く -> 一覧先頭（最新QSO）へスクロール (設計書画面共通設計.md §15.3)。</summary>
+    /// <summary>ファイルを開く -> 一覧先頭（最新QSO）へスクロール。</summary>
     public void OpenDatabase(string path)
     {
         if (IsBusy)
         {
-            // 一覧・絞り込み・保存登録を別データで読んで壊す経路になる（設計書 §8.15.2.1）。
+            // 一覧・絞り込み・保存登録を別データで読んで壊す経路になる。
             return;
         }
         try
@@ -1105,7 +1105,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         }
     }
 
-    /// <summary>QTH欄が空のQSOをエリアコードの定義で埋める（設計書 §16.3.9, PB-A-53）。</summary>
+    /// <summary>QTH欄が空のQSOをエリアコードの定義で埋める。</summary>
     private void FillQthFromCodes()
     {
         var database = _database;
@@ -1171,7 +1171,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     /// <summary>印刷・一覧出力の対象。2件以上選択していればその時刻順、
-    /// それ以外は現在のフィルタで絞り込んだQSO（設計書 §11.2.1.4）。</summary>
+    /// それ以外は現在のフィルタで絞り込んだQSO。</summary>
     private IReadOnlyList<Qso> PrintTargets()
     {
         if (_database is null)
@@ -1196,7 +1196,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         }
         catch (FormatException ex)
         {
-            // 印刷定義の再解析失敗（設計書 §10.18.16 障害 I-05）。利用者に確認させ
+            // 印刷定義の再解析失敗。利用者に確認させ
             // 黙って既定の形式へ退避しない。
             _services.Dialogs.ShowError(ex.Message);
         }
@@ -1247,7 +1247,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     /// <summary>QSLラベル・メール用レター: QSLカードと違ってQSL送信済みの記録を直さない
-    /// （設計書 §11.2.6.1。カードだけが直す定義になっている）。</summary>
+    /// （カードだけが直す定義になっている）。</summary>
     private void PrintQslItems(PrintKind kind)
     {
         if (_database is null)
@@ -1276,9 +1276,8 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             _services.CreateRenderContext(useForQsl: false), preview: true);
     }
 
-    /// <summary>重複・交信済みの判定に使う索引を作り直す（設計書 §16.3.2, PB-I-04）。
-    /// 再構築中に要求が来たら、終わった後にもう一度だけ作り直す。何度呼んでも直列化する
-    /// （設計書 §8.4.3）。
+    /// <summary>重複・交信済みの判定に使う索引を作り直す。
+    /// 再構築中に要求が来たら、終わった後にもう一度だけ作り直す。何度呼んでも直列化する。
     /// </summary>
     public Task RebuildWorkedIndexAsync()
     {
@@ -1321,7 +1320,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             _services.EndWorkedRebuild(token, ReferenceEquals(database, _database) ? index : null);
             if (ReferenceEquals(database, _database))
             {
-                Cluster.ReevaluateSpots(); // ログ取込でNEW/済が変わったら一覧を作り直す (§24)
+                Cluster.ReevaluateSpots(); // ログ取込でNEW/済が変わったら一覧を作り直す
                 Digital.ReevaluateDecodes();
             }
         }
@@ -1373,7 +1372,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         }
     }
 
-    /// <summary>CTY.DAT を最新化しキャッシュへ保存する（設計書 §8.8, D20）。</summary>
+    /// <summary>CTY.DAT を最新化しキャッシュへ保存する。</summary>
     private async Task UpdateCtyAsync()
     {
         IsBusy = true;
@@ -1405,7 +1404,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             case DigitalAutoLogMode.Off:
                 return;
             case DigitalAutoLogMode.ToEntry:
-                // 保存前の入力欄へ送る。日付・RSTまで運ぶ（設計書 §3.12, §3.12.4.3）
+                // 保存前の入力欄へ送る。日付・RSTまで運ぶ
                 Entry.Fill(qso);
                 StatusText = L.Format("Status_DigitalToEntry", qso.Callsign);
                 return;
@@ -1429,7 +1428,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
                     }
                     if (qso.Qsl.Via == 'J' && _services.Settings.DefaultQslVia != 'J')
                     {
-                        // 既定のQSL経路に合わせる（設計書 §11.2.3.2）。
+                        // 既定のQSL経路に合わせる。
                         qso.Qsl = qso.Qsl with { Via = _services.Settings.DefaultQslVia };
                     }
                     if (_services.Settings.Dx.AutoFillDxInfo)
@@ -1520,7 +1519,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
 
     private async Task ShowSettingsAsync()
     {
-        var wasActive = Rig.IsActive; // 接続中の無線機は一度止めて張り直す（設計書 §8.2.2.1）
+        var wasActive = Rig.IsActive; // 接続中の無線機は一度止めて張り直す
         var wasActive2 = Rig2.IsActive;
         var wasDigital = Digital.IsRunning;
         var previousCallsign = _services.Settings.MyCallsign;
@@ -1533,9 +1532,9 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         }
         TimeDisplay.Mode = _services.Settings.TimeDisplay;
         _services.ReloadCty();
-        _services.ReloadUserLists(); // ユーザー定義エリアで登録したQTH一覧を読む (設計書 §5.5.5)
+        _services.ReloadUserLists(); // ユーザー定義エリアで登録したQTH一覧を読む
         Entry.RefreshUserLists(); // エリアコード空欄はユーザー定義から補完するため揃える
-        Entry.RefreshContest(); // CNTRの見え方は設定に従う (設計書 §16.3.7, D27)
+        Entry.RefreshContest(); // CNTRの見え方は設定に従う
         OnPropertyChanged(nameof(IsContestEnabled));
         Keyer.RefreshButtons(); // ボタン定義を編集したら制御ウィンドウへ反映
         _services.ReloadReference();
@@ -1546,7 +1545,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         CustomizationsChanged?.Invoke(this, EventArgs.Empty);
         if (_services.UserLists.Errors.Count > 0)
         {
-            // 開いた事実だけで正常と判断させない (要件書.md §7.32.10.3, §7.31.3.3)
+            // 開いた事実だけで正常と判断させない
             _services.Dialogs.ShowError(string.Join("\n", _services.UserLists.Errors));
         }
         try
@@ -1569,7 +1568,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         if (_services.Settings.TimeDisplay != previousTimeMode
             || string.IsNullOrWhiteSpace(Entry.Callsign))
         {
-            // 時刻の解釈が変わったので未確定の編集を破棄する（設計書 §7.24.10.3）
+            // 時刻の解釈が変わったので未確定の編集を破棄する
             Entry.Clear();
         }
         Reload();
@@ -1622,8 +1621,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         CommandManagerHub.Invalidate();
     }
 
-    /// <summary>どちらかが繋がっていれば両方止め、両方切れていれば立ち上げる
-    /// （設計書 §8.2.2.1）。</summary>
+    /// <summary>どちらかが繋がっていれば両方止め、両方切れていれば立ち上げる。</summary>
     private async Task ToggleRigsAsync()
     {
         if (AnyRigActive)
@@ -1646,7 +1644,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         CommandManagerHub.Invalidate();
     }
 
-    /// <summary>新規入力に使う無線機を切り替える。2 台目が無効なら 1 台目にする（設計書 §8.2.2）。</summary>
+    /// <summary>新規入力に使う無線機を切り替える。2 台目が無効なら 1 台目にする。</summary>
     public void SelectRig(int number)
     {
         if (number == 2 && !Rig2.IsEnabled)
@@ -1678,7 +1676,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         if (rig != ActiveRig)
         {
             // 選択していない側を操作した（前回の値がない初回を除く）ときは、
-            // 自動切替の設定ならそちらへ切り替える（設計書 §8.2.3.2, §8.2.3.3）。
+            // 自動切替の設定ならそちらへ切り替える。
             if (changed && previous is not null
                 && _services.Settings.RigSelect == RigSelectMode.LastChanged && rig.IsEnabled)
             {
@@ -1704,7 +1702,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     private void AutoBackup(LogDatabase db)
     {
         var settings = _services.Settings.Backup;
-        // 設定の保存を止めている間（復元後の再起動待ち等）は作らない（設計書 §8.8.4.1）。
+        // 設定の保存を止めている間（復元後の再起動待ち等）は作らない。
         if (!settings.AutoBackupOnExit || !_modifiedSinceBackup || _services.SuppressSettingsSave)
         {
             return;
@@ -1835,7 +1833,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             }
             if (result.SettingsRestored)
             {
-                // 復元した設定を終了時の保存で上書きしないよう止めてから再起動する（設計書 §8.15.9.2）。
+                // 復元した設定を終了時の保存で上書きしないよう止めてから再起動する。
                 _services.SuppressSettingsSave = true;
                 _services.Dialogs.ShowInfo(notices + Environment.NewLine + Environment.NewLine + L["Msg_RestoreRestart"]);
                 RestartRequested?.Invoke(this, EventArgs.Empty);
@@ -1964,7 +1962,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         }
     }
 
-    /// <summary>共同運用の相手から受信した1件（設計書 §7.16.5.5.5）。</summary>
+    /// <summary>共同運用の相手から受信した1件。</summary>
     private void OnNetQso(Qso qso, string from)
     {
         if (_database is not { } db)
@@ -1973,7 +1971,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         }
         try
         {
-            // D1 同一局の再送で重複記録しない（随時対応.md §24.7）。
+            // 同一局の再送で重複記録しない。
             var nearby = db.Qsos.FindNear(qso.Callsign, qso.StartUtc, TimeSpan.FromMinutes(2));
             if (nearby.Any(q => NetShareProtocol.IsSameQso(q, qso)))
             {
@@ -2058,7 +2056,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         }
     }
 
-    /// <summary>コンテスト記録の開始（設計書 §16.3.7, D27）。コンテスト名は必須。</summary>
+    /// <summary>コンテスト記録の開始。コンテスト名は必須。</summary>
     private void ToggleContest()
     {
         var settings = _services.Settings.Contest;
@@ -2085,10 +2083,10 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     {
         if (Entry.IsEditMode)
         {
-            return; // 修正中は入力欄を変えない（設計書 §8.15.3）
+            return; // 修正中は入力欄を変えない
         }
         // 入力欄を先に片付ける。ダイヤル送信が失敗しても、
-        // 周波数だけが変わって入力が止まることがない（設計書 §21.4.1）。
+        // 周波数だけが変わって入力が止まることがない。
         Entry.Clear();
         Entry.Callsign = spot.DxCall;
         var mode = SpotRow.ModeOf(spot);
@@ -2160,7 +2158,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         Band = FilterBand,
         Mode = FilterMode,
         Qsl = FilterQsl?.Value ?? QslFilter.All,
-        // 日付は表示している時刻の日として解釈する（随時対応.md §11.1.5）。
+        // 日付は表示している時刻の日として解釈する。
         FromUtc = FilterFrom is { } from ? TimeDisplay.ToUtc(from.Date) : null,
         ToUtc = FilterTo is { } to ? TimeDisplay.ToUtc(to.Date.AddDays(1)) : null,
         Descending = !ascending,
@@ -2233,7 +2231,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     {
         _historyCallsign = CallsignHelper.GetBaseCallsign(callsign);
         History.Clear();
-        // ログを開いていないときと、処理中（インポート等）は検索しない（設計書 §8.15.2.4）。
+        // ログを開いていないときと、処理中（インポート等）は検索しない。
         if (_database is not null && !IsBusy && _historyCallsign.Length >= 3)
         {
             foreach (var q in _database.Qsos.FindHistory(_historyCallsign, 50))
