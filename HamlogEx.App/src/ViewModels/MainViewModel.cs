@@ -1384,7 +1384,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         catch (Exception ex) when (
             ex is HttpRequestException or IOException or InvalidDataException or TaskCanceledException)
         {
-            _services.Dialogs.ShowError(L.Format("Msg_CtyDownloadFailed", ex.Message, "https://www.country-files.com/cty/cty.dat"));
+            _services.Dialogs.ShowError(L.Format("Msg_CtyDownloadFailed", ex.Message, CtyFiles.DownloadUrl));
         }
         finally
         {

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using HamlogEx.App.Localization;
 using HamlogEx.App.Mvvm;
 using HamlogEx.App.Services;
+using HamlogEx.Core.Data;
 using HamlogEx.Core.Lists;
 using HamlogEx.Core.Models;
 using HamlogEx.Core.Settings;
@@ -97,10 +98,10 @@ public sealed class SettingsViewModel : ObservableObject
             CommandCatalog.All.Select(c => new KeyAssignmentRow(this, c.Key, CommandCatalog.CleanLabel(LocalizationManager.Instance[c.LabelResource]), c.Shortcut,
                 assigned.TryGetValue(c.Key, out var g) ? g : c.Shortcut)));
 
-        ExternalApps = new ObservableCollection<ExternalAppRow>(s.ExternalApps.Take(20).Select((a, i) => new ExternalAppRow(this, a,
+        ExternalApps = new ObservableCollection<ExternalAppRow>(s.ExternalApps.Take(CommandCatalog.MaxExternalApps).Select((a, i) => new ExternalAppRow(this, a,
             assigned.TryGetValue(CommandCatalog.AppId(i + 1), out var g) ? g : string.Empty)));
-        AddExternalAppCommand = new RelayCommand(AddExternalApp, () => ExternalApps.Count < 20);
-        AddSeparatorCommand = new RelayCommand(() => AddAppRow(new ExternalApp { Name = "-" }), () => ExternalApps.Count < 20);
+        AddExternalAppCommand = new RelayCommand(AddExternalApp, () => ExternalApps.Count < CommandCatalog.MaxExternalApps);
+        AddSeparatorCommand = new RelayCommand(() => AddAppRow(new ExternalApp { Name = "-" }), () => ExternalApps.Count < CommandCatalog.MaxExternalApps);
         RemoveExternalAppCommand = new RelayCommand(() =>
         {
             if (SelectedExternalApp is not { } row)
@@ -819,8 +820,8 @@ public sealed class SettingsViewModel : ObservableObject
     public bool WatchEnabled { get => _watchEnabled; set => SetProperty(ref _watchEnabled, value); }
     /// <summary>WatchCapacity を取得する。</summary>
     public int WatchCapacity { get; set; }
-    public int WatchMinCapacity => 2000;
-    public int WatchMaxCapacity => 10000;
+    public int WatchMinCapacity => WatchRepository.MinCapacity;
+    public int WatchMaxCapacity => WatchRepository.MaxCapacity;
     /// <summary>WatchSearchOnCallsign を取得する。</summary>
     public bool WatchSearchOnCallsign { get; set; }
 
@@ -829,7 +830,7 @@ public sealed class SettingsViewModel : ObservableObject
     public bool LicenseLookup { get => _licenseLookup; set => SetProperty(ref _licenseLookup, value); }
     /// <summary>LicenseAutoFillQth を取得する。</summary>
     public bool LicenseAutoFillQth { get; set; }
-    public string LicenseCredit => "このサービスは、総務省 電波利用ポータルのWeb-API 機能を利用して取得した情報をもとに作成しているが、サービスの内容は総務省によって保証されたものではない";
+    public string LicenseCredit => QsoEntryViewModel.LicenseCredit;
     /// <summary>LogColumnOptions を取得する。</summary>
     public IReadOnlyList<LogColumnOption> LogColumnOptions { get; }
 
@@ -893,7 +894,7 @@ public sealed class SettingsViewModel : ObservableObject
         // ユーザーリスト - ファイルが指定されている行だけ登録する
         s.UserLists = UserLists.Where(r => !string.IsNullOrWhiteSpace(r.Path)).Select(r => r.Build()).ToList();
         ApplyExtended(s);
-        var apps = ExternalApps.Where(a => a.IsSeparator || !string.IsNullOrWhiteSpace(a.Path)).Take(20).ToList();
+        var apps = ExternalApps.Where(a => a.IsSeparator || !string.IsNullOrWhiteSpace(a.Path)).Take(CommandCatalog.MaxExternalApps).ToList();
         s.ExternalApps = apps.Select(a => a.Build()).ToList();
         s.KeyAssignments =
         [
@@ -1080,7 +1081,7 @@ public sealed class SettingsViewModel : ObservableObject
         AddAlsoSaveToCommand = new RelayCommand(() =>
         {
             var l = LocalizationManager.Instance;
-            var ext = ".hxlog";
+            var ext = LogDatabase.FileExtension;
             var file = _services.Dialogs.OpenFile(l["AlsoSave_Choose"], $"HamlogEx log (*{ext})|*{ext}", mustExist: false);
             // 既に登録済みなら追加しない
             if (file is not null && !AlsoSaveTo.Contains(file, StringComparer.OrdinalIgnoreCase))
