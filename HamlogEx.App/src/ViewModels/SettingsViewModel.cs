@@ -6,7 +6,6 @@ using HamlogEx.Core.Data;
 using HamlogEx.Core.Lists;
 using HamlogEx.Core.Models;
 using HamlogEx.Core.Settings;
-using IOPath = System.IO.Path;
 
 namespace HamlogEx.App.ViewModels;
 
@@ -423,7 +422,7 @@ public sealed class SettingsViewModel : ObservableObject
         {
             return;
         }
-        AddAppRow(new ExternalApp { Name = IOPath.GetFileNameWithoutExtension(file), Path = file });
+        AddAppRow(new ExternalApp { Name = Path.GetFileNameWithoutExtension(file), Path = file });
     }
 
     private void AddAppRow(ExternalApp app)
@@ -466,7 +465,7 @@ public sealed class SettingsViewModel : ObservableObject
         row.Path = file;
         if (string.IsNullOrWhiteSpace(row.Name))
         {
-            row.Name = IOPath.GetFileNameWithoutExtension(file);
+            row.Name = Path.GetFileNameWithoutExtension(file);
         }
     }
     /// <summary>UserLists を取得する。</summary>
@@ -493,7 +492,7 @@ public sealed class SettingsViewModel : ObservableObject
         {
             return;
         }
-        var row = new UserListRow(new UserListDefinition { Name = IOPath.GetFileNameWithoutExtension(file), Path = file });
+        var row = new UserListRow(new UserListDefinition { Name = Path.GetFileNameWithoutExtension(file), Path = file });
         UserLists.Add(row);
         SelectedUserList = row;
         row.Test();
