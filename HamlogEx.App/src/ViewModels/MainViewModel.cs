@@ -783,7 +783,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         {
             ExternalAppLauncher.Start(app, values);
         }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or IOException)
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or IOException)
         {
             _services.Dialogs.ShowError(L.Format("Msg_ExternalAppFailed", app.Name, ex.Message));
         }
@@ -2112,7 +2112,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         }
         else
         {
-            Entry.FrequencyText = spot.FrequencyMHz.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture);
+            Entry.FrequencyText = spot.FrequencyMHz.ToString("0.######", CultureInfo.InvariantCulture);
             if (mode.Length > 0)
             {
                 Entry.Mode = mode;

@@ -1066,12 +1066,12 @@ public sealed class SettingsViewModel : ObservableObject
         ContestEmail = c.Email;
         ContestAddress = c.Address;
         ContestSoapbox = c.Soapbox;
-        EntryLayoutRows = new ObservableCollection<EntryLayoutRow>(HamlogEx.Core.Settings.EntryFieldLayout.Effective(s.EntryLayout)
+        EntryLayoutRows = new ObservableCollection<EntryLayoutRow>(EntryFieldLayout.Effective(s.EntryLayout)
             .Select(f => new EntryLayoutRow(f)));
         ResetEntryLayoutCommand = new RelayCommand(() =>
         {
             EntryLayoutRows.Clear();
-            foreach (var f in HamlogEx.Core.Settings.EntryFieldLayout.Effective(null))
+            foreach (var f in EntryFieldLayout.Effective(null))
             {
                 EntryLayoutRows.Add(new EntryLayoutRow(f));
             }
@@ -1162,7 +1162,7 @@ public sealed class SettingsViewModel : ObservableObject
         c.Address = (ContestAddress ?? string.Empty).Trim();
         c.Soapbox = (ContestSoapbox ?? string.Empty).Trim();
         var entryLayout = EntryLayoutRows.Select(r => r.Build()).ToList();
-        var defaults = HamlogEx.Core.Settings.EntryFieldLayout.CreateDefault();
+        var defaults = EntryFieldLayout.CreateDefault();
         bool matchesDefault = entryLayout.Count == defaults.Count && entryLayout.All(f => defaults.Any(d =>
             d.Key == f.Key && d.Row == f.Row && d.Order == f.Order && Math.Abs(d.Width - f.Width) < 0.001 && d.Visible == f.Visible));
         s.EntryLayout = matchesDefault ? [] : entryLayout;
@@ -1227,7 +1227,7 @@ public sealed class SettingsViewModel : ObservableObject
                 : l.Format("Callbook_TestOk", info.Callsign, string.Join(" / ",
                     new[] { info.Name, info.Qth, info.Country, info.Grid }.Where(x => x.Length > 0)));
         }
-        catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or Core.Online.CallbookException
+        catch (Exception ex) when (ex is HttpRequestException or Core.Online.CallbookException
             or System.Xml.XmlException or TaskCanceledException or IOException)
         {
             CallbookTestResult = l.Format("Callbook_Failed", ex is TaskCanceledException ? "timeout" : ex.Message);
@@ -1329,9 +1329,9 @@ public sealed class SettingsViewModel : ObservableObject
         KeyerCutNumbers = k.CutNumbers;
         // 保存欄は8件固定なので、不足分は空欄で埋め、余分は無いものとして扱う
         CwMessages = new ObservableCollection<KeyerMessageRow>(Enumerable.Range(0, 8)
-            .Select(i => new KeyerMessageRow("F" + (i + 1), i < k.CwMessages.Count ? k.CwMessages[i] : new HamlogEx.Core.Settings.KeyerMessage())));
+            .Select(i => new KeyerMessageRow("F" + (i + 1), i < k.CwMessages.Count ? k.CwMessages[i] : new KeyerMessage())));
         VoiceMessages = new ObservableCollection<KeyerMessageRow>(Enumerable.Range(0, 4)
-            .Select(i => new KeyerMessageRow("V" + (i + 1), i < k.VoiceMessages.Count ? k.VoiceMessages[i] : new HamlogEx.Core.Settings.KeyerMessage())));
+            .Select(i => new KeyerMessageRow("V" + (i + 1), i < k.VoiceMessages.Count ? k.VoiceMessages[i] : new KeyerMessage())));
         AudioDevices = [string.Empty, .. WavePlayer.GetDevices()];
         if (!string.IsNullOrEmpty(k.AudioDevice) && !AudioDevices.Contains(k.AudioDevice))
         {
@@ -1359,7 +1359,7 @@ public sealed class SettingsViewModel : ObservableObject
         ResetCwMessagesCommand = new RelayCommand(() =>
         {
             CwMessages.Clear();
-            var defaults = HamlogEx.Core.Settings.KeyerSettings.CreateDefaultCw();
+            var defaults = KeyerSettings.CreateDefaultCw();
             for (var i = 0; i < 8; i++)
             {
                 CwMessages.Add(new KeyerMessageRow("F" + (i + 1), defaults[i]));
