@@ -759,8 +759,8 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             values["Call"] = Entry.Callsign;
             values["Freq"] = Entry.FrequencyText;
             values["Mode"] = Entry.Mode;
-            values["Band"] = BandPlan.TryParseHamlogFrequency(Entry.FrequencyText, out var f, out var b)
-                ? b?.Name ?? string.Empty : string.Empty;
+            values["Band"] = BandPlan.TryParseHamlogFrequency(Entry.FrequencyText, out _, out var band)
+                ? band?.Name ?? string.Empty : string.Empty;
             values["Code"] = Entry.Code;
             values["Grid"] = Entry.GridLocator;
             values["Name"] = Entry.Name;

@@ -145,11 +145,11 @@ public sealed partial class QsoEntryViewModel : ObservableObject
         set
         {
             var v = (value ?? string.Empty).Trim().ToUpperInvariant();
-            var callsignChanged = _callsign.Length == 0;
+            var wasEmpty = _callsign.Length == 0;
             if (!SetProperty(ref _callsign, v)) return;
             UpdateUserLists();
             // コールを入力し始めたときに日時を押さえておく（ハムログ準拠）
-            if (callsignChanged && v.Length > 0 && AutoTime && !IsEditMode)
+            if (wasEmpty && v.Length > 0 && AutoTime && !IsEditMode)
             {
                 SetNow();
             }
