@@ -320,7 +320,7 @@ public sealed partial class QsoEntryViewModel : ObservableObject
         private set
         {
             if (!SetProperty(ref _vector, value)) return;
-            OnPropertyChanged("HasBearing");
+            OnPropertyChanged(nameof(HasBearing));
             OnPropertyChanged(nameof(BearingDegrees));
             OnPropertyChanged(nameof(LocationText));
         }
@@ -478,8 +478,7 @@ public sealed partial class QsoEntryViewModel : ObservableObject
                 CallbookText = loc["Callbook_NotFound"];
                 return;
             }
-            var text = string.Join(" / ", new[] { info.Name, info.Qth, info.State, info.Country, info.Grid }.Where(x => !string.IsNullOrWhiteSpace(x)));
-            CallbookText = text;
+            CallbookText = string.Join(" / ", new[] { info.Name, info.Qth, info.State, info.Country, info.Grid }.Where(x => !string.IsNullOrWhiteSpace(x)));
             // 利用者の入力を勝手に上書きしないよう、空欄のときだけ補完する。
             _suppressLookup = true;
             try
@@ -879,7 +878,7 @@ public sealed partial class QsoEntryViewModel : ObservableObject
     {
         if (IsEditMode || !_settings.FollowRig || dialMHz <= 0) return;
         FrequencyText = dialMHz.ToString("0.######", CultureInfo.InvariantCulture);
-        if (!string.IsNullOrWhiteSpace(mode)) Mode = mode!;
+        if (!string.IsNullOrWhiteSpace(mode)) Mode = mode;
     }
 
     /// <summary>リグ連携で来た周波数・モードを入力欄へ反映する（編集モードでは変更しない）。</summary>
@@ -1046,8 +1045,7 @@ public sealed partial class QsoEntryViewModel : ObservableObject
         // QSL 発送方法は自動で入れた値のままのときだけ過去交信の値に置き換える(手入力した値は上書きしない)。
         if (useLastViaDefault && QslVia == _autoQslVia)
         {
-            var via = hist is { Qsl.Via: var v and not (' ' or '\0') } ? v.ToString() : InitialQslVia();
-            QslVia = via;
+            QslVia = hist is { Qsl.Via: var v and not (' ' or '\0') } ? v.ToString() : InitialQslVia();
             _autoQslVia = QslVia;
         }
         if (hist is null || !_settings.AutoFillFromHistory) return;
