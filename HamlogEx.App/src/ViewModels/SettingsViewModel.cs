@@ -362,11 +362,11 @@ public sealed class SettingsViewModel : ObservableObject
         get => _selectedModeRst;
         set { if (SetProperty(ref _selectedModeRst, value)) CommandManagerHub.Invalidate(); }
     }
-    /// <summary>RstEntryAddを行う。</summary>
+    /// <summary>AddModeRstを行う。</summary>
     public RelayCommand AddModeRstCommand { get; }
-    /// <summary>RstEntryRemoveを行う。</summary>
+    /// <summary>RemoveModeRstを行う。</summary>
     public RelayCommand RemoveModeRstCommand { get; }
-    /// <summary>規定値リセットを行う。</summary>
+    /// <summary>既定値リセットを行う。</summary>
     public RelayCommand ResetModeRstCommand { get; }
     public IReadOnlyList<LocalizedOption<QslViaDefaultMode>> QslViaDefaults { get; }
     /// <summary>QslViaDefault を取得する。</summary>
@@ -389,9 +389,9 @@ public sealed class SettingsViewModel : ObservableObject
     }
 
     public RelayCommand AddExternalAppCommand { get; }
-    /// <summary>AppSeparatorAddを行う。</summary>
+    /// <summary>AddSeparatorを行う。</summary>
     public RelayCommand AddSeparatorCommand { get; }
-    /// <summary>AppRemoveを行う。</summary>
+    /// <summary>RemoveExternalAppを行う。</summary>
     public RelayCommand RemoveExternalAppCommand { get; }
     public RelayCommand MoveExternalAppCommand { get; }
     public RelayCommand BrowseExternalAppCommand { get; }
@@ -480,7 +480,7 @@ public sealed class SettingsViewModel : ObservableObject
     }
 
     public RelayCommand AddUserListCommand { get; }
-    /// <summary>UserListRemoveを行う。</summary>
+    /// <summary>RemoveUserListを行う。</summary>
     public RelayCommand RemoveUserListCommand { get; }
     public RelayCommand TestUserListsCommand { get; }
 
@@ -707,11 +707,11 @@ public sealed class SettingsViewModel : ObservableObject
     }
 
     public RelayCommand AddRigAntCommand { get; }
-    /// <summary>RigAntRemoveを行う。</summary>
+    /// <summary>RemoveRigAntを行う。</summary>
     public RelayCommand RemoveRigAntCommand { get; }
-    /// <summary>RigAntMoveUpを行う。</summary>
+    /// <summary>MoveRigAntUpを行う。</summary>
     public RelayCommand MoveRigAntUpCommand { get; }
-    /// <summary>RigAntMoveDownを行う。</summary>
+    /// <summary>MoveRigAntDownを行う。</summary>
     public RelayCommand MoveRigAntDownCommand { get; }
     public RelayCommand ImportRigAntCommand { get; }
     public RelayCommand ExportRigAntCommand { get; }
@@ -1301,15 +1301,15 @@ public sealed class SettingsViewModel : ObservableObject
     public ObservableCollection<string> AlsoSaveTo { get; private set; } = [];
 
     private string? _selectedAlsoSaveTo;
-    /// <summary>AlsoSaveTo を取得・設定する。</summary>
+    /// <summary>SelectedAlsoSaveTo を取得・設定する。</summary>
     public string? SelectedAlsoSaveTo
     {
         get => _selectedAlsoSaveTo;
         set { if (SetProperty(ref _selectedAlsoSaveTo, value)) RemoveAlsoSaveToCommand.RaiseCanExecuteChanged(); }
     }
-    /// <summary>SecondaryLogAddを行う。</summary>
+    /// <summary>AddAlsoSaveToを行う。</summary>
     public RelayCommand AddAlsoSaveToCommand { get; private set; } = null!;
-    /// <summary>SecondaryLogRemoveを行う。</summary>
+    /// <summary>RemoveAlsoSaveToを行う。</summary>
     public RelayCommand RemoveAlsoSaveToCommand { get; private set; } = null!;
 
     //// 機器(キーヤー/ローテーター)
