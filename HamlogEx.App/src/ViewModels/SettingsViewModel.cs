@@ -2,10 +2,10 @@ using System.Collections.ObjectModel;
 using HamlogEx.App.Localization;
 using HamlogEx.App.Mvvm;
 using HamlogEx.App.Services;
+using HamlogEx.Core.Data;
 using HamlogEx.Core.Lists;
 using HamlogEx.Core.Models;
 using HamlogEx.Core.Settings;
-using IOPath = System.IO.Path;
 
 namespace HamlogEx.App.ViewModels;
 
@@ -97,10 +97,10 @@ public sealed class SettingsViewModel : ObservableObject
             CommandCatalog.All.Select(c => new KeyAssignmentRow(this, c.Key, CommandCatalog.CleanLabel(LocalizationManager.Instance[c.LabelResource]), c.Shortcut,
                 assigned.TryGetValue(c.Key, out var g) ? g : c.Shortcut)));
 
-        ExternalApps = new ObservableCollection<ExternalAppRow>(s.ExternalApps.Take(20).Select((a, i) => new ExternalAppRow(this, a,
+        ExternalApps = new ObservableCollection<ExternalAppRow>(s.ExternalApps.Take(CommandCatalog.MaxExternalApps).Select((a, i) => new ExternalAppRow(this, a,
             assigned.TryGetValue(CommandCatalog.AppId(i + 1), out var g) ? g : string.Empty)));
-        AddExternalAppCommand = new RelayCommand(AddExternalApp, () => ExternalApps.Count < 20);
-        AddSeparatorCommand = new RelayCommand(() => AddAppRow(new ExternalApp { Name = "-" }), () => ExternalApps.Count < 20);
+        AddExternalAppCommand = new RelayCommand(AddExternalApp, () => ExternalApps.Count < CommandCatalog.MaxExternalApps);
+        AddSeparatorCommand = new RelayCommand(() => AddAppRow(new ExternalApp { Name = "-" }), () => ExternalApps.Count < CommandCatalog.MaxExternalApps);
         RemoveExternalAppCommand = new RelayCommand(() =>
         {
             if (SelectedExternalApp is not { } row)
@@ -362,11 +362,11 @@ public sealed class SettingsViewModel : ObservableObject
         get => _selectedModeRst;
         set { if (SetProperty(ref _selectedModeRst, value)) CommandManagerHub.Invalidate(); }
     }
-    /// <summary>RstEntryAddを行う。</summary>
+    /// <summary>AddModeRstを行う。</summary>
     public RelayCommand AddModeRstCommand { get; }
-    /// <summary>RstEntryRemoveを行う。</summary>
+    /// <summary>RemoveModeRstを行う。</summary>
     public RelayCommand RemoveModeRstCommand { get; }
-    /// <summary>規定値リセットを行う。</summary>
+    /// <summary>既定値リセットを行う。</summary>
     public RelayCommand ResetModeRstCommand { get; }
     public IReadOnlyList<LocalizedOption<QslViaDefaultMode>> QslViaDefaults { get; }
     /// <summary>QslViaDefault を取得する。</summary>
@@ -389,9 +389,9 @@ public sealed class SettingsViewModel : ObservableObject
     }
 
     public RelayCommand AddExternalAppCommand { get; }
-    /// <summary>AppSeparatorAddを行う。</summary>
+    /// <summary>AddSeparatorを行う。</summary>
     public RelayCommand AddSeparatorCommand { get; }
-    /// <summary>AppRemoveを行う。</summary>
+    /// <summary>RemoveExternalAppを行う。</summary>
     public RelayCommand RemoveExternalAppCommand { get; }
     public RelayCommand MoveExternalAppCommand { get; }
     public RelayCommand BrowseExternalAppCommand { get; }
@@ -422,7 +422,7 @@ public sealed class SettingsViewModel : ObservableObject
         {
             return;
         }
-        AddAppRow(new ExternalApp { Name = IOPath.GetFileNameWithoutExtension(file), Path = file });
+        AddAppRow(new ExternalApp { Name = Path.GetFileNameWithoutExtension(file), Path = file });
     }
 
     private void AddAppRow(ExternalApp app)
@@ -465,7 +465,7 @@ public sealed class SettingsViewModel : ObservableObject
         row.Path = file;
         if (string.IsNullOrWhiteSpace(row.Name))
         {
-            row.Name = IOPath.GetFileNameWithoutExtension(file);
+            row.Name = Path.GetFileNameWithoutExtension(file);
         }
     }
     /// <summary>UserLists を取得する。</summary>
@@ -480,7 +480,7 @@ public sealed class SettingsViewModel : ObservableObject
     }
 
     public RelayCommand AddUserListCommand { get; }
-    /// <summary>UserListRemoveを行う。</summary>
+    /// <summary>RemoveUserListを行う。</summary>
     public RelayCommand RemoveUserListCommand { get; }
     public RelayCommand TestUserListsCommand { get; }
 
@@ -492,7 +492,7 @@ public sealed class SettingsViewModel : ObservableObject
         {
             return;
         }
-        var row = new UserListRow(new UserListDefinition { Name = IOPath.GetFileNameWithoutExtension(file), Path = file });
+        var row = new UserListRow(new UserListDefinition { Name = Path.GetFileNameWithoutExtension(file), Path = file });
         UserLists.Add(row);
         SelectedUserList = row;
         row.Test();
@@ -707,11 +707,11 @@ public sealed class SettingsViewModel : ObservableObject
     }
 
     public RelayCommand AddRigAntCommand { get; }
-    /// <summary>RigAntRemoveを行う。</summary>
+    /// <summary>RemoveRigAntを行う。</summary>
     public RelayCommand RemoveRigAntCommand { get; }
-    /// <summary>RigAntMoveUpを行う。</summary>
+    /// <summary>MoveRigAntUpを行う。</summary>
     public RelayCommand MoveRigAntUpCommand { get; }
-    /// <summary>RigAntMoveDownを行う。</summary>
+    /// <summary>MoveRigAntDownを行う。</summary>
     public RelayCommand MoveRigAntDownCommand { get; }
     public RelayCommand ImportRigAntCommand { get; }
     public RelayCommand ExportRigAntCommand { get; }
@@ -819,8 +819,8 @@ public sealed class SettingsViewModel : ObservableObject
     public bool WatchEnabled { get => _watchEnabled; set => SetProperty(ref _watchEnabled, value); }
     /// <summary>WatchCapacity を取得する。</summary>
     public int WatchCapacity { get; set; }
-    public int WatchMinCapacity => 2000;
-    public int WatchMaxCapacity => 10000;
+    public int WatchMinCapacity => WatchRepository.MinCapacity;
+    public int WatchMaxCapacity => WatchRepository.MaxCapacity;
     /// <summary>WatchSearchOnCallsign を取得する。</summary>
     public bool WatchSearchOnCallsign { get; set; }
 
@@ -829,7 +829,7 @@ public sealed class SettingsViewModel : ObservableObject
     public bool LicenseLookup { get => _licenseLookup; set => SetProperty(ref _licenseLookup, value); }
     /// <summary>LicenseAutoFillQth を取得する。</summary>
     public bool LicenseAutoFillQth { get; set; }
-    public string LicenseCredit => "このサービスは、総務省 電波利用ポータルのWeb-API 機能を利用して取得した情報をもとに作成しているが、サービスの内容は総務省によって保証されたものではない";
+    public string LicenseCredit => QsoEntryViewModel.LicenseCredit;
     /// <summary>LogColumnOptions を取得する。</summary>
     public IReadOnlyList<LogColumnOption> LogColumnOptions { get; }
 
@@ -893,7 +893,7 @@ public sealed class SettingsViewModel : ObservableObject
         // ユーザーリスト - ファイルが指定されている行だけ登録する
         s.UserLists = UserLists.Where(r => !string.IsNullOrWhiteSpace(r.Path)).Select(r => r.Build()).ToList();
         ApplyExtended(s);
-        var apps = ExternalApps.Where(a => a.IsSeparator || !string.IsNullOrWhiteSpace(a.Path)).Take(20).ToList();
+        var apps = ExternalApps.Where(a => a.IsSeparator || !string.IsNullOrWhiteSpace(a.Path)).Take(CommandCatalog.MaxExternalApps).ToList();
         s.ExternalApps = apps.Select(a => a.Build()).ToList();
         s.KeyAssignments =
         [
@@ -1066,12 +1066,12 @@ public sealed class SettingsViewModel : ObservableObject
         ContestEmail = c.Email;
         ContestAddress = c.Address;
         ContestSoapbox = c.Soapbox;
-        EntryLayoutRows = new ObservableCollection<EntryLayoutRow>(HamlogEx.Core.Settings.EntryFieldLayout.Effective(s.EntryLayout)
+        EntryLayoutRows = new ObservableCollection<EntryLayoutRow>(EntryFieldLayout.Effective(s.EntryLayout)
             .Select(f => new EntryLayoutRow(f)));
         ResetEntryLayoutCommand = new RelayCommand(() =>
         {
             EntryLayoutRows.Clear();
-            foreach (var f in HamlogEx.Core.Settings.EntryFieldLayout.Effective(null))
+            foreach (var f in EntryFieldLayout.Effective(null))
             {
                 EntryLayoutRows.Add(new EntryLayoutRow(f));
             }
@@ -1080,7 +1080,7 @@ public sealed class SettingsViewModel : ObservableObject
         AddAlsoSaveToCommand = new RelayCommand(() =>
         {
             var l = LocalizationManager.Instance;
-            var ext = ".hxlog";
+            var ext = LogDatabase.FileExtension;
             var file = _services.Dialogs.OpenFile(l["AlsoSave_Choose"], $"HamlogEx log (*{ext})|*{ext}", mustExist: false);
             // 既に登録済みなら追加しない
             if (file is not null && !AlsoSaveTo.Contains(file, StringComparer.OrdinalIgnoreCase))
@@ -1162,7 +1162,7 @@ public sealed class SettingsViewModel : ObservableObject
         c.Address = (ContestAddress ?? string.Empty).Trim();
         c.Soapbox = (ContestSoapbox ?? string.Empty).Trim();
         var entryLayout = EntryLayoutRows.Select(r => r.Build()).ToList();
-        var defaults = HamlogEx.Core.Settings.EntryFieldLayout.CreateDefault();
+        var defaults = EntryFieldLayout.CreateDefault();
         bool matchesDefault = entryLayout.Count == defaults.Count && entryLayout.All(f => defaults.Any(d =>
             d.Key == f.Key && d.Row == f.Row && d.Order == f.Order && Math.Abs(d.Width - f.Width) < 0.001 && d.Visible == f.Visible));
         s.EntryLayout = matchesDefault ? [] : entryLayout;
@@ -1227,7 +1227,7 @@ public sealed class SettingsViewModel : ObservableObject
                 : l.Format("Callbook_TestOk", info.Callsign, string.Join(" / ",
                     new[] { info.Name, info.Qth, info.Country, info.Grid }.Where(x => x.Length > 0)));
         }
-        catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or Core.Online.CallbookException
+        catch (Exception ex) when (ex is HttpRequestException or Core.Online.CallbookException
             or System.Xml.XmlException or TaskCanceledException or IOException)
         {
             CallbookTestResult = l.Format("Callbook_Failed", ex is TaskCanceledException ? "timeout" : ex.Message);
@@ -1301,15 +1301,15 @@ public sealed class SettingsViewModel : ObservableObject
     public ObservableCollection<string> AlsoSaveTo { get; private set; } = [];
 
     private string? _selectedAlsoSaveTo;
-    /// <summary>AlsoSaveTo を取得・設定する。</summary>
+    /// <summary>SelectedAlsoSaveTo を取得・設定する。</summary>
     public string? SelectedAlsoSaveTo
     {
         get => _selectedAlsoSaveTo;
         set { if (SetProperty(ref _selectedAlsoSaveTo, value)) RemoveAlsoSaveToCommand.RaiseCanExecuteChanged(); }
     }
-    /// <summary>SecondaryLogAddを行う。</summary>
+    /// <summary>AddAlsoSaveToを行う。</summary>
     public RelayCommand AddAlsoSaveToCommand { get; private set; } = null!;
-    /// <summary>SecondaryLogRemoveを行う。</summary>
+    /// <summary>RemoveAlsoSaveToを行う。</summary>
     public RelayCommand RemoveAlsoSaveToCommand { get; private set; } = null!;
 
     //// 機器(キーヤー/ローテーター)
@@ -1329,9 +1329,9 @@ public sealed class SettingsViewModel : ObservableObject
         KeyerCutNumbers = k.CutNumbers;
         // 保存欄は8件固定なので、不足分は空欄で埋め、余分は無いものとして扱う
         CwMessages = new ObservableCollection<KeyerMessageRow>(Enumerable.Range(0, 8)
-            .Select(i => new KeyerMessageRow("F" + (i + 1), i < k.CwMessages.Count ? k.CwMessages[i] : new HamlogEx.Core.Settings.KeyerMessage())));
+            .Select(i => new KeyerMessageRow("F" + (i + 1), i < k.CwMessages.Count ? k.CwMessages[i] : new KeyerMessage())));
         VoiceMessages = new ObservableCollection<KeyerMessageRow>(Enumerable.Range(0, 4)
-            .Select(i => new KeyerMessageRow("V" + (i + 1), i < k.VoiceMessages.Count ? k.VoiceMessages[i] : new HamlogEx.Core.Settings.KeyerMessage())));
+            .Select(i => new KeyerMessageRow("V" + (i + 1), i < k.VoiceMessages.Count ? k.VoiceMessages[i] : new KeyerMessage())));
         AudioDevices = [string.Empty, .. WavePlayer.GetDevices()];
         if (!string.IsNullOrEmpty(k.AudioDevice) && !AudioDevices.Contains(k.AudioDevice))
         {
@@ -1359,7 +1359,7 @@ public sealed class SettingsViewModel : ObservableObject
         ResetCwMessagesCommand = new RelayCommand(() =>
         {
             CwMessages.Clear();
-            var defaults = HamlogEx.Core.Settings.KeyerSettings.CreateDefaultCw();
+            var defaults = KeyerSettings.CreateDefaultCw();
             for (var i = 0; i < 8; i++)
             {
                 CwMessages.Add(new KeyerMessageRow("F" + (i + 1), defaults[i]));
