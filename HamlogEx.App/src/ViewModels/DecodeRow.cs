@@ -1,4 +1,5 @@
 using System.Globalization;
+using HamlogEx.App.Localization;
 using HamlogEx.Core.Dx;
 using HamlogEx.Digital;
 
@@ -34,7 +35,7 @@ public sealed class DecodeRow
     public DxStatus? Status { get; init; }
 
     /// <summary>状態の表示文言。未判定は空。</summary>
-    public string StatusText => Status is { } s ? HamlogEx.App.Localization.LocalizationManager.Instance["DxStatus_" + s] : string.Empty;
+    public string StatusText => Status is { } s ? LocalizationManager.Instance["DxStatus_" + s] : string.Empty;
 
     /// <summary>新規と判定された呼び出しかどうか（ハイライト対象）。</summary>
     public bool IsNew => Status is DxStatus.NewBand or DxStatus.RisingBand or DxStatus.RisingMode

@@ -76,7 +76,7 @@ public sealed class DigitalViewModel : ObservableObject, IAsyncDisposable
     /// <summary>コールサインが選択された (コール履歴へ表示)。</summary>
     public event EventHandler<string>? CallsignSelected;
 
-    public System.Collections.ObjectModel.ObservableCollection<DecodeRow> Decodes { get; } = new();
+    public ObservableCollection<DecodeRow> Decodes { get; } = new();
 
     public AsyncRelayCommand StartStopCommand { get; }
     public RelayCommand ClearCommand { get; }

@@ -238,7 +238,7 @@ public sealed class LogListEditorViewModel : ObservableObject
         var inUse = string.IsNullOrWhiteSpace(file)
             ? current is null
             : current is not null
-              && string.Equals(System.IO.Path.GetFullPath(current), System.IO.Path.GetFullPath(file),
+              && string.Equals(Path.GetFullPath(current), Path.GetFullPath(file),
                   StringComparison.OrdinalIgnoreCase);
 
         var file2 = current ?? L["LogList_NotSaved"];
@@ -403,7 +403,7 @@ public static class LogListExport
 }
 
 /// <summary>ログリストの列クラスを 1 行として編集する行。変更はすぐに定義へ入る。</summary>
-public sealed class LogListColumnRow : Mvvm.ObservableObject
+public sealed class LogListColumnRow : ObservableObject
 {
     private readonly LogListEditorViewModel _owner;
 
@@ -423,12 +423,12 @@ public sealed class LogListColumnRow : Mvvm.ObservableObject
     public bool Mono { get => Model.Mono; set => Set(() => Model.Mono = value); }
     public bool Bold { get => Model.Bold; set => Set(() => Model.Bold = value); }
 
-    private void Set(Action apply, [System.Runtime.CompilerServices.CallerMemberName] string? name = null)
+    private void Set(Action apply, [CallerMemberName] string? name = null)
     {
-        var before = System.Text.Json.JsonSerializer.Serialize(Model);
+        var before = JsonSerializer.Serialize(Model);
         apply();
         OnPropertyChanged(name);
-        if (System.Text.Json.JsonSerializer.Serialize(Model)
+        if (JsonSerializer.Serialize(Model)
             != before)
             _owner.MarkDirty();
     }

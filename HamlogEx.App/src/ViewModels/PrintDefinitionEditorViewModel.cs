@@ -308,9 +308,9 @@ public sealed class PrintDefinitionEditorViewModel : ObservableObject
         {
             Directory.CreateDirectory(AppServices.PrintDefinitionDirectory);
             string name = string.Concat((string.IsNullOrWhiteSpace(Definition.Name) ? "print" : Definition.Name)
-                .Split(System.IO.Path.GetInvalidFileNameChars()));
+                .Split(Path.GetInvalidFileNameChars()));
             path = _services.Dialogs.SaveFile(L["Pd_SaveAs"], Filter,
-                System.IO.Path.Combine(AppServices.PrintDefinitionDirectory, name + PrintDefinition.FileExtension));
+                Path.Combine(AppServices.PrintDefinitionDirectory, name + PrintDefinition.FileExtension));
             if (path is null) return false;
             if (!path.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) path += PrintDefinition.FileExtension;
         }

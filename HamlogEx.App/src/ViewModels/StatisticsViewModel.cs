@@ -16,7 +16,7 @@ public sealed class StatisticsViewModel : ObservableObject
     private readonly LogDatabase _db;
     private readonly AppServices? _services;
     private LocalizedOption<ChartKind> _chartKind;
-    private List<Core.Models.Qso>? _allQsos;
+    private List<Qso>? _allQsos;
     private AreaStatisticsResult? _area;
     private string _areaModes = string.Empty;
     private string _areaSummary = string.Empty;
@@ -61,10 +61,10 @@ public sealed class StatisticsViewModel : ObservableObject
         set { if (value is not null && SetProperty(ref _chartKind, value)) ComputeChart(); }
     }
 
-    private IReadOnlyList<Core.Stats.ChartPoint> _chartPoints = Array.Empty<Core.Stats.ChartPoint>();
+    private IReadOnlyList<ChartPoint> _chartPoints = Array.Empty<ChartPoint>();
 
     /// <summary>棒グラフの系列（localize 済みラベル）。</summary>
-    public IReadOnlyList<Core.Stats.ChartPoint> ChartPoints
+    public IReadOnlyList<ChartPoint> ChartPoints
     {
         get => _chartPoints;
         private set => SetProperty(ref _chartPoints, value);
