@@ -298,14 +298,14 @@ public sealed class DigitalViewModel : ObservableObject, IAsyncDisposable
         }
         if (_udp is not null && _services.Settings.Digital.HighlightInWsjtx)
         {
-            var hasNew = new HashSet<string>(_all.Where(r => r.IsNew).Select(r => r.Call), StringComparer.OrdinalIgnoreCase);
-            var allCalls = new HashSet<string>(_all.Where(r => !r.IsNew && r.Call.Length > 0).Select(r => r.Call), StringComparer.OrdinalIgnoreCase);
+            var newCalls = new HashSet<string>(_all.Where(r => r.IsNew).Select(r => r.Call), StringComparer.OrdinalIgnoreCase);
+            var notNewCalls = new HashSet<string>(_all.Where(r => !r.IsNew && r.Call.Length > 0).Select(r => r.Call), StringComparer.OrdinalIgnoreCase);
             var uncolored = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // 新規でなくなった (ログ済み等) 古いバンドのキーだけ除去 — 着色済みの同一コールが別バンドでまだ新規なら保持・再送しない
             foreach (string key in _highlighted.ToList())
             {
                 string baseCall = key.Split('|')[0];
-                if (hasNew.Contains(baseCall) || !allCalls.Contains(baseCall)) continue;
+                if (newCalls.Contains(baseCall) || !notNewCalls.Contains(baseCall)) continue;
                 _highlighted.Remove(key);
                 if (uncolored.Add(baseCall)) _ = _udp.HighlightAsync(baseCall, null, null);
             }

@@ -241,8 +241,8 @@ public sealed class LogListEditorViewModel : ObservableObject
               && string.Equals(Path.GetFullPath(current), Path.GetFullPath(file),
                   StringComparison.OrdinalIgnoreCase);
 
-        var file2 = current ?? L["LogList_NotSaved"];
-        Status = (inUse ? L.Format("LogList_StatusInUse", file2) : L.Format("LogList_Status", file2))
+        var shownPath = current ?? L["LogList_NotSaved"];
+        Status = (inUse ? L.Format("LogList_StatusInUse", shownPath) : L.Format("LogList_Status", shownPath))
                  + (IsDirty ? "  " + L["LogList_Modified"] : string.Empty);
     }
 

@@ -173,9 +173,9 @@ public sealed class StatisticsViewModel : ObservableObject
     {
         if (_services is null) return;
         var loc = LocalizationManager.Instance;
-        string default_ = Path.GetFileNameWithoutExtension(_db.FilePath) + "_statistics.xlsx";
+        string defaultName = Path.GetFileNameWithoutExtension(_db.FilePath) + "_statistics.xlsx";
         string? path = _services.Dialogs.SaveFile(
-            loc["Area_ExportExcel"], "Excel|*.xlsx", default_);
+            loc["Area_ExportExcel"], "Excel|*.xlsx", defaultName);
         if (path is null) return;
 
         var wb = new XlsxWriter();
