@@ -5,6 +5,7 @@ using HamlogEx.App.Mvvm;
 using HamlogEx.App.Services;
 using HamlogEx.Core.Settings;
 using HamlogEx.Radio;
+using HamlogEx.Radio.Drivers;
 using HamlogEx.Radio.Transports;
 
 namespace HamlogEx.App.ViewModels;
@@ -46,8 +47,6 @@ public sealed class RigSettingsEditor : ObservableObject
         RefreshPorts();
     }
 
-    private const string HamlibRigctldDriverId = "hamlib-rigctld";
-
     public ObservableCollection<string> Ports { get; } = [];
 
     /// <summary>無線機モデル一覧。</summary>
@@ -77,7 +76,7 @@ public sealed class RigSettingsEditor : ObservableObject
             }
 
             // rigctld は TCP で接続するので、選ぶと TCP（ポート 4532）に切り替わる
-            if (value.DriverId == HamlibRigctldDriverId)
+            if (value.DriverId == HamlibRigctldRadio.DriverId)
             {
                 UseTcp = true;
                 TcpPort = 4532;
@@ -95,7 +94,7 @@ public sealed class RigSettingsEditor : ObservableObject
     }
 
     /// <summary>CI-V アドレスの設定が必要な機種か。</summary>
-    public bool IsIcom => RigModel?.DriverId == "icom-civ";
+    public bool IsIcom => RigModel?.DriverId == IcomCivRadio.DriverId;
 
     /// <summary>CI-V アドレス欄の既定値表示（空欄なら既定値を使う）。</summary>
     public string DefaultCivAddress
