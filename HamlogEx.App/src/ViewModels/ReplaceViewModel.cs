@@ -158,8 +158,7 @@ public sealed class ReplaceViewModel : ObservableObject
             {
                 var backupPath = Path.Combine(_services.BackupFolder,
                     $"HamlogEx_BeforeReplace_{DateTime.Now:yyyyMMdd_HHmmss}.zip");
-                var db = _database;
-                await Task.Run(() => BackupService.Create(backupPath, _services.CreateBackupSource(db)));
+                await Task.Run(() => BackupService.Create(backupPath, _services.CreateBackupSource(_database)));
             }
             var changes = rows.Select(r => r.Change).ToList();
             var originals = changes.Select(c => c.Qso).Distinct().ToDictionary(q => q, q => q.Clone());

@@ -26,7 +26,7 @@ public sealed class SpotRow
     /// <summary>新規 (要対応) を示す状態文言。</summary>
     public string StatusText => Status is DxStatus.NewBand or DxStatus.RisingBand or DxStatus.RisingMode
         or DxStatus.NewEntity or DxStatus.NewGrid
-        ? LocalizationManager.Instance["DxStatus_" + Status!.Value.ToString()]
+        ? LocalizationManager.Instance["DxStatus_" + Status.Value]
         : string.Empty;
 
     /// <summary>新規スポットか。</summary>
