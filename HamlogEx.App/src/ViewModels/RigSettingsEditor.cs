@@ -10,7 +10,7 @@ using HamlogEx.Radio.Transports;
 
 namespace HamlogEx.App.ViewModels;
 
-/// <summary>特定運用設定の無線機 1 件分の編集状態。</summary>
+/// <summary>設定画面の無線機 1 件分の編集状態。</summary>
 public sealed class RigSettingsEditor : ObservableObject
 {
     private readonly AppServices _services;
