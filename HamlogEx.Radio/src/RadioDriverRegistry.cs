@@ -91,22 +91,22 @@ public sealed class RadioDriverRegistry
     private void RegisterBuiltIns()
     {
         Register(new DelegateRadioDriverFactory(
-            "icom-civ", "ICOM CI-V",
+            Drivers.IcomCivRadio.DriverId, "ICOM CI-V",
             (m, t) => new Drivers.IcomCivRadio(m, t), BuiltInModels.Icom));
         Register(new DelegateRadioDriverFactory(
-            "yaesu-newcat", "YAESU CAT (new)",
+            Drivers.YaesuNewCatRadio.DriverId, "YAESU CAT (new)",
             (m, t) => new Drivers.YaesuNewCatRadio(m, t), BuiltInModels.YaesuNew));
         Register(new DelegateRadioDriverFactory(
-            "yaesu-legacy", "YAESU CAT (5-byte legacy)",
+            Drivers.YaesuLegacyCatRadio.DriverId, "YAESU CAT (5-byte legacy)",
             (m, t) => new Drivers.YaesuLegacyCatRadio(m, t), BuiltInModels.YaesuLegacy));
         Register(new DelegateRadioDriverFactory(
-            "kenwood", "KENWOOD / Elecraft",
+            Drivers.KenwoodRadio.DriverId, "KENWOOD / Elecraft",
             (m, t) => new Drivers.KenwoodRadio(m, t), BuiltInModels.Kenwood));
         Register(new DelegateRadioDriverFactory(
-            "jrc-jst", "JRC JST",
+            Drivers.JrcJstRadio.DriverId, "JRC JST",
             (m, t) => new Drivers.JrcJstRadio(m, t), BuiltInModels.Jrc));
         Register(new DelegateRadioDriverFactory(
-            "hamlib-rigctld", "Hamlib rigctld (TCP)",
+            Drivers.HamlibRigctldRadio.DriverId, "Hamlib rigctld (TCP)",
             (m, t) => new Drivers.HamlibRigctldRadio(m, t), BuiltInModels.Hamlib));
     }
 }
@@ -115,29 +115,29 @@ public sealed class RadioDriverRegistry
 internal static class BuiltInModels
 {
     private static RadioModelInfo MakeIcom(string model, string civ, int baud = 19200)
-        => RadioModelInfo.Create("ICOM", model, "icom-civ", baud, ("civAddress", civ));
+        => RadioModelInfo.Create("ICOM", model, Drivers.IcomCivRadio.DriverId, baud, ("civAddress", civ));
 
     private static RadioModelInfo MakeYaesu(string model, int baud = 38400, int digits = 9, string? modeE = null)
         => modeE is null
-            ? RadioModelInfo.Create("YAESU", model, "yaesu-newcat", baud, ("freqDigits", digits.ToString(System.Globalization.CultureInfo.InvariantCulture)))
-            : RadioModelInfo.Create("YAESU", model, "yaesu-newcat", baud,
+            ? RadioModelInfo.Create("YAESU", model, Drivers.YaesuNewCatRadio.DriverId, baud, ("freqDigits", digits.ToString(System.Globalization.CultureInfo.InvariantCulture)))
+            : RadioModelInfo.Create("YAESU", model, Drivers.YaesuNewCatRadio.DriverId, baud,
                 ("freqDigits", digits.ToString(System.Globalization.CultureInfo.InvariantCulture)), ("modeE", modeE));
 
     private static RadioModelInfo MakeYaesuLegacy(string model)
     {
-        var m = RadioModelInfo.Create("YAESU", model, "yaesu-legacy", 4800);
+        var m = RadioModelInfo.Create("YAESU", model, Drivers.YaesuLegacyCatRadio.DriverId, 4800);
         m.DefaultStopBits = 2;
         return m;
     }
 
     private static RadioModelInfo MakeKenwood(string model, int baud = 9600, string manufacturer = "KENWOOD")
-        => RadioModelInfo.Create(manufacturer, model, "kenwood", baud);
+        => RadioModelInfo.Create(manufacturer, model, Drivers.KenwoodRadio.DriverId, baud);
 
     public static readonly RadioModelInfo[] Icom =
     [
         MakeIcom("IC-7300", "94", 19200),
         MakeIcom("IC-705", "A4", 19200),
-        RadioModelInfo.Create("ICOM", "IC-905", "icom-civ", 19200, ("civAddress", "AC"), ("freqBytes", "6")),
+        RadioModelInfo.Create("ICOM", "IC-905", Drivers.IcomCivRadio.DriverId, 19200, ("civAddress", "AC"), ("freqBytes", "6")),
         MakeIcom("IC-9700", "A2", 19200),
         MakeIcom("IC-7610", "98", 19200),
         MakeIcom("IC-7760", "B2", 19200),
@@ -187,10 +187,10 @@ internal static class BuiltInModels
 
     public static readonly RadioModelInfo[] Kenwood =
     [
-        RadioModelInfo.Create("KENWOOD", "TS-990S", "kenwood", 115200, ("modeCommand", "OM0")),
-        RadioModelInfo.Create("KENWOOD", "TS-890S", "kenwood", 115200, ("dataCommand", "DA")),
-        RadioModelInfo.Create("KENWOOD", "TS-590SG", "kenwood", 115200, ("dataCommand", "DA")),
-        RadioModelInfo.Create("KENWOOD", "TS-590S", "kenwood", 115200, ("dataCommand", "DA")),
+        RadioModelInfo.Create("KENWOOD", "TS-990S", Drivers.KenwoodRadio.DriverId, 115200, ("modeCommand", "OM0")),
+        RadioModelInfo.Create("KENWOOD", "TS-890S", Drivers.KenwoodRadio.DriverId, 115200, ("dataCommand", "DA")),
+        RadioModelInfo.Create("KENWOOD", "TS-590SG", Drivers.KenwoodRadio.DriverId, 115200, ("dataCommand", "DA")),
+        RadioModelInfo.Create("KENWOOD", "TS-590S", Drivers.KenwoodRadio.DriverId, 115200, ("dataCommand", "DA")),
         MakeKenwood("TS-480", 9600, "KENWOOD"),
         MakeKenwood("TS-2000", 9600, "KENWOOD"),
         MakeKenwood("TS-570", 9600, "KENWOOD"),
@@ -201,11 +201,11 @@ internal static class BuiltInModels
         MakeKenwood("KX2", 38400, "Elecraft"),
     ];
 
-    public static readonly RadioModelInfo[] Hamlib = [RadioModelInfo.Create("Hamlib", "rigctld (TCP 4532)", "hamlib-rigctld", 0)];
+    public static readonly RadioModelInfo[] Hamlib = [RadioModelInfo.Create("Hamlib", "rigctld (TCP 4532)", Drivers.HamlibRigctldRadio.DriverId, 0)];
 
     public static readonly RadioModelInfo[] Jrc =
     [
-        RadioModelInfo.Create("JRC", "JST-245", "jrc-jst", 4800),
-        RadioModelInfo.Create("JRC", "JST-145", "jrc-jst", 4800),
+        RadioModelInfo.Create("JRC", "JST-245", Drivers.JrcJstRadio.DriverId, 4800),
+        RadioModelInfo.Create("JRC", "JST-145", Drivers.JrcJstRadio.DriverId, 4800),
     ];
 }
