@@ -75,7 +75,7 @@ public sealed class RadioDriverRegistry
                 }
                 catch (Exception ex)
                 {
-                    _loadErrors.Add($"{Path.GetFileName(dll)} ({type.FullName}): {(ex is System.Reflection.TargetInvocationException { InnerException: { } inner } ? inner : ex).Message}");
+                    _loadErrors.Add($"{Path.GetFileName(dll)} ({type.FullName}): {(ex is TargetInvocationException { InnerException: { } inner } ? inner : ex).Message}");
                 }
             }
         }

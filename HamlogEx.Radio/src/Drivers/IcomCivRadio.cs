@@ -85,7 +85,7 @@ public sealed class IcomCivRadio : RadioBase, IRadioTransmit
         => ExclusiveAsync(async ct =>
         {
             var reply = await TransactAsync(
-                    [(byte)0x1C, 0x00, (byte)(transmit ? 0x01 : 0x00)], Ok, ct)
+                    [0x1C, 0x00, (byte)(transmit ? 0x01 : 0x00)], Ok, ct)
                 .ConfigureAwait(false);
             EnsureOk(reply);
         }, cancellationToken);

@@ -52,7 +52,7 @@ public sealed class TcpCatTransport : CatTransportBase
         _readCts = new CancellationTokenSource();
 
         // Fire-and-forget reader loop; ends when the socket closes or Close() is called.
-        _ = Task.Run(() => ReadLoopAsync(_stream!, _readCts!.Token));
+        _ = Task.Run(() => ReadLoopAsync(_stream, _readCts.Token));
     }
 
     private async Task ReadLoopAsync(NetworkStream stream, CancellationToken ct)
