@@ -150,7 +150,7 @@ public sealed class IcomCivRadio : RadioBase, IRadioTransmit
             // Ignore our own echo on a shared single-wire bus.
             if (from == _controllerAddress) continue;
 
-            // AI push from the radio (broadcast) — update cache and keep waiting for the reply.
+            // AI push from the radio (broadcast) — report it and keep waiting for the reply.
             if (to == 0x00 && from == _radioAddress)
             {
                 HandleTransceive(msg);
