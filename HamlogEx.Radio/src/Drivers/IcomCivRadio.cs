@@ -85,7 +85,7 @@ public sealed class IcomCivRadio : RadioBase, IRadioTransmit
         => ExclusiveAsync(async ct =>
         {
             var reply = await TransactAsync(
-                    [(byte)0x1C, 0x00, (byte)(transmit ? 0x01 : 0x00)], Ok, ct)
+                    [0x1C, 0x00, (byte)(transmit ? 0x01 : 0x00)], Ok, ct)
                 .ConfigureAwait(false);
             EnsureOk(reply);
         }, cancellationToken);
@@ -150,7 +150,7 @@ public sealed class IcomCivRadio : RadioBase, IRadioTransmit
             // Ignore our own echo on a shared single-wire bus.
             if (from == _controllerAddress) continue;
 
-            // AI push from the radio (broadcast) — update cache and keep waiting for the reply.
+            // AI push from the radio (broadcast) — report it and keep waiting for the reply.
             if (to == 0x00 && from == _radioAddress)
             {
                 HandleTransceive(msg);
