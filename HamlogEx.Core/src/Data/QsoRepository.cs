@@ -515,7 +515,7 @@ public sealed class QsoRepository
     /// <summary>Returns the per-station QSO history for a base callsign, newest first.</summary>
     public List<Qso> FindHistory(string callsign, int limit = 100)
     {
-        var baseCall = HamlogEx.Core.Models.CallsignHelper.GetBaseCallsign(callsign);
+        var baseCall = CallsignHelper.GetBaseCallsign(callsign);
         if (baseCall.Length == 0) return new List<Qso>();
         lock (_db.SyncRoot)
         {
@@ -537,7 +537,7 @@ public sealed class QsoRepository
         {
             using var cmd = _db.CreateCommand(
                 "SELECT COUNT(*) FROM qso WHERE base_callsign=@b AND band=@band AND mode=@mode AND id<>@id;");
-            cmd.AddParameter("@b", HamlogEx.Core.Models.CallsignHelper.GetBaseCallsign(callsign));
+            cmd.AddParameter("@b", CallsignHelper.GetBaseCallsign(callsign));
             cmd.AddParameter("@band", band);
             cmd.AddParameter("@mode", mode?.ToUpperInvariant() ?? string.Empty);
             cmd.AddParameter("@id", excludeId);
@@ -562,7 +562,7 @@ public sealed class QsoRepository
             var sql = new StringBuilder(
                 "SELECT COUNT(*) FROM qso WHERE base_callsign=@b AND contest_id=@c AND band=@band AND id<>@id");
             using var cmd = _db.CreateCommand(string.Empty);
-            cmd.AddParameter("@b", HamlogEx.Core.Models.CallsignHelper.GetBaseCallsign(callsign));
+            cmd.AddParameter("@b", CallsignHelper.GetBaseCallsign(callsign));
             cmd.AddParameter("@c", contestId.Trim().ToUpperInvariant());
             cmd.AddParameter("@band", band);
             cmd.AddParameter("@id", excludeId);
@@ -761,7 +761,7 @@ public sealed class QsoRepository
                 // entry matches both the literal entry and its base call.
                 where.Add("(callsign LIKE @call ESCAPE '\\' OR base_callsign=@callBase)");
                 cmd.AddParameter("@call", EscapeLike(c) + "%");
-                cmd.AddParameter("@callBase", HamlogEx.Core.Models.CallsignHelper.GetBaseCallsign(c));
+                cmd.AddParameter("@callBase", CallsignHelper.GetBaseCallsign(c));
             }
         }
 

@@ -185,7 +185,7 @@ public sealed class WatchRepository
                 GridLocator = reader.GetStringOrEmpty(10),
                 Remarks = reader.GetStringOrEmpty(11)
             };
-            if (decimal.TryParse(reader.GetStringOrEmpty(3), System.Globalization.NumberStyles.Float,
+            if (decimal.TryParse(reader.GetStringOrEmpty(3), NumberStyles.Float,
                     CultureInfo.InvariantCulture, out decimal f))
             {
                 e.FrequencyMHz = f;

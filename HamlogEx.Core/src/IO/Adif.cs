@@ -112,7 +112,7 @@ public static class Adif
     }
 
     /// <summary>ADIF のフィールドを1つ書く（値は指定エンコーディング上のバイト長で記録する）。</summary>
-    public static void WriteField(System.IO.TextWriter w, Encoding encoding, string name, string? value)
+    public static void WriteField(TextWriter w, Encoding encoding, string name, string? value)
     {
         if (string.IsNullOrEmpty(value)) return; // 値が空白のフィールドは記録しない
         w.Write('<');

@@ -11,7 +11,7 @@ public static class AppPaths
             var value = Environment.GetEnvironmentVariable(DataDirectoryVariable);
             if (string.IsNullOrWhiteSpace(value)) return null;
             try { return Path.GetFullPath(value.Trim()); }
-            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or System.IO.PathTooLongException) { return null; }
+            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException) { return null; }
         }
     }
 

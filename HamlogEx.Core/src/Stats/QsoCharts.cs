@@ -42,7 +42,7 @@ public static class QsoCharts
             }
             case ChartKind.Band:
             {
-                var order = Models.BandPlan.BandNames.Select((n, i) => (n, i))
+                var order = BandPlan.BandNames.Select((n, i) => (n, i))
                     .ToDictionary(x => x.n, x => x.i, StringComparer.OrdinalIgnoreCase);
                 return list.Where(q => q.Band.Length > 0)
                     .GroupBy(q => q.Band, StringComparer.OrdinalIgnoreCase)
