@@ -330,7 +330,7 @@ public sealed class QsoRepository
     /// area-code name: the first value counts QSOs with an empty QTH, the second those whose
     /// non-empty QTH differs from that name. Mirrors <see cref="FillQthFromAreaCodes"/>.
     /// </summary>
-    public (int Overwritable, int Consistent) CountQthFromAreaCodes()
+    public (int Empty, int Differing) CountQthFromAreaCodes()
     {
         const string sql =
             "SELECT\n" +
@@ -343,9 +343,9 @@ public sealed class QsoRepository
             using var cmd = _db.CreateCommand(sql);
             using var r = cmd.ExecuteReader();
             if (!r.Read()) return (0, 0);
-            var ow = r.IsDBNull(0) ? 0 : Convert.ToInt32(r.GetValue(0), CultureInfo.InvariantCulture);
-            var cn = r.IsDBNull(1) ? 0 : Convert.ToInt32(r.GetValue(1), CultureInfo.InvariantCulture);
-            return (ow, cn);
+            var empty = r.IsDBNull(0) ? 0 : Convert.ToInt32(r.GetValue(0), CultureInfo.InvariantCulture);
+            var differing = r.IsDBNull(1) ? 0 : Convert.ToInt32(r.GetValue(1), CultureInfo.InvariantCulture);
+            return (empty, differing);
         }
     }
 
@@ -641,7 +641,7 @@ public sealed class QsoRepository
     }
 
     /// <summary>Counts QSOs and distinct base callsigns logged at/after <paramref name="fromUtc"/>.</summary>
-    public (int Callsigns, int Stations) CountSince(DateTime fromUtc)
+    public (int Qsos, int Stations) CountSince(DateTime fromUtc)
     {
         lock (_db.SyncRoot)
         {
