@@ -70,7 +70,7 @@ public sealed class QsoRepository
         IProgress<int>? progress = null, CancellationToken cancellationToken = default)
     {
         var total = 0;
-        var committedIds = new List<Qso>();
+        var committedQsos = new List<Qso>();
         try
         {
             foreach (var batch in qsos.Chunk(Math.Max(1, batchSize)))
@@ -96,7 +96,7 @@ public sealed class QsoRepository
                         throw;
                     }
                 }
-                committedIds.AddRange(batchInserted);
+                committedQsos.AddRange(batchInserted);
                 total += batchInserted.Count;
                 progress?.Report(total);
             }
@@ -104,14 +104,14 @@ public sealed class QsoRepository
         catch
         {
             // Compensating DELETE so a partially-imported run is fully undone.
-            if (committedIds.Count > 0)
+            if (committedQsos.Count > 0)
             {
                 try
                 {
                     lock (_db.SyncRoot)
                     {
                         using var tx = _db.BeginTransaction();
-                        foreach (var idChunk in committedIds.Select(q => q.Id).Chunk(DefaultInsertBatch))
+                        foreach (var idChunk in committedQsos.Select(q => q.Id).Chunk(DefaultInsertBatch))
                         {
                             using var cmd = _db.CreateCommand(
                                 $"DELETE FROM qso WHERE id IN ({string.Join(",", idChunk.Select(i => i.ToString(CultureInfo.InvariantCulture)))});");
@@ -120,7 +120,7 @@ public sealed class QsoRepository
                         }
                         tx.Commit();
                     }
-                    foreach (var q in committedIds) q.Id = 0;
+                    foreach (var q in committedQsos) q.Id = 0;
                 }
                 catch (Exception rollbackEx) when (rollbackEx is DbException or InvalidOperationException)
                 {
