@@ -95,10 +95,10 @@ public sealed class AreaCodeRepository
 
         // データ行がすべて 6 列以上なら新形式。旧形式（5 列）のファイルでは、
         // 欠けている kind・deleted を既存の値のまま残す。
-        bool six = all
+        bool sixColumns = all
             .Where(l => !string.IsNullOrWhiteSpace(l) && !l.StartsWith('#'))
             .All(l => CsvParser.ParseLine(l).Count >= 6);
-        return Upsert(ParseCsv(all), addOnly: false, keepMissingDetails: !six);
+        return Upsert(ParseCsv(all), addOnly: false, keepMissingDetails: !sixColumns);
     }
 
     /// <summary>市区町村コード（JCC/JCG）の CSV 行を読む。#始まり・空行・欠損は無視する。
