@@ -27,7 +27,7 @@ public sealed record DxEntity(
     bool IsWaeOnly)
 {
     /// <summary>
-    /// Gets the lookup key used by <see cref="DxEntityDatabase"/>.
+    /// Gets the lookup key used by <see cref="CtyDatabase"/>.
     /// </summary>
     /// <remarks>
     /// WAE-only entities are stored with a leading <c>*</c>.
