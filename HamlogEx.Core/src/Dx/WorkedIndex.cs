@@ -82,15 +82,15 @@ public sealed class WorkedIndex
         band ??= string.Empty;
         lock (_lock)
         {
-            bool n(string k) => !_worked.Contains(k);
+            bool isNew(string k) => !_worked.Contains(k);
             DxStatus status;
             // An exact match of callsign × band × mode = Dupe takes precedence.
             if (cs.Length > 0 && _worked.Contains($"CBM|{cs}|{band}|{mode?.ToUpperInvariant()}")) status = DxStatus.Dupe;
-            else if (ent.Length > 0 && n("E|" + ent)) status = DxStatus.NewEntity;
-            else if (ent.Length > 0 && band.Length > 0 && n("EB|" + ent + "|" + band)) status = DxStatus.NewBand;
-            else if (ent.Length > 0 && cat.Length > 0 && n("EM|" + ent + "|" + cat)) status = DxStatus.NewMode;
-            else if (ent.Length > 0 && band.Length > 0 && cat.Length > 0 && n($"EBM|{ent}|{band}|{cat}")) status = DxStatus.NewSlot;
-            else if (cs.Length > 0 && n("C|" + cs)) status = ent.Length > 0 ? DxStatus.NewCallNewEntity : DxStatus.NewCallsign;
+            else if (ent.Length > 0 && isNew("E|" + ent)) status = DxStatus.NewEntity;
+            else if (ent.Length > 0 && band.Length > 0 && isNew("EB|" + ent + "|" + band)) status = DxStatus.NewBand;
+            else if (ent.Length > 0 && cat.Length > 0 && isNew("EM|" + ent + "|" + cat)) status = DxStatus.NewMode;
+            else if (ent.Length > 0 && band.Length > 0 && cat.Length > 0 && isNew($"EBM|{ent}|{band}|{cat}")) status = DxStatus.NewSlot;
+            else if (cs.Length > 0 && isNew("C|" + cs)) status = ent.Length > 0 ? DxStatus.NewCallNewEntity : DxStatus.NewCallsign;
             else if (cs.Length > 0) status = DxStatus.WorkedBefore;
             else status = DxStatus.Unknown;
             return new DxEvaluation(
