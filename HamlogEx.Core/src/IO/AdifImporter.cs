@@ -70,15 +70,15 @@ public sealed class AdifImporter : IQsoImporter
     {
         string Get(string key) => r.TryGetValue(key, out string? v) ? v.Trim() : string.Empty;
 
-        string? call = Get("CALL");
+        string call = Get("CALL");
         if (string.IsNullOrWhiteSpace(call)) { warnings.Add(new ImportMessage(recordNo, "CALL is missing.")); return null; }
 
-        string? date = Get("QSO_DATE");
+        string date = Get("QSO_DATE");
         if (!DateTime.TryParseExact(date, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day))
         { warnings.Add(new ImportMessage(recordNo, "Invalid QSO_DATE: " + date)); return null; }
 
         // TIME_ON は HHmm または HHmmss（不正値は 00:00:00 扱い: Perl 互換）
-        string? time = Get("TIME_ON");
+        string time = Get("TIME_ON");
         TimeSpan tod = TimeSpan.Zero;
         if (!string.IsNullOrEmpty(time))
         {
@@ -99,7 +99,7 @@ public sealed class AdifImporter : IQsoImporter
 
         var q = new Qso
         {
-            Callsign = call!,
+            Callsign = call,
             StartUtc = DateTime.SpecifyKind(day + tod, DateTimeKind.Utc),
             RstSent = Get("RST_SENT"),
             RstReceived = Get("RST_RCVD"),
@@ -155,10 +155,10 @@ public sealed class AdifImporter : IQsoImporter
         if (int.TryParse(Get("ITUZ"), NumberStyles.None, CultureInfo.InvariantCulture, out int ituz)) q.ItuZone = ituz;
 
         // band/frequency (FREQ: MHz per ADIF)
-        string? bandText = Get("BAND");
+        string bandText = Get("BAND");
         var band = BandPlan.FindByName(bandText);
         if (band is not null) q.Band = band.Name;
-        else if (bandText?.Trim().Length > 0) q.Band = bandText.Trim().ToLowerInvariant();
+        else if (bandText.Trim().Length > 0) q.Band = bandText.Trim().ToLowerInvariant();
         if (decimal.TryParse(Get("FREQ"), NumberStyles.Float, CultureInfo.InvariantCulture, out decimal freq)) q.FrequencyMHz = freq;
         else if (band is not null) q.FrequencyMHz = band.NominalMHz;
 
