@@ -24,7 +24,7 @@ public static class QsoCharts
                 int min = byYear.Keys.Min(), max = byYear.Keys.Max();
                 return Enumerable.Range(min, max - min + 1)
                     .Select(y => byYear.TryGetValue(y, out var qs)
-                        ? It(y.ToString(System.Globalization.CultureInfo.InvariantCulture), qs)
+                        ? ToPoint(y.ToString(System.Globalization.CultureInfo.InvariantCulture), qs)
                         : new ChartPoint(y.ToString(System.Globalization.CultureInfo.InvariantCulture), 0, 0))
                     .ToList();
             }
@@ -37,7 +37,7 @@ public static class QsoCharts
                 var byMonth = list.GroupBy(q => { var t = toDisplay(q.StartUtc); return new DateTime(t.Year, t.Month, 1); })
                                    .ToDictionary(g => g.Key, g => g.ToList());
                 return months.Select(m => byMonth.TryGetValue(m, out var qs)
-                    ? It(m.ToString("yy/MM", System.Globalization.CultureInfo.InvariantCulture), qs)
+                    ? ToPoint(m.ToString("yy/MM", System.Globalization.CultureInfo.InvariantCulture), qs)
                     : new ChartPoint(m.ToString("yy/MM", System.Globalization.CultureInfo.InvariantCulture), 0, 0)).ToList();
             }
             case ChartKind.Band:
@@ -48,7 +48,7 @@ public static class QsoCharts
                     .GroupBy(q => q.Band, StringComparer.OrdinalIgnoreCase)
                     .OrderBy(g => order.TryGetValue(g.Key, out int i) ? i : int.MaxValue)
                     .ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
-                    .Select(g => It(g.Key, g)).ToList();
+                    .Select(g => ToPoint(g.Key, g)).ToList();
             }
             case ChartKind.Mode:
             {
@@ -57,8 +57,8 @@ public static class QsoCharts
                     .OrderByDescending(g => g.Count())
                     .ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
                     .ToList();
-                var points = groups.Take(12).Select(g => It(g.Key, g)).ToList();
-                if (groups.Count > 12) points.Add(It(otherLabel, groups.Skip(12).SelectMany(g => g)));
+                var points = groups.Take(12).Select(g => ToPoint(g.Key, g)).ToList();
+                if (groups.Count > 12) points.Add(ToPoint(otherLabel, groups.Skip(12).SelectMany(g => g)));
                 return points;
             }
             case ChartKind.Hour:
@@ -67,7 +67,7 @@ public static class QsoCharts
                                   .ToDictionary(g => g.Key, g => g.ToList());
                 return Enumerable.Range(0, 24)
                     .Select(h => byHour.TryGetValue(h, out var qs)
-                        ? It(h.ToString("00", System.Globalization.CultureInfo.InvariantCulture), qs)
+                        ? ToPoint(h.ToString("00", System.Globalization.CultureInfo.InvariantCulture), qs)
                         : new ChartPoint(h.ToString("00", System.Globalization.CultureInfo.InvariantCulture), 0, 0))
                     .ToList();
             }
@@ -77,12 +77,12 @@ public static class QsoCharts
                 return list.Where(q => q.Continent.Length > 0)
                     .GroupBy(q => q.Continent, StringComparer.OrdinalIgnoreCase)
                     .OrderBy(g => { int i = Array.IndexOf(order, g.Key.ToUpperInvariant()); return i >= 0 ? i : 99; })
-                    .Select(g => It(g.Key, g)).ToList();
+                    .Select(g => ToPoint(g.Key, g)).ToList();
             }
         }
     }
 
-    internal static ChartPoint It(string label, IEnumerable<Qso> g)
+    internal static ChartPoint ToPoint(string label, IEnumerable<Qso> g)
     {
         var list = g as ICollection<Qso> ?? g.ToList();
         return new ChartPoint(label, list.Count,
