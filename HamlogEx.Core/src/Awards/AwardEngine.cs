@@ -173,7 +173,7 @@ public static class AwardEngine
 
         var bandOrder = BandPlan.BandNames.ToList();
         string[] categories = ["CW", "PHONE", "DIGI"];
-        var result = new AwardResult
+        return new AwardResult
         {
             Award = award,
             Entities = entities.Values
@@ -189,7 +189,6 @@ public static class AwardEngine
                 : categories,
             QsoCount = counted,
         };
-        return result;
     }
 
     private static void Upgrade(Dictionary<string, char> map, string key, bool confirmed)
