@@ -62,7 +62,7 @@ public static partial class ContestHelper
             "CW" => "CW",
             "FM" => "FM",
             "RTTY" => "RY",
-            var m when Dx.ModeCategory.Of(m) == "PHONE" => "PH",
+            var m when Dx.ModeCategory.Of(m) == Dx.ModeCategory.Phone => "PH",
             _ => "DG",
         };
 

@@ -128,7 +128,7 @@ public static class JarlElog
         string theRst = (rst ?? string.Empty).Trim();
         var parts = theExchange.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         int rstDigits = string.IsNullOrWhiteSpace(mode) ? 0
-            : ModeCategory.Of(mode.Trim().ToUpperInvariant()) == "PHONE" ? 2 : 3;
+            : ModeCategory.Of(mode.Trim().ToUpperInvariant()) == ModeCategory.Phone ? 2 : 3;
 
         if (parts.Length >= 2 && IsRst(parts[0]))
         {
