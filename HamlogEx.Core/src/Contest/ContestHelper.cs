@@ -33,7 +33,7 @@ public static partial class ContestHelper
     /// </summary>
     public static string SerialOf(string? exchange)
     {
-        var nums = Enumerable.ToList(Enumerable.Select(Digits().Matches(exchange ?? string.Empty), m => m.Value));
+        var nums = Digits().Matches(exchange ?? string.Empty).Select(m => m.Value).ToList();
         if (nums.Count == 0) return string.Empty;
         var pick = (nums.Count > 1 && Rst().IsMatch(nums[0])) ? nums[1] : nums[0];
         return pick.TrimStart('0').PadLeft(1, '0');
