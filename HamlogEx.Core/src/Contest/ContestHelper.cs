@@ -103,29 +103,29 @@ public static partial class ContestHelper
     {
         var mine = myCallsign.Trim().ToUpperInvariant();
         // CRLF: el estándar Cabrillo exige fin de línea CR LF.
-        void om(string tag, string? value)
+        void writeTag(string tag, string? value)
         {
             if (!string.IsNullOrWhiteSpace(value)) w.Write($"{tag}: {value.Trim()}\r\n");
         }
         w.Write("START-OF-LOG: 3.0\r\n");
-        om("CONTEST", s.ContestId);
-        om("CALLSIGN", mine);
-        om("CATEGORY-OPERATOR", s.CategoryOperator);
-        om("CATEGORY-BAND", s.CategoryBand);
-        om("CATEGORY-MODE", s.CategoryMode);
-        om("CATEGORY-POWER", s.CategoryPower);
-        om("CATEGORY-STATION", s.CategoryStation);
-        om("CATEGORY-TRANSMITTER", s.CategoryTransmitter);
-        om("CLUB", s.Club);
-        om("CREATED-BY", createdBy);
-        om("NAME", myName);
+        writeTag("CONTEST", s.ContestId);
+        writeTag("CALLSIGN", mine);
+        writeTag("CATEGORY-OPERATOR", s.CategoryOperator);
+        writeTag("CATEGORY-BAND", s.CategoryBand);
+        writeTag("CATEGORY-MODE", s.CategoryMode);
+        writeTag("CATEGORY-POWER", s.CategoryPower);
+        writeTag("CATEGORY-STATION", s.CategoryStation);
+        writeTag("CATEGORY-TRANSMITTER", s.CategoryTransmitter);
+        writeTag("CLUB", s.Club);
+        writeTag("CREATED-BY", createdBy);
+        writeTag("NAME", myName);
         foreach (var line in (s.Address ?? string.Empty).Split('\n').Select(l => l.Trim())
             .Where(l => l.Length > 0).Take(6))
-            om("ADDRESS", line);
-        om("EMAIL", s.Email);
-        om("OPERATORS", s.Operators);
+            writeTag("ADDRESS", line);
+        writeTag("EMAIL", s.Email);
+        writeTag("OPERATORS", s.Operators);
         foreach (var ln in (s.Soapbox ?? string.Empty).Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0))
-            om("SOAPBOX", ln);
+            writeTag("SOAPBOX", ln);
 
         // Campos Cabrillo rellenados a anchos fijos (frecuencia 5, indicativos 13, intercambio 3 + 6)
         // para que las columnas queden alineadas.
