@@ -82,14 +82,14 @@ public static class JarlElog
             ModeText(q.Mode).PadRight(4),
             call.PadRight(12),
             sent.rst.PadRight(3),
-            sent.n.PadRight(7),
+            sent.number.PadRight(7),
             rcvd.rst.PadRight(3),
-            rcvd.n
+            rcvd.number
         }).TrimEnd();
     }
 
     // 番号が空または RST と同じなら通番を使う。それも空なら "-"。
-    private static string Nref(string n, string theRst, string serial)
+    private static string NumberOrSerial(string n, string theRst, string serial)
     {
         if (string.IsNullOrEmpty(n) || n == theRst) n = serial.Trim();
         return n.Length == 0 ? "-" : n;
@@ -122,7 +122,7 @@ public static class JarlElog
     /// 交換を RST と番号に分離する。
     /// 交換に RST が無いときは <paramref name="rst"/> を使い、番号が空なら通番で補う。
     /// </summary>
-    public static (string rst, string n) SplitExchange(string? exchange, string? rst, string? serial, string? mode = null)
+    public static (string rst, string number) SplitExchange(string? exchange, string? rst, string? serial, string? mode = null)
     {
         string theExchange = (exchange ?? string.Empty).Trim().ToUpperInvariant();
         string theRst = (rst ?? string.Empty).Trim();
@@ -137,7 +137,7 @@ public static class JarlElog
             bool theRstConsistent = parts[0] == theRst
                 || ((rstDigits == 0 || parts[0].Length == rstDigits)
                     && !(number.Length == 1 && char.IsLetter(number[0])));
-            if (theRstConsistent) return (parts[0], Nref(number, parts[0], serial ?? string.Empty));
+            if (theRstConsistent) return (parts[0], NumberOrSerial(number, parts[0], serial ?? string.Empty));
         }
 
         string n = string.Concat(parts);
@@ -146,7 +146,7 @@ public static class JarlElog
         // 交換が通番と一致する数字だけのときは、そのまま番号として扱う
         if (n.Length > 0 && n.Length <= 4 && n.All(char.IsAsciiDigit) && !string.IsNullOrWhiteSpace(serialT))
         {
-            if (n.TrimStart('0') == serialT.TrimStart('0')) return (theRst.Length == 0 ? "-" : theRst, Nref(n, theRst, serialT));
+            if (n.TrimStart('0') == serialT.TrimStart('0')) return (theRst.Length == 0 ? "-" : theRst, NumberOrSerial(n, theRst, serialT));
         }
 
         if (theRst.Length > 0 && n.Length > theRst.Length && n.StartsWith(theRst, StringComparison.Ordinal))
@@ -163,7 +163,7 @@ public static class JarlElog
             }
         }
 
-        return (theRst.Length == 0 ? "-" : theRst, Nref(n, theRst, serialT));
+        return (theRst.Length == 0 ? "-" : theRst, NumberOrSerial(n, theRst, serialT));
     }
 
     private static bool IsRst(string s) =>
