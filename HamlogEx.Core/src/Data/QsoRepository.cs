@@ -70,7 +70,7 @@ public sealed class QsoRepository
         IProgress<int>? progress = null, CancellationToken cancellationToken = default)
     {
         var total = 0;
-        var committedIds = new List<Qso>();
+        var committedQsos = new List<Qso>();
         try
         {
             foreach (var batch in qsos.Chunk(Math.Max(1, batchSize)))
@@ -96,7 +96,7 @@ public sealed class QsoRepository
                         throw;
                     }
                 }
-                committedIds.AddRange(batchInserted);
+                committedQsos.AddRange(batchInserted);
                 total += batchInserted.Count;
                 progress?.Report(total);
             }
@@ -104,14 +104,14 @@ public sealed class QsoRepository
         catch
         {
             // Compensating DELETE so a partially-imported run is fully undone.
-            if (committedIds.Count > 0)
+            if (committedQsos.Count > 0)
             {
                 try
                 {
                     lock (_db.SyncRoot)
                     {
                         using var tx = _db.BeginTransaction();
-                        foreach (var idChunk in committedIds.Select(q => q.Id).Chunk(DefaultInsertBatch))
+                        foreach (var idChunk in committedQsos.Select(q => q.Id).Chunk(DefaultInsertBatch))
                         {
                             using var cmd = _db.CreateCommand(
                                 $"DELETE FROM qso WHERE id IN ({string.Join(",", idChunk.Select(i => i.ToString(CultureInfo.InvariantCulture)))});");
@@ -120,7 +120,7 @@ public sealed class QsoRepository
                         }
                         tx.Commit();
                     }
-                    foreach (var q in committedIds) q.Id = 0;
+                    foreach (var q in committedQsos) q.Id = 0;
                 }
                 catch (Exception rollbackEx) when (rollbackEx is DbException or InvalidOperationException)
                 {
@@ -330,7 +330,7 @@ public sealed class QsoRepository
     /// area-code name: the first value counts QSOs with an empty QTH, the second those whose
     /// non-empty QTH differs from that name. Mirrors <see cref="FillQthFromAreaCodes"/>.
     /// </summary>
-    public (int Overwritable, int Consistent) CountQthFromAreaCodes()
+    public (int Empty, int Differing) CountQthFromAreaCodes()
     {
         const string sql =
             "SELECT\n" +
@@ -343,9 +343,9 @@ public sealed class QsoRepository
             using var cmd = _db.CreateCommand(sql);
             using var r = cmd.ExecuteReader();
             if (!r.Read()) return (0, 0);
-            var ow = r.IsDBNull(0) ? 0 : Convert.ToInt32(r.GetValue(0), CultureInfo.InvariantCulture);
-            var cn = r.IsDBNull(1) ? 0 : Convert.ToInt32(r.GetValue(1), CultureInfo.InvariantCulture);
-            return (ow, cn);
+            var empty = r.IsDBNull(0) ? 0 : Convert.ToInt32(r.GetValue(0), CultureInfo.InvariantCulture);
+            var differing = r.IsDBNull(1) ? 0 : Convert.ToInt32(r.GetValue(1), CultureInfo.InvariantCulture);
+            return (empty, differing);
         }
     }
 
@@ -515,7 +515,7 @@ public sealed class QsoRepository
     /// <summary>Returns the per-station QSO history for a base callsign, newest first.</summary>
     public List<Qso> FindHistory(string callsign, int limit = 100)
     {
-        var baseCall = HamlogEx.Core.Models.CallsignHelper.GetBaseCallsign(callsign);
+        var baseCall = CallsignHelper.GetBaseCallsign(callsign);
         if (baseCall.Length == 0) return new List<Qso>();
         lock (_db.SyncRoot)
         {
@@ -537,7 +537,7 @@ public sealed class QsoRepository
         {
             using var cmd = _db.CreateCommand(
                 "SELECT COUNT(*) FROM qso WHERE base_callsign=@b AND band=@band AND mode=@mode AND id<>@id;");
-            cmd.AddParameter("@b", HamlogEx.Core.Models.CallsignHelper.GetBaseCallsign(callsign));
+            cmd.AddParameter("@b", CallsignHelper.GetBaseCallsign(callsign));
             cmd.AddParameter("@band", band);
             cmd.AddParameter("@mode", mode?.ToUpperInvariant() ?? string.Empty);
             cmd.AddParameter("@id", excludeId);
@@ -562,7 +562,7 @@ public sealed class QsoRepository
             var sql = new StringBuilder(
                 "SELECT COUNT(*) FROM qso WHERE base_callsign=@b AND contest_id=@c AND band=@band AND id<>@id");
             using var cmd = _db.CreateCommand(string.Empty);
-            cmd.AddParameter("@b", HamlogEx.Core.Models.CallsignHelper.GetBaseCallsign(callsign));
+            cmd.AddParameter("@b", CallsignHelper.GetBaseCallsign(callsign));
             cmd.AddParameter("@c", contestId.Trim().ToUpperInvariant());
             cmd.AddParameter("@band", band);
             cmd.AddParameter("@id", excludeId);
@@ -641,7 +641,7 @@ public sealed class QsoRepository
     }
 
     /// <summary>Counts QSOs and distinct base callsigns logged at/after <paramref name="fromUtc"/>.</summary>
-    public (int Callsigns, int Stations) CountSince(DateTime fromUtc)
+    public (int Qsos, int Stations) CountSince(DateTime fromUtc)
     {
         lock (_db.SyncRoot)
         {
@@ -761,7 +761,7 @@ public sealed class QsoRepository
                 // entry matches both the literal entry and its base call.
                 where.Add("(callsign LIKE @call ESCAPE '\\' OR base_callsign=@callBase)");
                 cmd.AddParameter("@call", EscapeLike(c) + "%");
-                cmd.AddParameter("@callBase", HamlogEx.Core.Models.CallsignHelper.GetBaseCallsign(c));
+                cmd.AddParameter("@callBase", CallsignHelper.GetBaseCallsign(c));
             }
         }
 
