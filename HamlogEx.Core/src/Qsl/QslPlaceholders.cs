@@ -5,7 +5,7 @@ using HamlogEx.Core.Models;
 
 namespace HamlogEx.Core.Qsl;
 
-/// <summary>HAMLOG 式プレースホルダの解決 (spec §3.2)。未知名はそのまま残し、数式評価はしない。</summary>
+/// <summary>HAMLOG 式プレースホルダの解決。未知名はそのまま残し、数式評価はしない。</summary>
 public static partial class QslPlaceholders
 {
     [System.Text.RegularExpressions.GeneratedRegex(@"\{(?<name>[A-Za-z0-9]+)(:(?<fmt>[^}]*))?\}")]
@@ -33,7 +33,7 @@ public static partial class QslPlaceholders
     }
 
     /// <summary>テンプレートを解決する。未知・解決不能は原文のまま。 ctx.ShowPlaceholders
-    /// が true なら原文をそのまま返す (spec §3.2)。</summary>
+    /// が true なら原文をそのまま返す。</summary>
     public static string Resolve(string template, Qso qso, QslRenderContext ctx, int count = 1)
     {
         if (string.IsNullOrEmpty(template)) return string.Empty;
@@ -73,7 +73,7 @@ public static partial class QslPlaceholders
         if (q == null)
             return string.Empty;
 
-        // rig プレースホルダは登録済み Rig/Ant とのバインド (spec §7.1)。
+        // rig プレースホルダは登録済み Rig/Ant とのバインド。
         switch (name.ToUpperInvariant())
         {
             case "RIG":
@@ -136,7 +136,7 @@ public static partial class QslPlaceholders
             "STATION" => q.StationCallsign,
             "QSLQR" => QslQrData.FromQso(q, ctx.MyCallsign,
                 string.IsNullOrWhiteSpace(fmt) ? null : fmt.Trim()).ToString(),
-            // 相手局コールのリスト照合 (spec §5)。
+            // 相手局コールのリスト照合。
             "USERLIST" => string.Join(", ", ctx.UserLists.Find(q.Callsign)
                 .Select(m => m.ListName).Distinct(StringComparer.OrdinalIgnoreCase)),
             "USERINFO" => string.Join(" / ", ctx.UserLists.Find(q.Callsign)
