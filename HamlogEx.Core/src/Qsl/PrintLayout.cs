@@ -225,7 +225,7 @@ public static class PrintLayout
         return rel.StartsWith("..", StringComparison.Ordinal) || Path.IsPathRooted(rel) ? full : rel;
     }
 
-    public static List<HamlogEx.Core.Models.Qso> CreateSampleQsos(int count, int start = 0)
+    public static List<Qso> CreateSampleQsos(int count, int start = 0)
     {
         var bands = new[]
         {
@@ -236,12 +236,12 @@ public static class PrintLayout
             (50.313m, "6m", "FT8", "-05"),
             (144.300m, "2m", "FM", "59"),
         };
-        var list = new List<HamlogEx.Core.Models.Qso>();
+        var list = new List<Qso>();
         var baseTime = new DateTime(2026, 4, 12, 3, 15, 0, DateTimeKind.Utc);
         for (var i = 0; i < Math.Max(1, count); i++)
         {
             var b = bands[(i + Math.Max(0, start)) % bands.Length];
-            list.Add(new HamlogEx.Core.Models.Qso
+            list.Add(new Qso
             {
                 Callsign = "JA1XYZ",
                 StartUtc = baseTime.AddMinutes(i * 37),
@@ -256,7 +256,7 @@ public static class PrintLayout
                 GridLocator = "PM95UQ",
                 Remarks1 = "Thanks for the nice QSO!",
                 Country = "Japan",
-                Qsl = new HamlogEx.Core.Models.QslInfo('J', false, false)
+                Qsl = new QslInfo('J', false, false)
             });
         }
         return list;

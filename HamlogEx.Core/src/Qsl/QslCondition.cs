@@ -194,7 +194,7 @@ public sealed class QslCondition
         }
 
         private static bool TryNumber(string s, out decimal d)
-            => decimal.TryParse(s.Trim(), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out d);
+            => decimal.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out d);
     }
 
     private enum Tok
@@ -344,7 +344,7 @@ public sealed class QslCondition
 
                 if (c is '"' or '\'')
                 {
-                    var sb = new System.Text.StringBuilder();
+                    var sb = new StringBuilder();
                     i++;
                     var closed = false;
                     while (i < s.Length)

@@ -8,8 +8,8 @@ namespace HamlogEx.Core.Qsl;
 /// <summary>HAMLOG 式プレースホルダの解決。未知名はそのまま残し、数式評価はしない。</summary>
 public static partial class QslPlaceholders
 {
-    [System.Text.RegularExpressions.GeneratedRegex(@"\{(?<name>[A-Za-z0-9]+)(:(?<fmt>[^}]*))?\}")]
-    private static partial System.Text.RegularExpressions.Regex Token();
+    [GeneratedRegex(@"\{(?<name>[A-Za-z0-9]+)(:(?<fmt>[^}]*))?\}")]
+    private static partial Regex Token();
 
     /// <summary>名前一覧 (大文字小文字を区別しない)。</summary>
     public static readonly IReadOnlyList<string> Names = new[]
