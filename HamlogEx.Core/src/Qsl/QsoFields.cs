@@ -45,20 +45,20 @@ public static class QsoFields
         }
         var t = ctx.ToDisplayTime(q.StartUtc);
 
-        var dejima = q.Qsl.ToHamlogString();
+        var qsl = q.Qsl.ToHamlogString();
         return name.ToUpperInvariant() switch
         {
-            "QSL" => dejima,
-            "QSL1" => dejima.Length > 0 ? dejima[0].ToString() : string.Empty,
-            "QSL2" => dejima.Length > 1 ? dejima[1].ToString() : string.Empty,
-            "QSL3" => dejima.Length > 2 ? dejima[2].ToString() : string.Empty,
+            "QSL" => qsl,
+            "QSL1" => qsl.Length > 0 ? qsl[0].ToString() : string.Empty,
+            "QSL2" => qsl.Length > 1 ? qsl[1].ToString() : string.Empty,
+            "QSL3" => qsl.Length > 2 ? qsl[2].ToString() : string.Empty,
 
-            "RCVD" => jd(q.Qsl.Received),
-            "SENT" => jd(q.Qsl.Sent),
-            "PORTABLE" => jd(q.Callsign.Contains('/')),
-            "DX" => jd(q.Callsign.Length > 0 && !CallsignHelper.IsJapanese(q.Callsign)),
-            "CLUB" => jd(IsJapaneseClub(q.Callsign)),
-            "MANAGER" => jd(q.Qsl.Via == 'M'),
+            "RCVD" => Flag(q.Qsl.Received),
+            "SENT" => Flag(q.Qsl.Sent),
+            "PORTABLE" => Flag(q.Callsign.Contains('/')),
+            "DX" => Flag(q.Callsign.Length > 0 && !CallsignHelper.IsJapanese(q.Callsign)),
+            "CLUB" => Flag(IsJapaneseClub(q.Callsign)),
+            "MANAGER" => Flag(q.Qsl.Via == 'M'),
 
             "POWER" => q.TxPower,
             "STATION" => q.StationCallsign,
@@ -66,9 +66,9 @@ public static class QsoFields
             "DXCC" => q.Dxcc == 0 ? string.Empty : q.Dxcc.ToString(c),
             "PREFIX" => q.WpxPrefix,
             "STATE" => q.State,
-            "HQSL" => jd(q.HqslReceived),
-            "EQSL" => jd(q.EqslReceived),
-            "LOTW" => jd(q.LotwReceived),
+            "HQSL" => Flag(q.HqslReceived),
+            "EQSL" => Flag(q.EqslReceived),
+            "LOTW" => Flag(q.LotwReceived),
             "FREQMHZ" => q.FrequencyMHz?.ToString(c) ?? string.Empty,
             "FREQ" => q.FrequencyMHz?.ToString(c) ?? BandPlan.FindByName(q.Band)?.NominalMHz.ToString(c) ?? string.Empty,
 
@@ -93,5 +93,5 @@ public static class QsoFields
     }
 
     /// <summary>真偽値をフィールド値に（真は "1"、偽は空文字）。</summary>
-    internal static string jd(bool b) => b ? "1" : string.Empty;
+    internal static string Flag(bool b) => b ? "1" : string.Empty;
 }
