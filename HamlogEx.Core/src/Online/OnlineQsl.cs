@@ -65,24 +65,24 @@ public static class OnlineQsl
         var list = new List<OnlineConfirmation>();
         foreach (var r in Adif.Parse(adif, new UTF8Encoding(false)))
         {
-            string lc(string k) => r.TryGetValue(k, out var v) ? v.Trim() : string.Empty;
-            var call = lc("CALL").ToUpperInvariant();
+            string Field(string k) => r.TryGetValue(k, out var v) ? v.Trim() : string.Empty;
+            var call = Field("CALL").ToUpperInvariant();
             if (call.Length == 0) continue;
-            if (receivedField.Length > 0 && lc(receivedField).Length > 0
-                && !lc(receivedField).Equals("Y", StringComparison.OrdinalIgnoreCase))
+            if (receivedField.Length > 0 && Field(receivedField).Length > 0
+                && !Field(receivedField).Equals("Y", StringComparison.OrdinalIgnoreCase))
                 continue;
-            if (!DateTime.TryParseExact(lc("QSO_DATE"), "yyyyMMdd",
+            if (!DateTime.TryParseExact(Field("QSO_DATE"), "yyyyMMdd",
                     CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)) continue;
-            var t = lc("TIME_ON").PadRight(6, '0');
+            var t = Field("TIME_ON").PadRight(6, '0');
             if (!TimeSpan.TryParseExact(t[..6], "hhmmss",
                     CultureInfo.InvariantCulture, out var time)) time = TimeSpan.Zero;
             var when = d + time;
-            DateTime? rdate = DateTime.TryParseExact(lc(dateField), "yyyyMMdd",
+            DateTime? rdate = DateTime.TryParseExact(Field(dateField), "yyyyMMdd",
                 CultureInfo.InvariantCulture, DateTimeStyles.None, out var rd) ? rd : null;
-            var band = BandPlan.FindByName(lc("BAND"))?.Name ?? lc("BAND").ToLowerInvariant();
+            var band = BandPlan.FindByName(Field("BAND"))?.Name ?? Field("BAND").ToLowerInvariant();
             list.Add(new OnlineConfirmation(
                 call, DateTime.SpecifyKind(when, DateTimeKind.Utc), band,
-                lc("MODE").ToUpperInvariant(), rdate));
+                Field("MODE").ToUpperInvariant(), rdate));
         }
         return list;
     }
