@@ -149,12 +149,12 @@ public sealed partial class EqslClient
                     summary.Fatal = string.Join("\n", one.Messages.Distinct().Take(10));
                     return summary;
                 }
-                bool one_dup = one.Messages.Any(m => m.Contains("duplicate", StringComparison.OrdinalIgnoreCase));
-                if (one.Count >= 1 || one_dup)
+                bool oneDup = one.Messages.Any(m => m.Contains("duplicate", StringComparison.OrdinalIgnoreCase));
+                if (one.Count >= 1 || oneDup)
                 {
                     markSent([q]);
                     summary.Sent++;
-                    if (one_dup) summary.Duplicates++;
+                    if (oneDup) summary.Duplicates++;
                     summary.Warnings.AddRange(one.Messages);
                 }
                 else
