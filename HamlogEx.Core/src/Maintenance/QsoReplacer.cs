@@ -21,9 +21,9 @@ public static class QsoReplacer
             try { _ = new Regex(o.Find, RegexOptions.None, TimeSpan.FromSeconds(1)); }
             catch (ArgumentException ex) { return ex.Message; }
 
-        return QslCondition.TryParse(o.Condition, out _, out var convError)
+        return QslCondition.TryParse(o.Condition, out _, out var conditionError)
             ? null
-            : convError;
+            : conditionError;
     }
 
     /// <summary>Apply せずに変更を見る(プレビュー用)。</summary>
