@@ -13,7 +13,7 @@ namespace HamlogEx.Core.Station;
 ///   以降         wire（ADIF）／chat（本文）／presence（参加者一覧）。</summary>
 public sealed class NetShareMessage
 {
-    [JsonPropertyName("v")] public int Version { get; set; } = 2;
+    [JsonPropertyName("v")] public int Version { get; set; } = NetShareProtocol.Version;
     [JsonPropertyName("t")] public string Type { get; set; } = string.Empty;
     [JsonPropertyName("from")] public string? From { get; set; }
     [JsonPropertyName("op")] public string? Operator { get; set; }

@@ -51,8 +51,8 @@ public sealed class NetShareNode : IAsyncDisposable
 
     private NetShareNode(bool isHost, string host, int port, string station, string passphrase)
     {
-        if ((passphrase ?? string.Empty).Length < 8)
-            throw new ArgumentException($"The passphrase must be at least {8} characters.", nameof(passphrase));
+        if ((passphrase ?? string.Empty).Length < NetShareProtocol.MinPassphraseLength)
+            throw new ArgumentException($"The passphrase must be at least {NetShareProtocol.MinPassphraseLength} characters.", nameof(passphrase));
         _isHost = isHost;
         _host = host;
         _port = port;
@@ -133,7 +133,7 @@ public sealed class NetShareNode : IAsyncDisposable
     }, null);
 
     public Task SendChatAsync(string text) => BroadcastAsync(
-        new NetShareMessage { Type = "chat", From = _station, Text = NetShareProtocol.LimitText(text, 500) }, null);
+        new NetShareMessage { Type = "chat", From = _station, Text = NetShareProtocol.LimitText(text, NetShareProtocol.MaxChatLength) }, null);
 
     private string OperatorLimited => NetShareProtocol.Limit(Operator, NetShareProtocol.MaxNameLength);
 
@@ -207,7 +207,7 @@ public sealed class NetShareNode : IAsyncDisposable
         string? error = null;
         try
         {
-            var reader = new BoundedLineReader(peer.Tcp.GetStream(), 4096);
+            var reader = new BoundedLineReader(peer.Tcp.GetStream(), NetShareProtocol.MaxHandshakeLineLength);
             peer.Reader = reader;
             using var helloTimeout = new CancellationTokenSource(HandshakeTimeout);
             while (!ct.IsCancellationRequested)
@@ -240,7 +240,7 @@ public sealed class NetShareNode : IAsyncDisposable
         if (_isHost && !peer.Accepted)
         {
             if (m.Type != "hello") return false;
-            if (m.Version != 2)
+            if (m.Version != NetShareProtocol.Version)
             {
                 await SendToAsync(peer, new NetShareMessage { Type = "error", Text = "version" }).ConfigureAwait(false);
                 return false;
@@ -256,7 +256,7 @@ public sealed class NetShareNode : IAsyncDisposable
             peer.Station = station.Length == 0 ? "?" : station;
             peer.Operator = NetShareProtocol.Limit(m.Operator, NetShareProtocol.MaxNameLength);
             peer.ClientNonce = clientNonce;
-            peer.Reader?.SetMaxLineBytes(1048576);
+            peer.Reader?.SetMaxLineBytes(NetShareProtocol.MaxLineLength);
             await SendToAsync(peer, new NetShareMessage { Type = "welcome", From = _station, Proof = NetShareProtocol.ProofOf(_key, "s", peer.ServerNonce, clientNonce) }).ConfigureAwait(false);
             peer.Accepted = true;
             UpdatePeers();
@@ -292,7 +292,7 @@ public sealed class NetShareNode : IAsyncDisposable
                         return false;
                     }
                     _serverVerified = true;
-                    peer.Reader?.SetMaxLineBytes(1048576);
+                    peer.Reader?.SetMaxLineBytes(NetShareProtocol.MaxLineLength);
                     if (OperatorLimited != _helloOperator)
                         await SendToAsync(peer, new NetShareMessage { Type = "hello", From = _station, Operator = OperatorLimited }).ConfigureAwait(false);
                     return true;
@@ -317,7 +317,7 @@ public sealed class NetShareNode : IAsyncDisposable
                 if (_isHost) await BroadcastAsync(m, peer).ConfigureAwait(false);
                 break;
             case "chat":
-                var text = NetShareProtocol.LimitText(m.Text, 500);
+                var text = NetShareProtocol.LimitText(m.Text, NetShareProtocol.MaxChatLength);
                 ChatReceived?.Invoke(from, text);
                 if (_isHost) await BroadcastAsync(new NetShareMessage { Type = "chat", From = from, Text = text }, peer).ConfigureAwait(false);
                 break;
