@@ -6,11 +6,10 @@ namespace HamlogEx.Core.Station;
 /// <summary>共有プロトコル v2 の 1 メッセージ（1 行 JSON）。
 ///
 /// 認証と交換の順序:
-///   server hello {t:"hello", v, nonce(Ns)}
-///   client hello {t:"hello", v, nonce(Nc)}
-///   server auth  {t:"auth", proof(Proof_s)}   クライアントは Proof_s を検証
-///   client auth  {t:"auth", proof(Proof_c), name}
-///   以降         wire（ADIF）／chat（本文）／presence（参加者一覧）。</summary>
+///   server challenge {t:"challenge", v, nonce(Ns)}
+///   client hello     {t:"hello", v, nonce(Nc), proof(Proof_c), from, op}   サーバは Proof_c を検証
+///   server welcome   {t:"welcome", v, proof(Proof_s)}   クライアントは Proof_s を検証
+///   以降             qso（ADIF）／chat（本文）／peers（参加者一覧）。</summary>
 public sealed class NetShareMessage
 {
     [JsonPropertyName("v")] public int Version { get; set; } = NetShareProtocol.Version;

@@ -13,7 +13,7 @@ namespace HamlogEx.Core.Station;
 /// ノンスを使用）。
 ///
 /// 鍵: K = PBKDF2-SHA256(pass, salt="HamlogEx.NetShare.v2", 100,000 反復, 32B)
-/// 証明: Proof_s=HMAC(K,"server|Ns|Nc") / Proof_c=HMAC(K,"client|Ns|Nc")</summary>
+/// 証明: Proof_s=HMAC(K,"s|Ns|Nc") / Proof_c=HMAC(K,"c|Ns|Nc")</summary>
 public static class NetShareProtocol
 {
     public const int Version = 2;
