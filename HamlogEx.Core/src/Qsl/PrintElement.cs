@@ -29,7 +29,7 @@ namespace HamlogEx.Core.Qsl
         public string Align { get; set; } = "Left"; // Left/Center/Right
         public string? Path { get; set; } // For Image: relative to the definition file
 
-        /// <summary>Condition expression (shown only when true): e.g. "{Rmks1}!=" or "{Mode}=FT8"</summary>
+        /// <summary>Condition expression (shown only when true): e.g. "Rmks1" (not empty) or "Mode=FT8"</summary>
         public string? Condition { get; set; }
 
         public List<PrintColumn> Columns { get; set; } = [];
