@@ -351,8 +351,7 @@ public static partial class TurboQslImporter
                 return;
             }
 
-            var element = NewText(Math.Round(_textX, 2), Math.Round(_textY, 2), text);
-            Add(element);
+            Add(NewText(Math.Round(_textX, 2), Math.Round(_textY, 2), text));
             if (_textX == 0 && _textY == 0)
             {
                 // 位置指定のない #Text は原点に置き、近似として注釈する。
