@@ -168,7 +168,7 @@ public static partial class TurboQslImporter
                         X = Mm(Arg(0)), Y = Mm(Arg(1)),
                         X2 = Mm(Arg(2)), Y2 = Mm(Arg(3)),
                         Thickness = args.Count > 4 && double.TryParse(args[4], NumberStyles.Float, CultureInfo.InvariantCulture, out var w) && w > 0
-                                    ? Math.Round(w / PositionUnitMm, 2) : 0.3,
+                                    ? Math.Round(w / PositionUnitsPerMm, 2) : 0.3,
                         Color = _color,
                     };
                     Add(e);
@@ -224,7 +224,7 @@ public static partial class TurboQslImporter
                 case "QRCODE":
                 case "QRCODES":
                 {
-                    var size = Math.Round(Math.Max(Number(Arg(2)), Number(Arg(3))) / PositionUnitMm, 2);
+                    var size = Math.Round(Math.Max(Number(Arg(2)), Number(Arg(3))) / PositionUnitsPerMm, 2);
                     var e = new PrintElement
                     {
                         Type = PrintElementType.QrCode,
@@ -297,8 +297,8 @@ public static partial class TurboQslImporter
                 case "TEXT":
                     TextBlock = [];
                     _textBlockLine = lineNo;
-                    _textX = args.Count >= 2 && double.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var tx) ? tx / PositionUnitMm : 0;
-                    _textY = args.Count >= 2 && double.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var ty) ? ty / PositionUnitMm : 0;
+                    _textX = args.Count >= 2 && double.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var tx) ? tx / PositionUnitsPerMm : 0;
+                    _textY = args.Count >= 2 && double.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var ty) ? ty / PositionUnitsPerMm : 0;
                     break;
 
                 case "EXIT":

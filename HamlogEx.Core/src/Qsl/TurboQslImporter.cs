@@ -15,7 +15,7 @@ public static partial class TurboQslImporter
     /// <summary>
     /// Turbo-QSL の位置指定単位（印刷位置 1 = 0.1 mm）から mm への換算。
     /// </summary>
-    private const double PositionUnitMm = 10.0;
+    private const double PositionUnitsPerMm = 10.0;
 
     /// <summary>
     /// アイテムコードと HamlogEx の差し込み書式の対応。
@@ -319,7 +319,7 @@ public static partial class TurboQslImporter
 
     private static double Mm(string s)
     {
-        return Math.Round(Number(s) / PositionUnitMm, 2);
+        return Math.Round(Number(s) / PositionUnitsPerMm, 2);
     }
 
     [GeneratedRegex(@"!(?<code>[A-Za-z][A-Za-z0-9])(?<extra>(,\d+,\d+)|([+-]\d+)|(\$[A-Z]))?")]
