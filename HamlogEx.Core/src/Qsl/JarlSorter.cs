@@ -44,9 +44,7 @@ namespace HamlogEx.Core.Qsl
             }
 
             var pfx = call.Length >= 2 ? call[..2] : call;
-            var nd = char.IsDigit(call[0])
-                ? (call.Length > 2 ? call[2] : '0')
-                : (call.Length > 2 ? call[2] : '0');
+            var nd = call.Length > 2 ? call[2] : '0';
             var nDigit = nd == '0' ? 10 : nd - '0';
             var pfxOrd = Array.IndexOf(DomesticPrefixOrder, pfx);
             if (pfxOrd < 0)
