@@ -520,7 +520,7 @@ public partial class PrintDefinitionEditorWindow : Window
         return false;
     }
 
-    /// <summary>Unit8: 置換トークン選択で {PLACEHOLDER} を挿入し、入力欄へフォーカスを戻す。</summary>
+    /// <summary>置換トークン選択で {PLACEHOLDER} を挿入し、入力欄へフォーカスを戻す。</summary>
     private void OnPlaceholderSelected(object sender, SelectionChangedEventArgs e)
     {
         if (PlaceholderCombo.SelectedItem is not string name)
@@ -534,7 +534,7 @@ public partial class PrintDefinitionEditorWindow : Window
         ElementTextBox.CaretIndex = ElementTextBox.Text.Length;
     }
 
-    /// <summary>Unit9: 条件に参照フィールドを挿入する。</summary>
+    /// <summary>条件に参照フィールドを挿入する。</summary>
     private void OnConditionFieldSelected(object sender, SelectionChangedEventArgs e)
     {
         if (ConditionFieldCombo.SelectedItem is not string name)
@@ -546,7 +546,7 @@ public partial class PrintDefinitionEditorWindow : Window
         ConditionFieldCombo.SelectedItem = null;
     }
 
-    /// <summary>Unit11: プリセット選択でページ形式を適用し、用紙に収まるズームへ合わせる。</summary>
+    /// <summary>プリセット選択でページ形式を適用し、用紙に収まるズームへ合わせる。</summary>
     private void OnPresetSelected(object sender, SelectionChangedEventArgs e)
     {
         if (PresetCombo.SelectedItem is not PagePreset preset)
