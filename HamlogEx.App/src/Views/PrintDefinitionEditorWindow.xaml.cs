@@ -13,15 +13,15 @@ using Path = System.Windows.Shapes.Path;
 namespace HamlogEx.App.Views;
 
 /// <summary>
-/// QSL/LoTW 印字定義のレイアウトエディタ。左にオブジェクト一覧、中央に
-/// ズーム可能な用紙プレビュー（方眼ガイド・ドラッグ移動・四隅リサイズ）、
+/// QSL 印字定義のレイアウトエディタ。左にオブジェクト一覧、中央に
+/// ズーム可能な用紙プレビュー（方眼ガイド・ドラッグ移動・右下隅でのリサイズ）、
 /// 右に選択オブジェクトの座標・文言・書式のプロパティを編集する。
 /// 編集結果は <see cref="PrintDefinitionEditorViewModel" /> で印刷プレビューに
 /// 即時反映され、ユーザー定義ファイルとして保存される。
 /// </summary>
 public partial class PrintDefinitionEditorWindow : Window
 {
-    /// <summary>DIP 当たりの mm（Canvas / Line の論理座標単位）。</summary>
+    /// <summary>mm 当たりの DIP（Canvas / Line の論理座標単位）。</summary>
     private static readonly double DipPerMm = QslRenderer.Mm(1);
 
     private readonly PrintDefinitionEditorViewModel _vm;
