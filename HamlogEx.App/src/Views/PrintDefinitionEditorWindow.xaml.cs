@@ -210,12 +210,12 @@ public partial class PrintDefinitionEditorWindow : Window
             }
 
             var bounds = MeasureRendered(rendered, m) ?? PrintLayout.EstimateBounds(m, bands);
-            const double MinDipMm = 3;
+            const double MinSizeMm = 3;
 
             var rect = new Rectangle
             {
-                Width = Dip(Math.Max(MinDipMm, bounds.Width)),
-                Height = Dip(Math.Max(MinDipMm, bounds.Height)),
+                Width = Dip(Math.Max(MinSizeMm, bounds.Width)),
+                Height = Dip(Math.Max(MinSizeMm, bounds.Height)),
                 Fill = hit,
                 Stroke = selected ? accent : new SolidColorBrush(Color.FromArgb(0x50, 0x80, 0x80, 0x80)),
                 StrokeThickness = (selected ? 1.5 : 0.75) / zoom,
@@ -231,8 +231,8 @@ public partial class PrintDefinitionEditorWindow : Window
             if (selected)
             {
                 AddHandle(el, PrintDragMode.ResizeEnd,
-                    Dip(bounds.X + Math.Max(MinDipMm, bounds.Width)),
-                    Dip(bounds.Y + Math.Max(MinDipMm, bounds.Height)), zoom, accent);
+                    Dip(bounds.X + Math.Max(MinSizeMm, bounds.Width)),
+                    Dip(bounds.Y + Math.Max(MinSizeMm, bounds.Height)), zoom, accent);
             }
 
         }
