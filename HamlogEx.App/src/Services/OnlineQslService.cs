@@ -210,12 +210,12 @@ public sealed class OnlineQslService
             }
             progress?.Report($"{NameOf(service)}: {count}/{qsos.Count}");
         }
-        var result2 = L.Format("Online_Uploaded", NameOf(service), count);
-        if (stoppedAt is { } s2s) result2 += "\n" + L.Format("Online_Stopped", qsos.Count - s2s);
+        var report = L.Format("Online_Uploaded", NameOf(service), count);
+        if (stoppedAt is { } stopped) report += "\n" + L.Format("Online_Stopped", qsos.Count - stopped);
         if (errors.Count > 0)
-            result2 += "\n" + L.Format("Online_Errors", errors.Count) + "\n" +
+            report += "\n" + L.Format("Online_Errors", errors.Count) + "\n" +
                        string.Join("\n", errors.Take(10));
-        return result2;
+        return report;
     }
 
     /// <summary>
