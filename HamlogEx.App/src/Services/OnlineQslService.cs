@@ -127,11 +127,9 @@ public sealed class OnlineQslService
         }
         if (service == OnlineService.Lotw)
         {
-            var tqsl = FindTqsl() ?? throw new System.InvalidOperationException(L["Online_TqslNotFound"])
-            ;
+            var tqsl = FindTqsl() ?? throw new System.InvalidOperationException(L["Online_TqslNotFound"]);
             if (string.IsNullOrWhiteSpace(_settings.Online.TqslStationLocation))
-                throw new System.InvalidOperationException(L["Online_NoStationLocation"])
-            ;
+                throw new System.InvalidOperationException(L["Online_NoStationLocation"]);
             // tqsl reads one file per run; a temp .adi keeps the user's log file
             // untouched.
             var adiPath = Path.Combine(Path.GetTempPath(),
@@ -356,8 +354,7 @@ public sealed class OnlineQslService
         else if (service == OnlineService.Lotw)
         {
             if (string.IsNullOrWhiteSpace(_settings.Online.LotwLogin))
-                throw new System.InvalidOperationException(L["Online_NoLotwLogin"])
-            ;
+                throw new System.InvalidOperationException(L["Online_NoLotwLogin"]);
             var since = GetMark(db, LotwMarkKey, _settings.Online.LotwLastQsl, () => _settings.Online.LotwLastQsl = string.Empty) ?? string.Empty;
             var (result, downloaded, last) = await new LotwClient(_http).DownloadConfirmationsAsync(
                 _settings.Online.LotwLogin, Secrets.Unprotect(_settings.Online.LotwPasswordProtected),
