@@ -53,7 +53,7 @@ public sealed class OnlineQslService
     public string? FindTqsl()
     {
         if (!string.IsNullOrWhiteSpace(O.TqslPath) && !BackupService.IsNetworkPath(O.TqslPath)
-            && O.TqslPath.EndsWith(".exe", System.StringComparison.OrdinalIgnoreCase)
+            && O.TqslPath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
             && File.Exists(O.TqslPath))
         {
             return O.TqslPath;
@@ -73,15 +73,15 @@ public sealed class OnlineQslService
                         if (File.Exists(candidate)) return candidate;
                     }
                 }
-                catch (System.Exception e) when (e is System.Security.SecurityException or System.UnauthorizedAccessException or System.IO.IOException)
+                catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException or IOException)
                 {
                     // Registry inaccessible; fall back to the well-known paths below.
                 }
             }
         }
-        foreach (var pf in new[] { System.Environment.SpecialFolder.ProgramFilesX86, System.Environment.SpecialFolder.ProgramFiles })
+        foreach (var pf in new[] { Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.ProgramFiles })
         {
-            var root = System.Environment.GetFolderPath(pf);
+            var root = Environment.GetFolderPath(pf);
             if (root.Length == 0) continue;
             var candidate = Path.Combine(root, "TrustedQSL", "tqsl.exe");
             if (File.Exists(candidate)) return candidate;
@@ -127,13 +127,13 @@ public sealed class OnlineQslService
         }
         if (service == OnlineService.Lotw)
         {
-            var tqsl = FindTqsl() ?? throw new System.InvalidOperationException(L["Online_TqslNotFound"]);
+            var tqsl = FindTqsl() ?? throw new InvalidOperationException(L["Online_TqslNotFound"]);
             if (string.IsNullOrWhiteSpace(_settings.Online.TqslStationLocation))
-                throw new System.InvalidOperationException(L["Online_NoStationLocation"]);
+                throw new InvalidOperationException(L["Online_NoStationLocation"]);
             // tqsl reads one file per run; a temp .adi keeps the user's log file
             // untouched.
             var adiPath = Path.Combine(Path.GetTempPath(),
-                $"hamlogex-lotw-{System.DateTime.UtcNow:yyyyMMddHHmmss}.adi");
+                $"hamlogex-lotw-{DateTime.UtcNow:yyyyMMddHHmmss}.adi");
             await File.WriteAllTextAsync(adiPath, OnlineQsl.BuildAdif(qsos), new UTF8Encoding(false), ct);
             try
             {
@@ -158,7 +158,7 @@ public sealed class OnlineQslService
             // Batch upload, grouped by the callsign each QSO is logged under.
             var client = new ClubLogClient(_http);
             int sent = 0;
-            foreach (var group in qsos.GroupBy(ClublogCallsignOf, System.StringComparer.OrdinalIgnoreCase))
+            foreach (var group in qsos.GroupBy(ClublogCallsignOf, StringComparer.OrdinalIgnoreCase))
             foreach (var chunk in group.Chunk(2000))
             {
                 ct.ThrowIfCancellationRequested();
@@ -231,7 +231,7 @@ public sealed class OnlineQslService
                 q, ct),
             OnlineService.Qrz => new QrzLogbookClient(_http).InsertAsync(
                 Secrets.Unprotect(O.QrzLogbookKeyProtected), q, ct),
-            _ => throw new System.ArgumentOutOfRangeException(nameof(service)),
+            _ => throw new ArgumentOutOfRangeException(nameof(service)),
         };
     }
 
@@ -249,21 +249,21 @@ public sealed class OnlineQslService
     /// <summary>True when retrying the rest of the batch is futile (auth /
     /// config problems that affect every record).</summary>
     public static bool IsFatal(OnlineResult r) =>
-        r.Messages.Any(m => m.StartsWith("HTTP 401", System.StringComparison.Ordinal) ||
-                            m.StartsWith("HTTP 403", System.StringComparison.Ordinal) ||
-                            m.StartsWith("HTTP 5", System.StringComparison.Ordinal) ||
-                            m.Contains("AUTH", System.StringComparison.OrdinalIgnoreCase) ||
-                            m.Contains("api key", System.StringComparison.OrdinalIgnoreCase) ||
-                            m.Contains("invalid key", System.StringComparison.OrdinalIgnoreCase) ||
-                            m.Contains("password", System.StringComparison.OrdinalIgnoreCase));
+        r.Messages.Any(m => m.StartsWith("HTTP 401", StringComparison.Ordinal) ||
+                            m.StartsWith("HTTP 403", StringComparison.Ordinal) ||
+                            m.StartsWith("HTTP 5", StringComparison.Ordinal) ||
+                            m.Contains("AUTH", StringComparison.OrdinalIgnoreCase) ||
+                            m.Contains("api key", StringComparison.OrdinalIgnoreCase) ||
+                            m.Contains("invalid key", StringComparison.OrdinalIgnoreCase) ||
+                            m.Contains("password", StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// "Duplicate" style rejections count as success (the QSO is already
     /// there, so clear the flag).
     /// </summary>
     public static bool IsDuplicate(OnlineResult r) =>
-        r.Messages.Any(m => m.Contains("duplicate", System.StringComparison.OrdinalIgnoreCase) ||
-                            m.Contains("Dupe", System.StringComparison.OrdinalIgnoreCase));
+        r.Messages.Any(m => m.Contains("duplicate", StringComparison.OrdinalIgnoreCase) ||
+                            m.Contains("Dupe", StringComparison.OrdinalIgnoreCase));
 
     public static string NameOf(OnlineService s) => s switch
     {
@@ -299,9 +299,9 @@ public sealed class OnlineQslService
                     errors.Add(NameOf(s) + ": " + string.Join(" ", result.Messages));
                 }
             }
-            catch (Exception e) when (e is System.Net.Http.HttpRequestException or System.Threading.Tasks.TaskCanceledException
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException
                                        or IOException or System.Data.Common.DbException
-                                       or System.ObjectDisposedException or System.InvalidOperationException)
+                                       or ObjectDisposedException or InvalidOperationException)
             {
                 // UI thread: an unhandled exception here would crash the app on a
                 // dropped connection. The QSO stays flagged, so the next upload
@@ -316,7 +316,7 @@ public sealed class OnlineQslService
     /// Returns the current watermark, migrating the legacy OnlineSettings value
     /// into the DB the first time the key is missing.
     /// </summary>
-    private static string? GetMark(LogDatabase db, string key, string? legacy, System.Action clearLegacy)
+    private static string? GetMark(LogDatabase db, string key, string? legacy, Action clearLegacy)
     {
         var current = db.GetMeta(key);
         if (!string.IsNullOrEmpty(current)) return current;
@@ -332,12 +332,12 @@ public sealed class OnlineQslService
     {
         progress?.Report(L.Format("Online_Downloading", NameOf(service)));
         List<OnlineConfirmation> confirmations;
-        System.Action? commitMark = null;
+        Action? commitMark = null;
         if (service == OnlineService.Eqsl)
         {
-            var started = System.DateTime.UtcNow;
+            var started = DateTime.UtcNow;
             var mark = GetMark(db, EqslMarkKey, O.EqslLastDownloadUtc?.ToString("O", System.Globalization.CultureInfo.InvariantCulture), () => O.EqslLastDownloadUtc = null);
-            System.DateTime? since = System.DateTime.TryParse(
+            DateTime? since = DateTime.TryParse(
                 mark, System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var w)
                 ? w : null;
@@ -354,7 +354,7 @@ public sealed class OnlineQslService
         else if (service == OnlineService.Lotw)
         {
             if (string.IsNullOrWhiteSpace(_settings.Online.LotwLogin))
-                throw new System.InvalidOperationException(L["Online_NoLotwLogin"]);
+                throw new InvalidOperationException(L["Online_NoLotwLogin"]);
             var since = GetMark(db, LotwMarkKey, _settings.Online.LotwLastQsl, () => _settings.Online.LotwLastQsl = string.Empty) ?? string.Empty;
             var (result, downloaded, last) = await new LotwClient(_http).DownloadConfirmationsAsync(
                 _settings.Online.LotwLogin, Secrets.Unprotect(_settings.Online.LotwPasswordProtected),
@@ -366,9 +366,9 @@ public sealed class OnlineQslService
         }
         else
         {
-            throw new System.ArgumentOutOfRangeException(nameof(service));
+            throw new ArgumentOutOfRangeException(nameof(service));
         }
-        var (matched, unmatched) = HamlogEx.Core.Online.OnlineQsl.Apply(confirmations,
+        var (matched, unmatched) = OnlineQsl.Apply(confirmations,
             db.Qsos.FindNear,
             (q, c) =>
             {
@@ -389,17 +389,17 @@ public sealed class OnlineQslService
     /// QSOs recorded in LoTW from <paramref name="startDate"/> that have no
     /// match in the own log.
     /// </summary>
-    public async Task<List<Qso>> FindMissingLotwAsync(LogDatabase db, System.DateTime? startDate,
+    public async Task<List<Qso>> FindMissingLotwAsync(LogDatabase db, DateTime? startDate,
         IProgress<string>? progress, CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(_settings.Online.LotwLogin))
-            throw new System.InvalidOperationException(L["Online_NoLotwLogin"]);
+            throw new InvalidOperationException(L["Online_NoLotwLogin"]);
         progress?.Report(L.Format("Online_Downloading", "LoTW"));
         var (result, downloaded) = await new LotwClient(_http).DownloadQsosAsync(
             _settings.Online.LotwLogin, Secrets.Unprotect(_settings.Online.LotwPasswordProtected),
             startDate, string.IsNullOrWhiteSpace(_settings.MyCallsign) ? null : _settings.MyCallsign, ct);
         if (!result.Success)
-            throw new System.InvalidOperationException(string.Join("\n", result.Messages));
-        return HamlogEx.Core.Online.OnlineQsl.FindMissing(downloaded, db.Qsos.FindNear);
+            throw new InvalidOperationException(string.Join("\n", result.Messages));
+        return OnlineQsl.FindMissing(downloaded, db.Qsos.FindNear);
     }
 }
