@@ -10,15 +10,15 @@ namespace HamlogEx.App.Controls;
 /// </summary>
 public sealed class Compass : FrameworkElement
 {
-    private static System.Windows.DependencyProperty Register(string name) =>
-        System.Windows.DependencyProperty.Register(name, typeof(double?), typeof(Compass),
+    private static DependencyProperty Register(string name) =>
+        DependencyProperty.Register(name, typeof(double?), typeof(Compass),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
 
-    public static readonly System.Windows.DependencyProperty AzimuthProperty = Register(nameof(Azimuth));
+    public static readonly DependencyProperty AzimuthProperty = Register(nameof(Azimuth));
 
-    public static readonly System.Windows.DependencyProperty TargetProperty = Register(nameof(Target));
+    public static readonly DependencyProperty TargetProperty = Register(nameof(Target));
 
-    public static readonly System.Windows.DependencyProperty StationProperty = Register(nameof(Station));
+    public static readonly DependencyProperty StationProperty = Register(nameof(Station));
 
     public double? Azimuth
     {
@@ -42,11 +42,11 @@ public sealed class Compass : FrameworkElement
 
     private Brush Res(string key, Brush fallback) => TryFindResource(key) as Brush ?? fallback;
 
-    protected override void OnRender(System.Windows.Media.DrawingContext dc)
+    protected override void OnRender(DrawingContext dc)
     {
-        double size = System.Math.Min(ActualWidth, ActualHeight);
+        double size = Math.Min(ActualWidth, ActualHeight);
         if (size < 40) return;
-        var center = new System.Windows.Point(ActualWidth / 2, ActualHeight / 2);
+        var center = new Point(ActualWidth / 2, ActualHeight / 2);
         double r = size / 2 - 18;
 
         var fg = Res("Brush.Text", Brushes.Black);
@@ -54,30 +54,30 @@ public sealed class Compass : FrameworkElement
         var accent = Res("Brush.Accent", Brushes.SteelBlue);
         var grid = Res("Brush.Border", Brushes.LightGray);
         var warn = Res("Brush.Status.NewBand", Brushes.DarkOrange);
-        double scale = System.Windows.Media.VisualTreeHelper.GetDpi(this).PixelsPerDip;
-        var typeface = new System.Windows.Media.Typeface(new System.Windows.Media.FontFamily("Segoe UI, Yu Gothic UI"), System.Windows.FontStyles.Normal, System.Windows.FontWeights.SemiBold, System.Windows.FontStretches.Normal);
+        double scale = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        var typeface = new Typeface(new FontFamily("Segoe UI, Yu Gothic UI"), FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal);
 
-        dc.DrawEllipse(Res("Brush.Surface", Brushes.Transparent), new System.Windows.Media.Pen(grid, 2), center, r, r);
+        dc.DrawEllipse(Res("Brush.Surface", Brushes.Transparent), new Pen(grid, 2), center, r, r);
         for (int deg = 0; deg < 360; deg += 10)
         {
             double inner = deg % 30 == 0 ? r - 10 : r - 5;
-            dc.DrawLine(new System.Windows.Media.Pen(deg % 90 == 0 ? fg : grid, deg % 30 == 0 ? 1.5 : 1),
+            dc.DrawLine(new Pen(deg % 90 == 0 ? fg : grid, deg % 30 == 0 ? 1.5 : 1),
                 At(center, inner, deg), At(center, r, deg));
         }
         foreach (var (card, deg) in new[] { ("N", 0), ("E", 90), ("S", 180), ("W", 270) })
         {
-            var ft = new System.Windows.Media.FormattedText(card, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, typeface, 13, fgDim, scale);
+            var ft = new FormattedText(card, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, 13, fgDim, scale);
             var pos = At(center, r + 10, deg);
-            dc.DrawText(ft, new System.Windows.Point(pos.X - ft.Width / 2, pos.Y - ft.Height / 2));
+            dc.DrawText(ft, new Point(pos.X - ft.Width / 2, pos.Y - ft.Height / 2));
         }
         if (Station is double sdeg)
-            dc.DrawLine(new System.Windows.Media.Pen(warn, 2) { DashStyle = System.Windows.Media.DashStyles.Dot }, center, At(center, r - 2, sdeg));
+            dc.DrawLine(new Pen(warn, 2) { DashStyle = DashStyles.Dot }, center, At(center, r - 2, sdeg));
         if (Target is double tdeg)
-            dc.DrawLine(new System.Windows.Media.Pen(accent, 2) { DashStyle = System.Windows.Media.DashStyles.Dash }, center, At(center, r - 2, tdeg));
+            dc.DrawLine(new Pen(accent, 2) { DashStyle = DashStyles.Dash }, center, At(center, r - 2, tdeg));
         if (Azimuth is double adeg)
         {
             var tip = At(center, r - 12, adeg);
-            var g = new System.Windows.Media.StreamGeometry();
+            var g = new StreamGeometry();
             using (var ctx = g.Open())
             {
                 ctx.BeginFigure(tip, isFilled: true, isClosed: true);
@@ -90,9 +90,9 @@ public sealed class Compass : FrameworkElement
         }
     }
 
-    private static System.Windows.Point At(System.Windows.Point c, double radius, double deg)
+    private static Point At(Point c, double radius, double deg)
     {
-        double rad = deg * System.Math.PI / 180;
-        return new System.Windows.Point(c.X + radius * System.Math.Sin(rad), c.Y - radius * System.Math.Cos(rad));
+        double rad = deg * Math.PI / 180;
+        return new Point(c.X + radius * Math.Sin(rad), c.Y - radius * Math.Cos(rad));
     }
 }

@@ -12,16 +12,16 @@ namespace HamlogEx.App.Controls;
 /// </summary>
 public sealed class GraylineMap : FrameworkElement
 {
-    public static readonly System.Windows.DependencyProperty UtcProperty =
-        System.Windows.DependencyProperty.Register(nameof(Utc), typeof(DateTime), typeof(GraylineMap),
+    public static readonly DependencyProperty UtcProperty =
+        DependencyProperty.Register(nameof(Utc), typeof(DateTime), typeof(GraylineMap),
             new FrameworkPropertyMetadata(DateTime.UtcNow, FrameworkPropertyMetadataOptions.AffectsRender));
 
-    public static readonly System.Windows.DependencyProperty MyPositionProperty =
-        System.Windows.DependencyProperty.Register(nameof(MyPosition), typeof(Point?), typeof(GraylineMap),
+    public static readonly DependencyProperty MyPositionProperty =
+        DependencyProperty.Register(nameof(MyPosition), typeof(Point?), typeof(GraylineMap),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
 
-    public static readonly System.Windows.DependencyProperty DxPositionProperty =
-        System.Windows.DependencyProperty.Register(nameof(DxPosition), typeof(Point?), typeof(GraylineMap),
+    public static readonly DependencyProperty DxPositionProperty =
+        DependencyProperty.Register(nameof(DxPosition), typeof(Point?), typeof(GraylineMap),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
 
     public DateTime Utc
@@ -70,7 +70,7 @@ public sealed class GraylineMap : FrameworkElement
     // 360x180 grid = 64,800 points. Compute darkness only when utc shifts beyond 30s.
     private WriteableBitmap Night(DateTime utc)
     {
-        if (_night is not null && System.Math.Abs((utc - _nightUtc).TotalSeconds) < 30) return _night;
+        if (_night is not null && Math.Abs((utc - _nightUtc).TotalSeconds) < 30) return _night;
         var bitmap = new WriteableBitmap(360, 180, 96, 96, PixelFormats.Bgra32, null);
         var pixels = new byte[360 * 180 * 4];
         var sun = Grayline.SubsolarPoint(utc);
@@ -95,18 +95,18 @@ public sealed class GraylineMap : FrameworkElement
         return _night = bitmap;
     }
 
-    protected override System.Windows.Size MeasureOverride(System.Windows.Size availableSize)
+    protected override Size MeasureOverride(Size availableSize)
     {
         double width = double.IsInfinity(availableSize.Width) ? 720 : availableSize.Width;
         double height = double.IsInfinity(availableSize.Height) ? width / 2 : availableSize.Height;
-        return new System.Windows.Size(System.Math.Min(width, height * 2), System.Math.Min(height, width / 2));
+        return new Size(Math.Min(width, height * 2), Math.Min(height, width / 2));
     }
 
-    protected override void OnRender(System.Windows.Media.DrawingContext dc)
+    protected override void OnRender(DrawingContext dc)
     {
         double w = ActualWidth, h = ActualHeight;
         if (w < 100 || h < 50) return;
-        double scale = System.Math.Min(w / 360, h / 180);
+        double scale = Math.Min(w / 360, h / 180);
         double ox = (w - 360 * scale) / 2, oy = (h - 180 * scale) / 2;
 
         Point P(double lon, double lat) => new(ox + (lon + 180) * scale, oy + (90 - lat) * scale);
@@ -132,7 +132,7 @@ public sealed class GraylineMap : FrameworkElement
             var pen = new Pen(Brushes.Yellow, 2);
             for (int i = 1; i < path.Count; i++)
             {
-                if (System.Math.Abs(path[i - 1].Lon - path[i].Lon) > 180) continue;
+                if (Math.Abs(path[i - 1].Lon - path[i].Lon) > 180) continue;
                 dc.DrawLine(pen, P(path[i - 1].Lon, path[i - 1].Lat), P(path[i].Lon, path[i].Lat));
             }
             dc.DrawEllipse(Brushes.OrangeRed, new Pen(Brushes.White, 1.5), P(dx.X, dx.Y), 5, 5);
