@@ -52,17 +52,15 @@ public sealed class GraylineMap : FrameworkElement
         var geometry = new StreamGeometry { FillRule = FillRule.Nonzero };
         using (var ctx = geometry.Open())
         {
-            foreach (var ring in WorldMap_Land())
+            foreach (var ring in WorldMap.Land)
             {
-                ctx.BeginFigure(new Point(ring[0].lon + 180, 90 - ring[0].lat), isFilled: true, isClosed: true);
-                ctx.PolyLineTo(ring.Skip(1).Select(p => new Point(p.lon + 180, 90 - p.lat)).ToList(), true, false);
+                ctx.BeginFigure(new Point(ring[0].Lon + 180, 90 - ring[0].Lat), isFilled: true, isClosed: true);
+                ctx.PolyLineTo(ring.Skip(1).Select(p => new Point(p.Lon + 180, 90 - p.Lat)).ToList(), true, false);
             }
         }
         geometry.Freeze();
         return _land = geometry;
     }
-
-    private static IReadOnlyList<(double lat, double lon)[]> WorldMap_Land() => Core.Station.WorldMap.Land;
 
     private WriteableBitmap? _night;
     private DateTime _nightUtc;
