@@ -78,7 +78,7 @@ public static class DataGridClipboard
             }
             catch (COMException) when (tries < 4)
             {
-                System.Threading.Thread.Sleep(50);  // 他のアプリがクリップボードを開いたままなら再試行。
+                Thread.Sleep(50);  // 他のアプリがクリップボードを開いたままなら再試行。
             }
             catch (COMException exc)
             {

@@ -150,7 +150,7 @@ public sealed class DialogService : IDialogService
                 ? PrintDefinition.Load(path)
                 : PrintDefinition.CreateDefault(kind);
         }
-        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or System.Text.Json.JsonException or System.IO.InvalidDataException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidDataException)
         {
             // A damaged definition file must not block the editor; open defaults instead.
             ShowError(Localization.LocalizationManager.Instance.Format("Pd_OpenFailed", path, ex.Message));

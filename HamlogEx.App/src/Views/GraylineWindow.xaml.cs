@@ -43,10 +43,10 @@ public partial class GraylineWindow : Window
         Map.Utc = utc;
         var my = _services.MyPosition;
         Map.MyPosition = my is null ? null
-            : new System.Windows.Point(my.Value.Lon, my.Value.Lat);
+            : new Point(my.Value.Lon, my.Value.Lat);
         var vector = _entry.Vector;
         Map.DxPosition = vector is null ? null
-            : new System.Windows.Point(vector.Value.Target.Longitude, vector.Value.Target.Latitude);
+            : new Point(vector.Value.Target.Longitude, vector.Value.Target.Latitude);
 
         var loc = LocalizationManager.Instance;
         var sun = Grayline.SubsolarPoint(utc);

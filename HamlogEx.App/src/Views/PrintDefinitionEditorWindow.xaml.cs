@@ -509,7 +509,7 @@ public partial class PrintDefinitionEditorWindow : Window
     private static bool IsInside<T>(DependencyObject d) where T : DependencyObject
     {
         for (DependencyObject? cur = d; cur != null;
-             cur = cur is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(cur) : LogicalTreeHelper.GetParent(cur))
+             cur = cur is Visual ? VisualTreeHelper.GetParent(cur) : LogicalTreeHelper.GetParent(cur))
         {
             if (cur is T)
             {

@@ -50,7 +50,7 @@ public partial class QrReceiveWindow : Window
     {
         try
         {
-            if (System.Windows.Clipboard.ContainsText())
+            if (Clipboard.ContainsText())
             {
                 _vm.ProcessText(Clipboard.GetText());
             }

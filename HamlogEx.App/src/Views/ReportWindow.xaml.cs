@@ -31,11 +31,11 @@ public partial class ReportWindow : Window
     {
         // 選択中の行があればそれを、なければ全件。
         var selected = Lines.SelectedItems.OfType<string>().ToList();
-        var body = string.Join(System.Environment.NewLine, selected.Count > 0 ? selected : _lines);
+        var body = string.Join(Environment.NewLine, selected.Count > 0 ? selected : _lines);
         // クリップボードが外部アプリにロックされていると ExternalException になるため、静かに無視する。
         try
         {
-            System.Windows.Clipboard.SetText(SummaryText.Text + System.Environment.NewLine + body);
+            Clipboard.SetText(SummaryText.Text + Environment.NewLine + body);
         }
         catch (ExternalException) { }
     }

@@ -73,7 +73,7 @@ public partial class SettingsWindow : Window
         var error = _vm.GetValidationError();
         if (error != null)
         {
-            System.Windows.MessageBox.Show(this, error, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(this, error, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         try
@@ -84,7 +84,7 @@ public partial class SettingsWindow : Window
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // 設定ファイルへの保存失敗は例外で落とさず通知する。
-            System.Windows.MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 }
