@@ -92,7 +92,7 @@ public sealed class CalendarButton : Button
         {
             if (Mouse.Captured is CalendarItem or CalendarDayButton) Mouse.Capture(null);
             if (FindAncestor<CalendarDayButton>(calendar.InputHitTest(e.GetPosition(calendar)) as DependencyObject)
-                    is { } dh && dh.DataContext is DateTime date)
+                    is { } dayButton && dayButton.DataContext is DateTime date)
             {
                 SetDate(target, date);
                 Close(target);
