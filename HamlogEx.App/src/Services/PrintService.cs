@@ -53,20 +53,20 @@ public sealed class PrintService : IPrintService
     {
         var rows = LogListBuilder.BuildRows(def, qsos, ctx);
         var title = titleOverride ?? LogListBuilder.ResolveTitle(def, ctx);
-        var doc = string.IsNullOrWhiteSpace(title) ? def.Name : title;
+        var description = string.IsNullOrWhiteSpace(title) ? def.Name : title;
 
         if (preview)
         {
             var owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive)
                         ?? Application.Current.MainWindow;
             new Views.PrintPreviewWindow(
-                    (w, h) => BuildLogDocument(def, rows, title, w, h), doc, def.Landscape, MediaOf(def.Paper))
+                    (w, h) => BuildLogDocument(def, rows, title, w, h), description, def.Landscape, MediaOf(def.Paper))
             {
                 Owner = owner
             }.ShowDialog();
             return;
         }
-        PrintFlowDocument((w, h) => BuildLogDocument(def, rows, title, w, h), doc, def.Landscape, MediaOf(def.Paper));
+        PrintFlowDocument((w, h) => BuildLogDocument(def, rows, title, w, h), description, def.Landscape, MediaOf(def.Paper));
     }
 
     /// <summary>用紙設定の用紙サイズをWPFのPageMediaSizeNameへ。</summary>
