@@ -12,4 +12,5 @@ public sealed class LanguageOption
     public string Code { get; }
 
     /// <summary>その言語自身の文字で書いた名前（"日本語", "English"）。</summary>
-    public string DisplayName { get; }}
+    public string DisplayName { get; }
+}

@@ -24,4 +24,5 @@ public sealed class LocalizedOption<T> : INotifyPropertyChanged
     public string Label => LocalizationManager.Instance[_key];
 
     private void OnCultureChanged(object? sender, EventArgs e) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Label)));}
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Label)));
+}
