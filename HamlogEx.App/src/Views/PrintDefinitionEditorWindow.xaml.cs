@@ -13,15 +13,15 @@ using Path = System.Windows.Shapes.Path;
 namespace HamlogEx.App.Views;
 
 /// <summary>
-/// QSL/LoTW 印字定義のレイアウトエディタ。左にオブジェクト一覧、中央に
-/// ズーム可能な用紙プレビュー（方眼ガイド・ドラッグ移動・四隅リサイズ）、
+/// QSL 印字定義のレイアウトエディタ。左にオブジェクト一覧、中央に
+/// ズーム可能な用紙プレビュー（方眼ガイド・ドラッグ移動・右下隅でのリサイズ）、
 /// 右に選択オブジェクトの座標・文言・書式のプロパティを編集する。
 /// 編集結果は <see cref="PrintDefinitionEditorViewModel" /> で印刷プレビューに
 /// 即時反映され、ユーザー定義ファイルとして保存される。
 /// </summary>
 public partial class PrintDefinitionEditorWindow : Window
 {
-    /// <summary>DIP 当たりの mm（Canvas / Line の論理座標単位）。</summary>
+    /// <summary>mm 当たりの DIP（Canvas / Line の論理座標単位）。</summary>
     private static readonly double DipPerMm = QslRenderer.Mm(1);
 
     private readonly PrintDefinitionEditorViewModel _vm;
@@ -210,12 +210,12 @@ public partial class PrintDefinitionEditorWindow : Window
             }
 
             var bounds = MeasureRendered(rendered, m) ?? PrintLayout.EstimateBounds(m, bands);
-            const double MinDipMm = 3;
+            const double MinSizeMm = 3;
 
             var rect = new Rectangle
             {
-                Width = Dip(Math.Max(MinDipMm, bounds.Width)),
-                Height = Dip(Math.Max(MinDipMm, bounds.Height)),
+                Width = Dip(Math.Max(MinSizeMm, bounds.Width)),
+                Height = Dip(Math.Max(MinSizeMm, bounds.Height)),
                 Fill = hit,
                 Stroke = selected ? accent : new SolidColorBrush(Color.FromArgb(0x50, 0x80, 0x80, 0x80)),
                 StrokeThickness = (selected ? 1.5 : 0.75) / zoom,
@@ -231,8 +231,8 @@ public partial class PrintDefinitionEditorWindow : Window
             if (selected)
             {
                 AddHandle(el, PrintDragMode.ResizeEnd,
-                    Dip(bounds.X + Math.Max(MinDipMm, bounds.Width)),
-                    Dip(bounds.Y + Math.Max(MinDipMm, bounds.Height)), zoom, accent);
+                    Dip(bounds.X + Math.Max(MinSizeMm, bounds.Width)),
+                    Dip(bounds.Y + Math.Max(MinSizeMm, bounds.Height)), zoom, accent);
             }
 
         }
@@ -509,7 +509,7 @@ public partial class PrintDefinitionEditorWindow : Window
     private static bool IsInside<T>(DependencyObject d) where T : DependencyObject
     {
         for (DependencyObject? cur = d; cur != null;
-             cur = cur is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(cur) : LogicalTreeHelper.GetParent(cur))
+             cur = cur is Visual ? VisualTreeHelper.GetParent(cur) : LogicalTreeHelper.GetParent(cur))
         {
             if (cur is T)
             {
@@ -520,7 +520,7 @@ public partial class PrintDefinitionEditorWindow : Window
         return false;
     }
 
-    /// <summary>Unit8: 置換トークン選択で {PLACEHOLDER} を挿入し、入力欄へフォーカスを戻す。</summary>
+    /// <summary>置換トークン選択で {PLACEHOLDER} を挿入し、入力欄へフォーカスを戻す。</summary>
     private void OnPlaceholderSelected(object sender, SelectionChangedEventArgs e)
     {
         if (PlaceholderCombo.SelectedItem is not string name)
@@ -534,7 +534,7 @@ public partial class PrintDefinitionEditorWindow : Window
         ElementTextBox.CaretIndex = ElementTextBox.Text.Length;
     }
 
-    /// <summary>Unit9: 条件に参照フィールドを挿入する。</summary>
+    /// <summary>条件に参照フィールドを挿入する。</summary>
     private void OnConditionFieldSelected(object sender, SelectionChangedEventArgs e)
     {
         if (ConditionFieldCombo.SelectedItem is not string name)
@@ -546,7 +546,7 @@ public partial class PrintDefinitionEditorWindow : Window
         ConditionFieldCombo.SelectedItem = null;
     }
 
-    /// <summary>Unit11: プリセット選択でページ形式を適用し、用紙に収まるズームへ合わせる。</summary>
+    /// <summary>プリセット選択でページ形式を適用し、用紙に収まるズームへ合わせる。</summary>
     private void OnPresetSelected(object sender, SelectionChangedEventArgs e)
     {
         if (PresetCombo.SelectedItem is not PagePreset preset)
