@@ -2,13 +2,13 @@ using HamlogEx.Core.Models;
 
 namespace HamlogEx.Core.Awards;
 
-/// <summary>Qué QSO de satélite incluir en un recuento de premio.</summary>
+/// <summary>Which satellite QSOs an award count takes in.</summary>
 public enum AwardSatelliteFilter { Include, Exclude, Only }
 
 /// <summary>
-/// Opciones de recuento para el premio: un subconjunto del log (modo, banda, satélite,
-/// estación, rango de fechas) y si se excluyen las entidades marcadas a mano como
-/// borradas. El filtro por estación compara el indicativo base del campo STATION_CALLSIGN.
+/// Count options for an award: a subset of the log (mode, band, satellite,
+/// station, date range) and whether entities marked deleted by hand are
+/// left out. The station filter compares the base call of the STATION_CALLSIGN field.
 /// </summary>
 public sealed class AwardOptions
 {
@@ -16,14 +16,14 @@ public sealed class AwardOptions
     public string Mode { get; set; } = string.Empty;         // SSB|CW|FT8|…
     public string Band { get; set; } = string.Empty;         // 2m|20m|…
     public AwardSatelliteFilter Satellite { get; set; } = AwardSatelliteFilter.Include;
-    public string StationCallsign { get; set; } = string.Empty; // indicativo base de la estación actual
+    public string StationCallsign { get; set; } = string.Empty; // base call of the current station
     public DateTime? FromUtc { get; set; }
     public DateTime? ToUtc { get; set; }
     public bool ExcludeDeleted { get; set; }
-    /// <summary>Cómo desglosar los modos: CATEGORÍA (CW/PHONE/DIGI) o modo tal cual (FT8, FM, CW…).</summary>
+    /// <summary>How modes are broken down: by CATEGORY (CW/PHONE/DIGI) or by the mode as logged (FT8, FM, CW…).</summary>
     public AwardModeGrouping ModeGrouping { get; set; } = AwardModeGrouping.Category;
 
-    /// <summary>Sin filtros (el caso por defecto: no hace falta acotar nada).</summary>
+    /// <summary>No filters (the default case: nothing needs narrowing).</summary>
     public bool IsDefault => ModeCategory.Length == 0 && Mode.Length == 0 && Band.Length == 0
         && FromUtc is null && ToUtc is null && Satellite == AwardSatelliteFilter.Include
         && StationCallsign.Length == 0 && !ExcludeDeleted;
@@ -34,7 +34,7 @@ public sealed class AwardOptions
         => list.Split(['|', ',', ' '], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Aplica el filtro a una secuencia (perezoso).</summary>
+    /// <summary>Applies the filter to a sequence (lazily).</summary>
     public IEnumerable<Qso> Apply(IEnumerable<Qso> qsos)
     {
         var modes = Set(Mode);
@@ -56,45 +56,45 @@ public sealed class AwardOptions
     }
 }
 
-/// <summary>Resultado de una entidad del premio: estado global y marcas por banda y modo ('W' trabajado, 'C' confirmado).</summary>
+/// <summary>Result for one award entity: overall status and marks per band and mode ('W' worked, 'C' confirmed).</summary>
 public sealed class AwardEntityResult
 {
     public required string Key { get; init; }
-    /// <summary>Descripción de la entidad (p. ej. el nombre del país en el DXCC).</summary>
+    /// <summary>Description of the entity (e.g. the country name for DXCC).</summary>
     public required string Name { get; init; }
     public int QsoCount { get; set; }
     public bool Worked => QsoCount > 0;
     public bool Confirmed { get; set; }
     public DateTime? FirstWorkedUtc { get; set; }
     public DateTime? FirstConfirmedUtc { get; set; }
-    /// <summary>El QSO con el que se confirmó (el más antiguo confirmado).</summary>
+    /// <summary>The QSO that confirmed it (the oldest confirmed one).</summary>
     public Qso? ConfirmingQso { get; set; }
 
-    /// <summary>Banda → marca ('W'/'C'); solo de las bandas en que se operó esta entidad.</summary>
+    /// <summary>Band → mark ('W'/'C'); only the bands this entity was worked on.</summary>
     public Dictionary<string, char> Bands { get; } = new(StringComparer.OrdinalIgnoreCase);
-    /// <summary>Modo/categoría → marca ('W'/'C').</summary>
+    /// <summary>Mode/category → mark ('W'/'C').</summary>
     public Dictionary<string, char> Modes { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Estado global en el premio: 'C' (confirmado) o 'W' (trabajado), o "" si no trabajado.</summary>
+    /// <summary>Overall status in the award: 'C' (confirmed) or 'W' (worked), or "" if not worked.</summary>
     public string StatusText => Confirmed ? "C" : Worked ? "W" : string.Empty;
 }
 
-/// <summary>Resultado de un recuento de premio: entidades ordenadas + orden canónico de bandas y modos.</summary>
+/// <summary>Result of an award count: sorted entities + canonical order of bands and modes.</summary>
 public sealed class AwardResult
 {
     public required IAwardDefinition Award { get; init; }
     public required IReadOnlyList<AwardEntityResult> Entities { get; init; }
-    /// <summary>Bandas que aparecen en el log (orden BandPlan).</summary>
+    /// <summary>Bands that appear in the log (BandPlan order).</summary>
     public required IReadOnlyList<string> Bands { get; init; }
-    /// <summary>Columnas de modo a mostrar (por defecto CW/PHONE/DIGI).</summary>
+    /// <summary>Mode columns to show (CW/PHONE/DIGI by default).</summary>
     public IReadOnlyList<string> ModeColumns { get; init; } = ["CW", "PHONE", "DIGI"];
-    public int QsoCount { get; init; } // QSO dentro del filtro que aportaron alguna entidad del premio
+    public int QsoCount { get; init; } // QSOs within the filter that counted towards some award entity
     public int Worked => Entities.Count(e => e.Worked);
     public int Confirmed => Entities.Count(e => e.Confirmed);
-    /// <summary>Total del premio si se conocen todas sus entidades; <c>null</c> = sin objetivo.</summary>
+    /// <summary>Award total when all its entities are known; <c>null</c> = no target.</summary>
     public int? Total => Award.AllKeys?.Count;
 
-    /// <summary>Totales por banda (trabajados, confirmados).</summary>
+    /// <summary>Totals per band (worked, confirmed).</summary>
     public IEnumerable<(string Band, int Worked, int Confirmed)> BandTotals
         => Bands.Select(b => (b,
             Entities.Count(e => e.Bands.TryGetValue(b, out var m) && m != 0),
@@ -102,18 +102,18 @@ public sealed class AwardResult
 }
 
 /// <summary>
-/// Añade a las entidades los QSO que cabrían en ellas y un estado
-/// por entidad "trabajado/confirmado" y marca por banda y modo (W/C). La
-/// aritmética de confirmación la hace <see cref="Qso.IsConfirmed"/> según la
-/// política activa, de modo que WAS/DXCC funcionan igual con QSL, LoTW o eQSL.
+/// Adds to the entities the QSOs that fall into them, with a "worked/confirmed"
+/// status per entity and a mark per band and mode (W/C). The
+/// confirmation rule is <see cref="Qso.IsConfirmed"/> under the
+/// active policy, so WAS/DXCC work the same with QSL, LoTW or eQSL.
 /// </summary>
 public static class AwardEngine
 {
     /// <summary>
-    /// Recuenta el premio. <paramref name="options"/> acota a un subconjunto del log
-    /// (modo/banda/satélite/estación/fechas) y/o excluye las entidades marcadas como borradas.
-    /// <see cref="AwardResult.QsoCount"/> cuenta los QSO del <i>subconjunto</i>, antes de
-    /// unir con el catálogo completo del premio.
+    /// Counts the award. <paramref name="options"/> narrows it to a subset of the log
+    /// (mode/band/satellite/station/dates) and/or leaves out the entities marked deleted.
+    /// <see cref="AwardResult.QsoCount"/> counts the QSOs of the <i>subset</i>, before
+    /// the merge with the award's full catalogue.
     /// </summary>
     public static AwardResult Compute(IAwardDefinition award, IEnumerable<Qso> qsos,
         ConfirmationPolicy policy, bool includeUnworked = false, AwardOptions? options = null)
@@ -130,7 +130,7 @@ public static class AwardEngine
             foreach (var k in award.GetKeys(q))
             {
                 if (string.IsNullOrEmpty(k)) continue;
-                if (options.ExcludeDeleted && award.IsDeleted(k)) continue; // excluido a mano
+                if (options.ExcludeDeleted && award.IsDeleted(k)) continue; // left out by hand
 
                 if (!isCounted) { counted++; isCounted = true; }
                 if (!entities.TryGetValue(k, out var res))
@@ -183,7 +183,7 @@ public static class AwardEngine
                 .OrderBy(b => { var i = bandOrder.IndexOf(b); return i < 0 ? int.MaxValue : i; })
                 .ThenBy(b => b, StringComparer.OrdinalIgnoreCase)
                 .ToList(),
-            // Por categoría (CW/PHONE/DIGI) o por modo individual, ordenado por su categoría y luego por nombre.
+            // By category (CW/PHONE/DIGI) or by single mode, sorted by its category and then by name.
             ModeColumns = options.ModeGrouping == AwardModeGrouping.Mode
                 ? seenModes.OrderBy(m => Array.IndexOf(categories, Dx.ModeCategory.Of(m))).ThenBy(m => m, StringComparer.OrdinalIgnoreCase).ToList()
                 : categories,
@@ -203,12 +203,12 @@ public static class AwardEngine
         public int Compare(string? x, string? y)
         {
             x ??= string.Empty; y ??= string.Empty;
-            // Numéricas por valor; alfanuméricas por texto.
+            // Numeric keys by value; alphanumeric ones by text.
             bool xn = x.Length > 0 && x.All(char.IsAsciiDigit);
             bool yn = y.Length > 0 && y.All(char.IsAsciiDigit);
             if (xn && yn)
             {
-                var a = x.TrimStart('0'); var b = y.TrimStart('0');   // ignora ceros a la izquierda
+                var a = x.TrimStart('0'); var b = y.TrimStart('0');   // ignore leading zeros
                 var c = a.Length.CompareTo(b.Length); if (c == 0) c = string.CompareOrdinal(a, b);
                 return c != 0 ? c : x.Length.CompareTo(y.Length);
             }

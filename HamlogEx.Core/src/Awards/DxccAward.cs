@@ -3,7 +3,7 @@ using HamlogEx.Core.Models;
 
 namespace HamlogEx.Core.Awards;
 
-/// <summary>DXCC: entidades del CTY.DAT, QSO agrupados por ENTITY PREFIX.</summary>
+/// <summary>DXCC: the CTY.DAT entities, QSOs grouped by ENTITY PREFIX.</summary>
 public sealed class DxccAward : IAwardDefinition
 {
     private readonly CtyDatabase? _cty;
@@ -16,13 +16,13 @@ public sealed class DxccAward : IAwardDefinition
 
     public string? GetKey(Qso q)
     {
-        // Prioridad: el prefijo DXCC grabado en el QSO en el momento del registro
+        // First: the DXCC prefix stored in the QSO when it was logged
         // (ADIF DXCC_PREFIX).
         if (!string.IsNullOrEmpty(q.DxccPrefix)) return q.DxccPrefix;
-        // Sin prefijo grabado (QSO externo): resolver por indicativo con el cty.dat.
+        // No stored prefix (outside QSO): resolve the call with cty.dat.
         var res = _cty?.Lookup(q.Callsign, false);
         if (res is not null) return res.Entity.PrimaryPrefix;
-        // Último recurso: el campo DXCC del QSO como clave sintética.
+        // Last resort: the QSO's DXCC field as a synthetic key.
         return q.Dxcc > 0 ? "#" + q.Dxcc : null;
     }
 

@@ -3,32 +3,32 @@ using HamlogEx.Core.Models;
 namespace HamlogEx.Core.Awards;
 
 /// <summary>
-/// Un premio/diploma: cómo se agrupa el log en entidades, cómo se llena cada una
-/// (worked/confirmed) y qué rejilla se muestra (bandas × modos y total esperado,
-/// si lo hay). La lógica de confirmación se aplica por fuera con
-/// <see cref="AwardEngine"/>: el mismo premio funciona con QSL, LoTW o eQSL.
+/// An award: how the log is grouped into entities, how each one is filled
+/// (worked/confirmed) and which grid is shown (bands × modes and the expected total,
+/// if any). The confirmation logic is applied outside, by
+/// <see cref="AwardEngine"/>: the same award works with QSL, LoTW or eQSL.
 /// </summary>
 public interface IAwardDefinition
 {
-    /// <summary>Identificador del premio (p. ej. "dxcc").</summary>
+    /// <summary>Award id (e.g. "dxcc").</summary>
     string Id { get; }
 
-    /// <summary>Clave del idioma en Settings (p. ej. "Award_Dxcc").</summary>
+    /// <summary>Localization key of its name (e.g. "Award_Dxcc").</summary>
     string NameKey { get; }
 
-    /// <summary>Clave de la entidad del QSO (p. ej. el prefijo DXCC); <c>null</c> si el QSO no suma a ningún logro.</summary>
+    /// <summary>Entity key of the QSO (e.g. the DXCC prefix); <c>null</c> if the QSO counts towards nothing.</summary>
     string? GetKey(Qso qso);
 
-    /// <summary>Descripción de una clave para mostrar: el nombre del país en el DXCC, la clave tal cual en el resto.</summary>
+    /// <summary>A key's description for display: the country name for DXCC, the key itself otherwise.</summary>
     string DescribeKey(string key);
 
-    /// <summary>Todas las entidades del premio, en ORDEN CANÓNICO, para el recuento "trabajados/objetivo"; <c>null</c> si no hay total conocido.</summary>
+    /// <summary>All the award's entities, in CANONICAL ORDER, for the "worked/target" count; <c>null</c> when no total is known.</summary>
     IReadOnlyList<string>? AllKeys { get; }
 
-    /// <summary>Entidad EXCLUIDA manualmente por el operador para este premio (p. ej. una IOTA que no existe o una referencia mal importada). Por defecto nada se excluye.</summary>
+    /// <summary>An entity the operator EXCLUDED by hand for this award (e.g. an IOTA that does not exist or a badly imported reference). By default nothing is excluded.</summary>
     bool IsDeleted(string key) => false;
 
-    /// <summary>Claves de las entidades a las que suma el QSO; por defecto solo la de <see cref="GetKey"/>.</summary>
+    /// <summary>Keys of the entities the QSO counts towards; by default only that of <see cref="GetKey"/>.</summary>
     IEnumerable<string> GetKeys(Qso qso)
     {
         var key = GetKey(qso);

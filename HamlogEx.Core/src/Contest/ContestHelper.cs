@@ -6,20 +6,20 @@ using HamlogEx.Core.Models;
 namespace HamlogEx.Core.Contest;
 
 /// <summary>
-/// Concurso: serial e intercambio enviado, periodo del concurso y export Cabrillo 3.0.
+/// コンテスト: 送るシリアルとナンバー、コンテスト期間、Cabrillo 3.0 の出力。
 /// </summary>
 public static partial class ContestHelper
 {
     [GeneratedRegex(@"\d+")]
     private static partial Regex Digits();
 
-    /// <summary>Serial 1..999 → "001".."999" (más de 999 se queda como entero plano).</summary>
+    /// <summary>シリアル 1..999 → "001".."999"（999 を超えるとそのままの整数）。</summary>
     public static string FormatSerial(int serial) => Math.Max(0, serial).ToString("000", CultureInfo.InvariantCulture);
 
     /// <summary>
-    /// Intercambio a enviar, con "{Serial}" sustituido por el serial formateado. Si no hay
-    /// exchange se usa "{Serial}" (solo si se usa serial).
-    /// En mayúsculas para verlo igual en ESP y lugar.
+    /// 送るナンバー。"{Serial}" は整形したシリアルに置き換える。ナンバーの指定が無ければ
+    /// "{Serial}" を使う（シリアルを使うときだけ）。
+    /// 大文字にそろえる。
     /// </summary>
     public static string SentExchange(ContestSettings s, int serial)
     {
@@ -28,8 +28,8 @@ public static partial class ContestHelper
     }
 
     /// <summary>
-    /// El serial/número de un intercambio recibido (el primer número, o el segundo si el
-    /// primero es un RST válido). "" si no contiene número (p. ej. IOTA, "Leon").
+    /// 受けたナンバーのシリアル/番号（最初の数字。最初が正しい RST なら 2 番目）。
+    /// 数字を含まなければ ""（例: IOTA、"Leon"）。
     /// </summary>
     public static string SerialOf(string? exchange)
     {
@@ -43,19 +43,18 @@ public static partial class ContestHelper
     private static partial Regex Rst();
 
     /// <summary>
-    /// Si <paramref name="utc"/> cae dentro del periodo del concurso. Rangos abiertos
-    /// permitidos: sin inicio = siempre válido; sin fin = hasta el cierre de la hora
-    /// elegida (la selección termina en un :00 y vale hasta ese minuto inclusive; si el
-    /// fin ya lleva segundos —importado— se usa exacto).
+    /// <paramref name="utc"/> がコンテスト期間内か。開始・終了の無い範囲も許す（無い側は制限なし）。
+    /// 終了は選んだ時刻の分の終わりまで（選ぶ時刻は :00 で終わり、その分を含む。
+    /// インポートした終了のように秒が付いていれば、その時刻ちょうどまで）。
     /// </summary>
     public static bool InPeriod(ContestSettings s, DateTime utc)
         => (s.StartUtc is null || utc >= s.StartUtc) && (s.EndUtc is null || utc < EndExclusive(s.EndUtc.Value));
 
-    /// <summary>Fin exclusivo del periodo: hora con :00 → sumar el minuto seleccionado; si no, el instante exacto.</summary>
+    /// <summary>期間の終わり（この時刻は含まない）: :00 の時刻なら選んだ分を足す。そうでなければその瞬間まで。</summary>
     public static DateTime EndExclusive(DateTime endUtc)
         => endUtc.Second == 0 && endUtc.Millisecond == 0 ? endUtc.AddMinutes(1) : endUtc.AddTicks(1);
 
-    /// <summary>MODO Cabrillo a partir del nuestro (SSB/USB→PH, CW→CW, FM→FM, RTTY→RY, digital→DG).</summary>
+    /// <summary>当方のモードから Cabrillo の MODE へ（SSB/USB→PH、CW→CW、FM→FM、RTTY→RY、デジタル→DG）。</summary>
     public static string CabrilloMode(string? mode)
         => (mode ?? string.Empty).ToUpperInvariant() switch
         {
@@ -66,7 +65,7 @@ public static partial class ContestHelper
             _ => "DG",
         };
 
-    /// <summary>Valor Cabrillo estándar de cada banda VHF+ (el único aceptado en VHF+).</summary>
+    /// <summary>VHF 以上の各バンドの Cabrillo 標準値（VHF 以上ではこの値だけが通る）。</summary>
     private static readonly Dictionary<string, string> CabrilloVhfBands = new(StringComparer.OrdinalIgnoreCase)
     {
         ["6m"] = "50", ["4m"] = "70", ["2m"] = "144", ["1.25m"] = "222", ["70cm"] = "432",
@@ -75,34 +74,34 @@ public static partial class ContestHelper
     };
 
     /// <summary>
-    /// Frecuencia en kHz para el Cabrillo: en VHF/UHF/SHF el valor estándar de cada
-    /// banda (50, 144, 432…); en HF la real redondeada al kHz (no inferior de la banda).
+    /// Cabrillo の周波数 (kHz)。VHF/UHF/SHF では各バンドの標準値（50、144、432…）、
+    /// HF では実際の周波数を kHz に丸めた値（バンドの下端ではない）。
     /// </summary>
     public static string CabrilloFrequency(Qso q)
     {
         var band = BandPlan.FindByName(q.Band) ?? (q.FrequencyMHz is decimal m and > 0
             ? BandPlan.GetBand(m) ?? BandPlan.Bands.FirstOrDefault(b => b.NominalMHz == m) : null);
         if (band is not null && CabrilloVhfBands.TryGetValue(band.Name, out var v))
-            return v; // VHF+ → valor estándar
+            return v; // VHF 以上 → 標準値
         return q.FrequencyMHz is decimal mhz and > 0 && BandPlan.GetBand(mhz) is not null
             ? Math.Round(mhz * 1000m).ToString(CultureInfo.InvariantCulture)
             : (BandPlan.FindByName(q.Band) ?? (q.FrequencyMHz is decimal f ? BandPlan.Bands.FirstOrDefault(b => b.NominalMHz == f) : null))?
                 .LowerMHz is decimal lo ? Math.Round(lo * 1000m).ToString(CultureInfo.InvariantCulture) : "0";
     }
 
-    /// <summary>Campo Cabrillo: mayúsculas y sin espacios (en blanco → "-").</summary>
+    /// <summary>Cabrillo の欄: 大文字で空白なし（空欄 → "-"）。</summary>
     private static string Field(string? s)
     {
         var core = string.Join("", (s ?? string.Empty).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)).ToUpperInvariant();
         return core.Length == 0 ? "-" : core;
     }
 
-    /// <summary>Escribe el log de concurso en formato Cabrillo 3.0.</summary>
+    /// <summary>コンテストログを Cabrillo 3.0 形式で書く。</summary>
     public static void WriteCabrillo(TextWriter w, ContestSettings s, string myCallsign, string myName,
         IEnumerable<Qso> qsos, string createdBy)
     {
         var mine = myCallsign.Trim().ToUpperInvariant();
-        // CRLF: el estándar Cabrillo exige fin de línea CR LF.
+        // CRLF: Cabrillo の規格は行末に CR LF を求める。
         void writeTag(string tag, string? value)
         {
             if (!string.IsNullOrWhiteSpace(value)) w.Write($"{tag}: {value.Trim()}\r\n");
@@ -127,8 +126,8 @@ public static partial class ContestHelper
         foreach (var ln in (s.Soapbox ?? string.Empty).Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0))
             writeTag("SOAPBOX", ln);
 
-        // Campos Cabrillo rellenados a anchos fijos (frecuencia 5, indicativos 13, intercambio 3 + 6)
-        // para que las columnas queden alineadas.
+        // 列がそろうよう、Cabrillo の各欄を固定幅で埋める
+        // （周波数 5、コールサイン 13、ナンバー 3 + 6）。
         foreach (var q in qsos.OrderBy(q => q.StartUtc))
         {
             var op = string.IsNullOrWhiteSpace(q.StationCallsign) ? mine : q.StationCallsign;
@@ -136,13 +135,13 @@ public static partial class ContestHelper
             var (rcvRst, rcvEx) = JarlElog.SplitExchange(q.ExchangeReceived, q.RstReceived, q.SerialReceived, q.Mode);
 
             var line = new System.Text.StringBuilder("QSO: ");
-            line.Append(CabrilloFrequency(q).PadLeft(5)).Append(' ');         // frecuencia en kHz (o valor de banda VHF)
-            line.Append(CabrilloMode(q.Mode)).Append(' ');                    // modo (2)
-            line.Append(q.StartUtc.ToString("yyyy-MM-dd HHmm", CultureInfo.InvariantCulture)).Append(' '); // fecha + hora
-            line.Append(op.PadRight(13)).Append(' ');                         // indicativo transmisor (13)
-            line.Append(sentRst.PadRight(3)).Append(' ').Append(Field(sentEx).PadRight(6)).Append(' ');   // intercambio transmitido (3+6)
-            line.Append(q.Callsign.PadRight(13)).Append(' ');                 // indicativo receptor (13)
-            line.Append(rcvRst.PadRight(3)).Append(' ').Append(Field(rcvEx)); // intercambio recibido
+            line.Append(CabrilloFrequency(q).PadLeft(5)).Append(' ');         // 周波数 kHz（VHF ではバンドの値）
+            line.Append(CabrilloMode(q.Mode)).Append(' ');                    // モード (2)
+            line.Append(q.StartUtc.ToString("yyyy-MM-dd HHmm", CultureInfo.InvariantCulture)).Append(' '); // 日付 + 時刻
+            line.Append(op.PadRight(13)).Append(' ');                         // 送信局のコールサイン (13)
+            line.Append(sentRst.PadRight(3)).Append(' ').Append(Field(sentEx).PadRight(6)).Append(' ');   // 送ったナンバー (3+6)
+            line.Append(q.Callsign.PadRight(13)).Append(' ');                 // 受信局のコールサイン (13)
+            line.Append(rcvRst.PadRight(3)).Append(' ').Append(Field(rcvEx)); // 受けたナンバー
             w.Write(line.ToString().TrimEnd() + "\r\n");
         }
         w.Write("END-OF-LOG:\r\n");

@@ -1,22 +1,22 @@
 namespace HamlogEx.Core.Station;
 
 /// <summary>
-/// Grayline hesaplamaları: Güneş'in subsolar noktası ve bir noktanın Güneş
-/// yüksekliği. Güneş konumu NOAA basitleştirilmiş formülüyle (±0,1° doğruluk —
-/// grayline görseli için yüksek hassasiyet gereksiz).
+/// グレイラインの計算: 太陽直下点と、ある地点での太陽高度。
+/// 太陽の位置は NOAA の簡略式による（精度 ±0.1°。グレイラインの
+/// 表示にそれ以上の精度は要らない）。
 /// </summary>
 public static class Grayline
 {
     private const double Deg = Math.PI / 180;
 
-    /// <summary>Subsolar nokta (enlem, boylam) — Güneş'in tam üzerinde olduğu coğrafi nokta.</summary>
+    /// <summary>太陽直下点（緯度, 経度）: 太陽が真上にある地上の点。</summary>
     public static (double Lat, double Lon) SubsolarPoint(DateTime utc)
     {
         var t = utc.ToUniversalTime();
         int doy = t.DayOfYear;
         double ut = t.Hour + t.Minute / 60.0 + t.Second / 3600.0;
-        // Basitleştirilmiş Güneş pozisyonu (NOAA): yıl kesri açısı, deklinasyon,
-        // denklem-of-time — ±0,1° (grayline görseli için yeterli).
+        // 太陽位置の簡略式 (NOAA): 年の割合の角度、赤緯、
+        // 均時差。±0.1°（グレイラインの表示には十分）。
         double g = 2 * Math.PI / (DateTime.IsLeapYear(t.Year) ? 366 : 365) * (doy - 1 + (ut - 12) / 24);
         double eqTime = 229.18 * (0.000075 + 0.001868 * Math.Cos(g) - 0.032077 * Math.Sin(g)
             - 0.014615 * Math.Cos(2 * g) - 0.040849 * Math.Sin(2 * g));
@@ -30,9 +30,9 @@ public static class Grayline
     }
 
     /// <summary>
-    /// Bir noktanın Güneş yüksekliği (derece) — verilen (lat,lon) noktası ile
-    /// subsolar nokta arasındaki açıdan. &gt;0: Güneş ufkun üzerinde; ~0: grayline (alacakaranlık
-    /// çizgisi); &lt;0: gece.
+    /// ある地点での太陽高度（度）。指定の (lat,lon) の点と太陽直下点の
+    /// 間の角度から求める。&gt;0: 太陽は地平線の上、~0: グレイライン（薄明の
+    /// 境界）、&lt;0: 夜。
     /// </summary>
     public static double SunElevation(double lat, double lon, (double Lat, double Lon) subsolar)
     {
@@ -42,10 +42,10 @@ public static class Grayline
         return Math.Asin(Math.Clamp(cosAngular, -1, 1)) / Deg;
     }
 
-    /// <summary>Büyük daire üzerinde steps+1 noktalı örneklem.</summary>
+    /// <summary>大円上に steps+1 個の点を取る。</summary>
     public static List<(double Lat, double Lon)> GreatCircle(double lat1, double lon1, double lat2, double lon2, int steps = 64)
     {
-        // Birim vektörler + aradaki açı — iki uç arasında eşit aralıklı küresel interpolasyon.
+        // 単位ベクトルとその間の角度から、両端の間を等間隔に球面補間する。
         var (x1, y1, z1) = ToVector(lat1, lon1);
         var (x2, y2, z2) = ToVector(lat2, lon2);
         double dot = Math.Clamp(x1 * x2 + y1 * y2 + z1 * z2, -1, 1);

@@ -4,7 +4,7 @@ using System.Reflection;
 namespace HamlogEx.Core.Station;
 
 /// <summary>
-/// Dünya haritası kabuk poligonları — gömülü kaynaktan, ağ yok. 1:110m ("land") veri.
+/// 世界地図の陸地の外周ポリゴン。埋め込みリソースから読む（ネットワーク不要）。1:110m の "land" データ。
 /// </summary>
 public static class WorldMap
 {

@@ -5,14 +5,14 @@ namespace HamlogEx.Core.Stats;
 public static class QsoCharts
 {
     /// <summary>
-    /// QSO’ların zaman dilimi-bilinçli gruplaması. Yıl/ay bucket'ları için
-    /// <paramref name="toDisplay"/> QSO'ların UTC başlangıcını pencerenin beklediği
-    /// saat dilimine çevirir (varsayılan: UTC identity).
+    /// Time-zone-aware grouping of QSOs. For the year/month buckets,
+    /// <paramref name="toDisplay"/> turns a QSO's UTC start into the time zone the window
+    /// expects (default: UTC as is).
     /// </summary>
     public static List<ChartPoint> Compute(IEnumerable<Qso> qsos, ChartKind kind,
         Func<DateTime, DateTime>? toDisplay = null, DateTime? nowUtc = null, string otherLabel = "Other")
     {
-        toDisplay ??= t => t; // varsayılan: UTC identity
+        toDisplay ??= t => t; // default: UTC as is
         var list = qsos as IReadOnlyCollection<Qso> ?? qsos.ToList();
         switch (kind)
         {
