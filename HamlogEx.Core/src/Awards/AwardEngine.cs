@@ -87,7 +87,7 @@ public sealed class AwardResult
     /// <summary>Bands that appear in the log (BandPlan order).</summary>
     public required IReadOnlyList<string> Bands { get; init; }
     /// <summary>Mode columns to show (CW/PHONE/DIGI by default).</summary>
-    public IReadOnlyList<string> ModeColumns { get; init; } = ["CW", "PHONE", "DIGI"];
+    public IReadOnlyList<string> ModeColumns { get; init; } = [Dx.ModeCategory.Cw, Dx.ModeCategory.Phone, Dx.ModeCategory.Digital];
     public int QsoCount { get; init; } // QSOs within the filter that counted towards some award entity
     public int Worked => Entities.Count(e => e.Worked);
     public int Confirmed => Entities.Count(e => e.Confirmed);
@@ -172,7 +172,7 @@ public static class AwardEngine
                     entities[k] = new AwardEntityResult { Key = k, Name = award.DescribeKey(k) };
 
         var bandOrder = BandPlan.BandNames.ToList();
-        string[] categories = ["CW", "PHONE", "DIGI"];
+        string[] categories = [Dx.ModeCategory.Cw, Dx.ModeCategory.Phone, Dx.ModeCategory.Digital];
         return new AwardResult
         {
             Award = award,
